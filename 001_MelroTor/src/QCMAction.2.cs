@@ -1,0 +1,14 @@
+using BelraBex;
+namespace MelroTor
+{
+	/// <summary>
+	/// Abstract base for QCM actions; it adds nothing to LabAction.
+	/// </summary>
+	public abstract class QCMAction: LabAction
+	{
+
+        public QCMAction()
+		{
+        }
+	} 
+}

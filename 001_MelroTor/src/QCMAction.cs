@@ -1,0 +1,64 @@
+using BelraBex;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace MelroTor
+{
+//**********************************QCMAction*************************************/
+    public abstract class QCMAction : LabAtomicStep
+    {
+        public QCMAction()
+        {
+            _title = null;
+        }
+
+        /// <summary>
+        /// Reads nothing from info; QCMStep restores its own saved fields.
+        /// </summary>
+        protected QCMAction(SerializationInfo info, StreamingContext context)
+            :base()
+        {}
+
+        /// <summary>
+        /// Uses the first QCMInstrument in the list and returns false only when there is none. A
+        /// virtual link runs RunVirtualExperiment and leaves the stored data untouched. Any other
+        /// link clears the data before Run.
+        /// </summary>
+        public override bool GeneralRun(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker, CallBackDelegate callback)
+        {
+            QCMInstrument qCMInstrument = null;
+            foreach (ILabInstrument anInstrument in instrumentList)
+            {
+                if (anInstrument is QCMInstrument)
+                {
+                    qCMInstrument = (QCMInstrument)anInstrument;
+                    break;
+                }
+            }
+
+            if (qCMInstrument is null)
+                return false;
+
+            if (qCMInstrument.ActiveLink is ECVirtualLink)
+            {
+                this.RunVirtualExperiment(qCMInstrument);
+            }
+            else
+            {
+                this.ClearData();
+                this.Run(instrumentList, parentCtl, worker);
+            }
+
+            return true;
+        }
+
+        public virtual void RunVirtualExperiment(QCMInstrument instrument)
+        {
+            
+        }
+
+
+        
+    }
+}

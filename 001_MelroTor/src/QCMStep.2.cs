@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using System.ComponentModel;
+using System.Runtime.Serialization;
+using System.Timers;
+using System.Diagnostics;
+using System.Resources;
+
+
+using ECUtilLib;
+using BelraBex;
+
+namespace MelroTor
+{
+    [Serializable()]
+    public partial class QCMStep : QCMAction
+    {
+
+
+        protected enum SCALE
+        {
+            OSCILLOSCOPE,
+            CAPACITANCE,
+            FREQUENCYSHIFT
+
+        }
+
+
+        protected int _gateTimeActualValue;
+
+        /// <summary>
+        /// The setter writes _gate and the sampling rate; the getter returns _gateTimeActualValue,
+        /// which the setter does not change.
+        /// </summary>
+        [Description("Gate Time")]
+        public int GateTime
+        {
+            set
+            {
+                _gate.setValue(value, TimeUnits.msec);
+                _samplingRate.SamplingRate = (double)value;
+
+            }
+            get
+            {
+                return (_gateTimeActualValue);
+            }
+
+        }
+
+
+        protected QCMStep()
+        {
+            CommonInit();
+        }
+
+
+
+
+        /// <summary>
+        /// Calculate total time of this step
+        /// </summary>
+        /// <returns></returns>
+        protected override TimeObservable GetTotalStepTime()
+        {
+            TimeObservable totalTime;
+            // Cloned so the relation change below leaves Duration itself untouched.
+            totalTime = (TimeObservable)this.Duration.Clone();
+            totalTime.setRelation(actRelation.INVALID);
+            return totalTime;
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+
+        }
+        protected override void CommonInit()
+        {
+            base.CommonInit();
+
+        }
+
+
+        /// <summary>
+        /// Polling run: one query per gate step until the step's duration is covered, reporting
+        /// each sample with progress.
+        /// </summary>
+        protected virtual bool Run(List<LabInstrument> instrumentList, LabControl parentCtl, System.ComponentModel.BackgroundWorker worker)
+        {
+            QCMInstrument instrument = null;
+            foreach (LabInstrument anInstrument in instrumentList)
+            {
+                if (anInstrument is QCMInstrument)
+                {
+                    instrument = (QCMInstrument)anInstrument;
+                    break;
+                }
+            }
+
+            if (instrument == null) return false;
+
+            ComLink aLink = (ComLink)instrument.ActiveLink;
+            ClearData();
+            TimeObservable _totalTime = GetTotalStepTime();
+            TimeObservable _elapsed = (TimeObservable)_elapsedTime.Clone();
+
+            do
+            {
+                if (worker.CancellationPending)
+                {
+                    break;
+                }
+
+
+                instrument.QueryObservables();
+
+                QCMInstrumentPanel panel = (QCMInstrumentPanel)instrument._instrumentPanel;
+                FrequencyObservable _frequency = new FrequencyObservable(ObservableTag.F, panel.Frequency);
+                ResistanceObservable _resistance = new ResistanceObservable(ObservableTag.R, panel.Resistance);
+
+
+                TimeObservable _step = new TimeObservable(_gateTimeActualValue, TimeUnits.msec);
+
+                // The first gate step is not slept, so the first sample is reported at once.
+                if (!(_elapsedTime.getValue(TimeUnits.msec) >= _gateTimeActualValue))
+                {
+                    _elapsedTime.Add(_step);
+                }
+                else
+                {
+                    System.Threading.Thread.Sleep(_gateTimeActualValue);
+                    _elapsedTime.Add(_step);
+                }
+
+
+ 
+                // A zero total time reports 100% rather than dividing by zero.
+                int _progress = (Utils.DoubleEqual(0,_totalTime.getValue(TimeUnits.msec))) ? 100 : (int)((_elapsedTime.getValue(TimeUnits.msec) * 100) / _totalTime.getValue(TimeUnits.msec));
+                if (_progress > 100) _progress = 100;
+
+
+                LabDataBlob dataBlob = new LabDataBlob();
+                TimeObservable et = (TimeObservable)this._elapsedTime.Clone();
+                et.Begin = _elapsed.Value;
+                dataBlob.AddObservable(et);
+                dataBlob.AddObservable(_frequency.Clone());
+                dataBlob.AddObservable(_resistance.Clone());
+
+
+                worker.ReportProgress(_progress, dataBlob);
+                Application.DoEvents();
+
+            }
+            while (!(_elapsedTime.getValue(TimeUnits.msec) >= _totalTime.getValue(TimeUnits.msec))); // not yet completed
+            return true;
+        }
+
+
+        /// <summary>
+        /// Process a simulated run of this step producing synthetic data
+        /// </summary>
+        /// <param name="virtLink"></param>
+        /// <param name="instrumentList"></param>
+        /// <param name="parentCtl">parent control of this step</param>
+        /// <returns></returns>
+        public virtual bool VirtualRun(ECVirtualLink virtLink, List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        {
+            ClearData();
+
+
+            TimeObservable _totalTime = GetTotalStepTime();
+            TimeObservable _elapsed = (TimeObservable)_elapsedTime.Clone();
+
+            StepGenerator genOut = new StepGenerator();
+
+
+            genOut.X0 = 2000;
+            genOut.B = 0;
+
+            genOut.Duration = this.Duration;
+
+            genOut.SamplingRate = (double)GateTime;
+            FrequencyObservable _frequency;
+            ResistanceObservable _resistance;
+
+
+            TimeObservable _step = new TimeObservable(_gateTimeActualValue, TimeUnits.msec);
+
+            _elapsedTime.Value = 0;
+
+            do
+            {
+                if (worker.CancellationPending)
+                {
+                    break;
+                }
+                    double nValue1 = genOut.getValue(_elapsedTime.Value, _elapsedTime.Unit);
+
+
+                     // Synthetic frequency. The cosine term divides by elapsed ms, so at elapsed 0
+                     // its argument is infinite.
+                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / (_elapsedTime.getValue(TimeUnits.msec))), 20000);
+                     // Negative generator output is clamped to 0 before scaling by 0.1.
+                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), 0.1 * Math.Max(nValue1, 0));
+
+
+
+                int _progress = (Utils.DoubleEqual(0, _totalTime.getValue(TimeUnits.msec))) ? 100 : (int)((_elapsedTime.getValue(TimeUnits.msec) * 100) / _totalTime.getValue(TimeUnits.msec));
+                if (_progress > 100) _progress = 100;
+                // create new data entry
+
+                LabDataBlob dataBlob = new LabDataBlob();
+
+                TimeObservable et =(TimeObservable)this._elapsedTime.Clone();
+                et.Begin = _elapsed.Value;
+                dataBlob.AddObservable(et);
+                dataBlob.AddObservable(_frequency.Clone());
+                dataBlob.AddObservable(_resistance.Clone());
+
+
+                _elapsedTime.Add(_step);
+
+                System.Threading.Thread.Sleep((int)_step.Value);
+
+
+                worker.ReportProgress(_progress, dataBlob);
+
+                Application.DoEvents();
+            }
+            while (!(_elapsedTime.getValue(TimeUnits.msec) >= _totalTime.getValue(TimeUnits.msec))); // not yet completed
+            return true;
+
+        }
+
+    } 
+
+}

@@ -1,0 +1,698 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Serialization;
+using ECUtilLib;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Summary description for ECVirtualLink
+    /// </summary>
+    [Serializable()]
+    [TypeConverter(typeof(ECVirtualLinkConverter))]
+    [DefaultValue(true)]
+    public class ECVirtualLink : ComLink
+    {
+        [NonSerialized()]
+        private Queue<string> m_CommandBuffer;
+        [NonSerialized()]
+        private Queue<List<byte>> m_dataBuffer = null;
+        [NonSerialized()]
+        private ReaderWriterLock rwLock;
+        [NonSerialized()]
+        private EventWaitHandle waitKillHandle;
+        [NonSerialized()]
+        private EventWaitHandle commandHandle;
+        [NonSerialized()]
+        private EventWaitHandle dataHandle;
+        [NonSerialized()]
+        private ReaderWriterLock rwCommandLock;
+        
+        private bool m_bConnected = false;
+
+        private bool _bTimeDelay = true;
+
+        [NonSerialized()]
+        private System.ComponentModel.BackgroundWorker _commander;
+
+        [NonSerialized()]
+        private BackgroundWorker _dataGenerator;
+
+        /// <summary>
+        /// Constructor without parameters is required for serialization - not used
+        /// </summary>
+        public ECVirtualLink()
+        {
+            _bTimeDelay = true;
+            CommonInit();
+        }
+
+        //Special constructor for deserialization
+        protected ECVirtualLink(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+            // The handles and locks are not serialized, so CommonInit must run after
+            // deserialization as well as after construction.
+            _bTimeDelay = (bool)info.GetValue("TimeDelay", typeof(bool));
+            CommonInit();
+        }
+
+        public override string ToString()
+        {
+            return _bTimeDelay.ToString();
+        }
+
+        private void CommonInit()
+        {
+            rwLock = new ReaderWriterLock();
+            rwCommandLock = new ReaderWriterLock();
+            // All three events are auto-reset, so each Set wakes only one waiter.
+            waitKillHandle = new AutoResetEvent(false);
+            commandHandle = new AutoResetEvent(false);
+            dataHandle = new AutoResetEvent(false);
+        }
+
+        public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("TimeDelay", _bTimeDelay);
+        }
+
+
+        [RefreshProperties(RefreshProperties.All)]
+        [System.ComponentModel.Description("Set time delay")]
+        [DisplayName("Time Delay")]
+        [DefaultValue(true)]
+        public bool BTimeDelay
+        {
+            get { return _bTimeDelay; }
+            set { _bTimeDelay = value; }
+        }
+
+        public override LinkType getLinkType()
+        {
+            return LinkType.Virtual;
+        }
+
+        private void CommandLock()
+        {
+            this.rwCommandLock.AcquireReaderLock(-1);
+        }
+
+        private void CommandUnlock()
+        {
+            this.rwCommandLock.ReleaseReaderLock();
+        }
+
+
+        /// <summary>
+        /// Both buffer locks are taken as readers, so they do not exclude each other; several
+        /// threads can change the queues at once.
+        /// </summary>
+        private void Lock()
+        {
+            this.rwLock.AcquireReaderLock(-1);
+        }
+
+        private void Unlock()
+        {
+            this.rwLock.ReleaseReaderLock();
+        }
+
+        private void GenerateData()
+        {
+            if (m_CommandBuffer == null)
+                this.m_CommandBuffer = new Queue<string>();
+            m_CommandBuffer.Clear();
+            if (m_dataBuffer == null)
+                m_dataBuffer = new Queue<List<byte>>();
+            m_dataBuffer.Clear();
+
+
+
+            string dataString = @"NORRELIX,EC100,0";
+            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            List<byte> dataBytes = new List<byte>();
+            for (int i = 0; i < dataString.Length; i++)
+            {
+                dataBytes.Add((byte)dataString[i]);
+            }
+            dataBytes.AddRange(eoi);
+
+            m_dataBuffer.Enqueue(dataBytes);
+        }
+
+        public override String GetDeviceName()
+        {
+            return "Virtual Link";
+        }
+
+        /// <summary>
+        /// Connecting again does not start a second worker; StartCommander checks IsBusy.
+        /// </summary>
+        public override bool Connect()
+        {
+            m_bConnected = true;
+            if (this.m_CommandBuffer == null)
+                this.m_CommandBuffer = new Queue<string>();
+            if (this.m_dataBuffer == null)
+                this.m_dataBuffer = new Queue<List<byte>>();
+
+            StartCommander();
+
+            if (DebugManager != null)
+            {
+                DebugManager.FireEvent();
+            }
+            return m_bConnected;
+        }
+
+        public override bool Disconnect()
+        {
+            waitKillHandle.Reset();
+            StopCommander();
+            // Waits up to 6 seconds for the worker to signal that it has ended. It returns false
+            // if the worker is still sleeping or in a delayed reply at that point.
+            bool fbReturn = waitKillHandle.WaitOne(6000, false);
+            m_bConnected = false;
+            m_CommandBuffer.Clear();
+            if (DebugManager != null)
+            {
+                DebugManager.FireEvent();
+            }
+            return fbReturn;
+        }
+
+        public override void Write(string cmd, bool bConsole)
+        {
+            if (!m_bConnected)
+            {
+                Connect();
+            }
+            // Each ';'-separated part becomes its own command. Only exact matches such as
+            // "*IDN?\r\n" get an answer, so callers must include the terminators.
+            string[] cmdArr = cmd.Split(';');
+            for (int i = 0; i < cmdArr.Length; i++)
+            {
+                m_CommandBuffer.Enqueue(cmdArr[i]);
+            }
+            if (DebugManager != null)
+            {
+                DebugManager.AddCommand(cmd);
+            }
+
+            commandHandle.Set();
+        }
+
+        public override int WriteBytes(int len, byte[] bdbuff, int nStartIndex)
+        {
+            return len;
+        }
+
+        public override int ReadLine(ref StringBuilder buf, int nMilliSeconds)
+        {
+            // Waits until any reply is queued or the timeout passes, and returns at most one
+            // queued entry as text. The CR is dropped, and the text stops at the first CR LF.
+            buf.Remove(0, buf.Length);
+
+            bool bCR = false;
+
+            DateTime startTime = System.DateTime.Now;
+            // This wait has no sleep, so it spins for up to nMilliSeconds.
+            do
+            {
+                if (GetDataBufferSize() > 0)
+                {
+                    break;
+                }
+
+                TimeSpan elapsedTime = DateTime.Now - startTime;
+                if (elapsedTime.TotalMilliseconds > nMilliSeconds)
+                {
+                    break;
+                }
+
+            } while (true);
+
+            Lock();
+
+            List<byte> byteRead = new List<byte>();
+            if (m_dataBuffer.Count > 0)
+            {
+                byteRead = m_dataBuffer.Dequeue();
+            }
+
+            Unlock();
+            for (int i = 0; i < byteRead.Count; i++)
+            {
+                byte x = byteRead[i];
+                if (x == 0xA/*LF*/ && bCR)
+                    break;
+
+                if (x == 0xD/*CR*/)
+                    bCR = true;
+                else
+                    bCR = false;
+
+                if (x != 0x0D)
+                    buf.Append((char)x);
+            }
+            return buf.Length;
+        }
+
+        public override bool IsConnected()
+        {
+            return m_bConnected;
+        }
+
+        public override int ReadBytes(int len, byte[] bdbuff, int timeout)
+        {
+            Lock();
+            List<byte> nextString = null;
+
+            // This return leaves the reader lock held.
+            if (this.m_dataBuffer == null)
+            {
+                return 0;
+            }
+            if (m_dataBuffer.Count > 0)
+            {
+                nextString = m_dataBuffer.Dequeue();
+            }
+            Unlock();
+            if (nextString == null)
+                return 0;
+
+            // The rest of the entry past len is thrown away, not kept for the next read.
+            if (nextString.Count < len)
+                len = nextString.Count;
+            for (int i = 0; i < len; i++)
+            {
+                bdbuff[i] = nextString[i];
+            }
+            return len;
+        }
+
+        public override void Close()
+        {
+            waitKillHandle.Reset();
+            StopCommander();
+            waitKillHandle.WaitOne(6000, false);
+            m_bConnected = false;
+        }
+
+        #region Commander Thread
+
+        private void StartCommander()
+        {
+            if (_commander == null)
+            {
+                _commander = new System.ComponentModel.BackgroundWorker();
+
+                _commander.WorkerReportsProgress = true;
+                _commander.WorkerSupportsCancellation = true;
+                _commander.DoWork += new System.ComponentModel.DoWorkEventHandler(commander_DoWork);
+                _commander.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(commander_ProgressChanged);
+                _commander.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(commander_RunWorkerCompleted);
+            }
+
+            if (!_commander.IsBusy)
+            {
+                _commander.RunWorkerAsync();
+            }
+        }
+
+        private void StopCommander()
+        {
+            _commander.CancelAsync();
+            commandHandle.Set();
+        }
+
+        private void commander_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
+        {
+
+        }
+
+        private void commander_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            do
+            {
+                Thread.Sleep(200);
+                // The 200 ms sleep delays every reply and also bounds how often cancellation is
+                // checked.
+                if (WaitForCommand())
+                {
+                    RunCommand();
+                }
+
+            } while (!_commander.CancellationPending);
+            waitKillHandle.Set();
+        }
+
+        #endregion
+
+        private bool WaitForCommand()
+        {
+            if (GetCommandBufferSize() == 0)
+            {
+                commandHandle.Reset();
+            }
+            else
+            {
+                return true;
+            }
+            // Blocks with no timeout. StopCommander sets commandHandle so that cancellation can
+            // end this wait.
+            return commandHandle.WaitOne();
+        }
+
+        private int GetDataBufferSize()
+        {
+            Lock();
+            int dataBufferSize = m_dataBuffer.Count;
+            Unlock();
+            return dataBufferSize;
+        }
+
+        private int GetCommandBufferSize()
+        {
+            CommandLock();
+            int commandBufferSize = m_CommandBuffer.Count;
+            CommandUnlock();
+            return commandBufferSize;
+        }
+
+        private bool RunCommand()
+        {
+            CommandLock();
+            String command;
+            if (m_CommandBuffer.Count > 0)
+            {
+                command = m_CommandBuffer.Dequeue();
+            }
+            else
+            {
+                command = String.Empty;
+            }
+            CommandUnlock();
+
+            if (command == String.Empty)
+            {
+                return false;
+            }
+
+            if (command.CompareTo("*IDN?\r\n") == 0)
+            {
+                SendECID();
+            }
+            else if (command.CompareTo("I\r") == 0)
+            {
+                this.SendQCMID();
+            }
+            else if (command.CompareTo("F\r") == 0)
+            {
+                SendF();
+            }
+            else if (command.CompareTo("R\r") == 0)
+            {
+                SendR();
+            }
+            else if (command.StartsWith("$fuarm?"))
+            {
+                try
+                {
+                    string[] words = command.Split(' ');
+
+                    // The words after "$fuarm?" are parsed only for validation. A parse failure
+                    // skips the READY reply without any error.
+                    ushort mode = Convert.ToUInt16(words[1]);
+                    uint delayTime = Convert.ToUInt32(words[2]);
+                    // Strips the last three characters of the final word before parsing the
+                    // length.
+                    ushort commandLength = Convert.ToUInt16(words[3].Remove(words[3].Length - 3, 3));
+
+                    Thread.Sleep(5000);
+                    SendString("READY");
+                }
+                catch (Exception)
+                {
+                }
+            }
+            else if (command.CompareTo("$fuxfr?\r\n") == 0)
+            {
+                Thread.Sleep(3000);
+                SendString("GO");
+            }
+            else if (command.CompareTo("$FUBRN?\r\n") == 0)
+            {
+                Thread.Sleep(3000);
+                SendString("0");
+            }
+
+            return true;
+        }
+
+        private void SendString(string str)
+        {
+            this.AddStringToBuffer(str);
+        }
+
+        private StepGenerator genFreq;
+        private StepGenerator genRes;
+        private void SendF()
+        {
+            // genFreq and genRes are never assigned in this class, so "F\r" and "R\r" depend on
+            // something else setting them.
+            double realVal = genFreq.getValue(0, FrequencyUnits.Hz);
+            AddStringToBuffer(realVal.ToString());
+        }
+
+        private void SendR()
+        {
+            double realVal = genRes.getValue(0, ResistanceUnits.Ohm);
+            AddStringToBuffer(realVal.ToString());
+        }
+
+        private void SendGO()
+        {
+            this.AddStringToBuffer("GO");
+        }
+
+        private void AddStringToBuffer(string str)
+        {
+            List<byte> retVal = new List<byte>();
+            byte[] endChar = new byte[2] { 0x0D/*CR*/, 0x0A/*LF*/ };
+            for (int i = 0; i < str.Length; i++)
+            {
+                retVal.Add((byte)str[i]);
+            }
+            retVal.AddRange(endChar);
+
+            Lock();
+            m_dataBuffer.Enqueue(retVal);
+            if (DebugManager != null && retVal.Count > 0)
+            {
+                DebugManager.AddData(retVal.ToArray());
+            }
+            Unlock();
+        }
+
+
+        private void SendECID()
+        {
+            string dataString = @"NORRELIX,EC100,0";
+            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            List<byte> dataBytes = new List<byte>();
+            for (int i = 0; i < dataString.Length; i++)
+            {
+                dataBytes.Add((byte)dataString[i]);
+            }
+            dataBytes.AddRange(eoi);
+
+            Lock();
+            m_dataBuffer.Enqueue(dataBytes);
+            if (DebugManager != null && dataBytes.Count > 0)
+            {
+                DebugManager.AddData(dataBytes.ToArray());
+            }
+            Unlock();
+        }
+        private void SendQCMID()
+        {
+            string dataString = @"QCM200";
+            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            List<byte> dataBytes = new List<byte>();
+            for (int i = 0; i < dataString.Length; i++)
+            {
+                dataBytes.Add((byte)dataString[i]);
+            }
+            dataBytes.AddRange(eoi);
+
+            Lock();
+            m_dataBuffer.Enqueue(dataBytes);
+            if (DebugManager != null && dataBytes.Count > 0)
+            {
+                DebugManager.AddData(dataBytes.ToArray());
+            }
+            Unlock();
+        }
+
+        private void StartBinaryData()
+        {
+            _dataGenerator = new BackgroundWorker();
+            _dataGenerator.WorkerReportsProgress = true;
+            _dataGenerator.WorkerSupportsCancellation = true;
+            _dataGenerator.DoWork += new DoWorkEventHandler(dataGenerator_DoWork);
+            _dataGenerator.ProgressChanged += new ProgressChangedEventHandler(dataGenerator_ProgressChanged);
+            _dataGenerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(dataGenerator_RunWorkerCompleted);
+            _dataGenerator.RunWorkerAsync();
+        }
+
+        private void dataGenerator_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+
+        }
+        private void dataGenerator_DoWork(object sender, DoWorkEventArgs e)
+        {
+            float curVal = 0;
+            float volVal = 0;
+            float fMaxCurrent = 1f;
+            float fMaxVoltage = 2f;
+
+            int iCur = 0;
+            int iVol = 0;
+            while (true)
+            {
+                Thread.Sleep(200);
+                if (_dataGenerator.CancellationPending)
+                {
+                    break;
+                }
+
+                // The names are swapped: volVal follows iCur over 0 to 100 and curVal follows iVol
+                // over 0 to 200. Example: at step 50, volVal = 1.0 and curVal = 0.25.
+                volVal = fMaxVoltage * (iCur / 100.0f);
+                curVal = fMaxCurrent * (iVol / 200.0f);
+                iCur++;
+                iVol++;
+                if (iCur > 100)
+                {
+                    iCur = 0;
+                }
+                if (iVol > 200)
+                {
+                    iVol = 0;
+                }
+                // CreateFrame's parameters are (current, voltage), so volVal lands in the current
+                // slot.
+                CreateFrame(volVal, curVal);
+            }
+        }
+
+        private void dataGenerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+
+        }
+
+        private void StopBinaryData()
+        {
+            if (_dataGenerator != null)
+            {
+                _dataGenerator.CancelAsync();
+            }
+        }
+
+        private void commander_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+
+        }
+
+        private float GetCurrent()
+        {
+
+            return 2.0F;
+        }
+
+
+        private float GetVoltage()
+        {
+
+            return 1.0F;
+        }
+
+        /// <summary>
+        /// Queues a header entry, which is the 6-byte BDP header followed by CR LF, and then a data
+        /// entry. The data entry holds 24 bytes (16 + 8) with the first float at offset 8, the
+        /// second at offset 12, and zeros elsewhere.
+        /// </summary>
+        private void CreateFrame(float current, float voltage)
+        {
+            int dataSize = 16;
+            int curPos = 8;
+            int volPos = 12;
+
+            byte[] header = new byte[6];
+            header[0] = 0x1F;
+
+            byte textSum = 0x13/*19*/;
+
+            byte[] bytes = BitConverter.GetBytes(dataSize);
+
+            for (int i = 0; i < 4; ++i)
+            {
+                header[i + 1] = bytes[i];
+            }
+
+            for (int i = 0; i < 5; ++i)
+            {
+                textSum += header[i];
+            }
+
+            header[5] = textSum;
+
+            List<byte> headerBytes = new List<byte>();
+            headerBytes.AddRange(header);
+            headerBytes.Add(0x0D/*CR*/);
+            headerBytes.Add(0x0A/*LF*/);
+
+            List<byte> dataBytes = new List<byte>();
+            int length = dataSize + 8;
+            byte[] vBytes = new byte[length];
+            byte[] cBytes = BitConverter.GetBytes(current);
+            byte[] vvBytes = BitConverter.GetBytes(voltage);
+
+            for (int i = 0; i < 4; ++i)
+            {
+                vBytes[curPos + i] = cBytes[i];
+                vBytes[volPos + i] = vvBytes[i];
+            }
+
+            for (int i = 0; i < length; ++i)
+            {
+                dataBytes.Add(vBytes[i]);
+            }
+
+            Lock();
+            m_dataBuffer.Enqueue(headerBytes);
+            m_dataBuffer.Enqueue(dataBytes);
+            if (DebugManager != null)
+            {
+                DebugManager.AddData(headerBytes.ToArray());
+                DebugManager.AddData(dataBytes.ToArray());
+            }
+            Unlock();
+        }
+
+        private void AddToDataBuffer(List<byte> dataBytes)
+        {
+
+            Lock();
+            m_dataBuffer.Enqueue(dataBytes);
+            Unlock();
+        }
+    }
+}
