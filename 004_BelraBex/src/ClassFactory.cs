@@ -9,7 +9,7 @@ namespace BelraBex
     /// Process-wide registry that maps factory keys to concrete instrument and connector types
     /// found among the assemblies loaded when it is first used.
     /// </summary>
-    class ClassFactory
+    public class ClassFactory
     {
         private static volatile ClassFactory _instance = null;
         private static object m_syncObj = new object();

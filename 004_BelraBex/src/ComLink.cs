@@ -239,6 +239,10 @@ namespace BelraBex
         public virtual void Write(string cmd, bool bConsole)
         {
         }
+        public void Write(string cmd)
+        {
+            Write(cmd, false);
+        }
 
         /// <summary>
         /// Text mode ReadLine

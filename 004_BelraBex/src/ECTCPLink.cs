@@ -839,7 +839,6 @@ namespace BelraBex
                 // 0, which is also the index of the first entry.
                 if (StartTime.Ticks > lTimeOut)
                 {
-                    Unlock();
                     throw new Exception("Timed Out waiting for : " + DataToWaitFor);
                 }
                 if (IsConnected()==false) // We are no longer connected.

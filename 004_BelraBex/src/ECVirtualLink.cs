@@ -74,6 +74,8 @@ namespace BelraBex
             waitKillHandle = new AutoResetEvent(false);
             commandHandle = new AutoResetEvent(false);
             dataHandle = new AutoResetEvent(false);
+            genFreq = new StepGenerator { X0 = 5000, NoiseAmplitude = .001 };
+            genRes = new StepGenerator { X0 = 2000, NoiseAmplitude = .001 };
         }
 
         public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
@@ -465,8 +467,6 @@ namespace BelraBex
         private StepGenerator genRes;
         private void SendF()
         {
-            // genFreq and genRes are never assigned in this class, so "F\r" and "R\r" depend on
-            // something else setting them.
             double realVal = genFreq.getValue(0, FrequencyUnits.Hz);
             AddStringToBuffer(realVal.ToString());
         }

@@ -34,13 +34,10 @@ namespace BelraBex
         _labactions = new List<LabAction>();
       }
 
-      /// <summary>
-      /// _labactions is not restored here and stays null after deserialization, so AddAction and
-      /// ECActions would fail until it is set.
-      /// </summary>
       protected LabControl(SerializationInfo info, StreamingContext context)
         : base(info, context)
       {
+        _labactions = (List<LabAction>)info.GetValue("labactions", typeof(List<LabAction>));
       }
       #endregion
 
@@ -67,6 +64,7 @@ namespace BelraBex
       public override void GetObjectData(SerializationInfo info, StreamingContext context)
       {
         base.GetObjectData(info, context);
+        info.AddValue("labactions", _labactions);
       }
 
       public override TimeObservable GetTotalStepTime()

@@ -8,5 +8,10 @@ namespace BelraBex
         protected LabProject()
 		{
 		}
+
+        protected LabProject(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+		{
+		}
 	}
 }

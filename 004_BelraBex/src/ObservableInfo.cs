@@ -48,12 +48,11 @@ namespace BelraBex
         private int _id;
         private AxisType _aType;
         private System.Type _storageType;
-        private ObservableState _obsState;
         private ObservableState _activeState;
 
         /// <summary>
-        /// Full constructor used by Clone; Id, Index, ObsState, TimeStamp, Observable and
-        /// ParentAction are not set here and start at their defaults.
+        /// Full constructor used by Clone; Id, Index, TimeStamp, Observable and ParentAction are not
+        /// set here and start at their defaults.
         /// </summary>
         public ObservableInfo(ObservableState activeState, string tag, ObservableType type, LabUnits units, System.Type storageType, AxisType aType, ObservableInfoType obsInfoType, string description = "", bool bVisible = true, bool bExport = true)
         {
@@ -122,7 +121,7 @@ namespace BelraBex
 
         /// <summary>
         /// Reads every key written by GetObjectData; a stream missing any key makes GetValue throw,
-        /// so keys must match exactly. Id, Index and ObsState are not restored.
+        /// so keys must match exactly. Id and Index are not restored.
         /// </summary>
         protected ObservableInfo(SerializationInfo info, StreamingContext context) {
 
@@ -162,8 +161,8 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Shallow copy: the same Units instance is shared, and Id, Index, ObsState, TimeStamp,
-        /// Observable and ParentAction are not carried over.
+        /// Shallow copy: the same Units instance is shared, and Id, Index, TimeStamp, Observable and
+        /// ParentAction are not carried over.
         /// </summary>
         public object Clone()
         {
@@ -227,15 +226,16 @@ namespace BelraBex
             }
         }
 
+        // the same state as ActiveState, read under this name by the steps
         public ObservableState ObsState
         {
             get
             {
-                return _obsState;
+                return _activeState;
             }
             set
             {
-                _obsState = value;
+                _activeState = value;
             }
         }
 

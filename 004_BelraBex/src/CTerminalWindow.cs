@@ -1,0 +1,83 @@
+using System;
+using System.Windows.Forms;
+
+using ECUtilLib;
+
+namespace BelraBex
+{
+    /// <summary>
+    /// Shows the commands and data that the link of an instrument sees, as cached by its
+    /// CDebugManager; the last NBufferSize characters are kept on screen.
+    /// </summary>
+    public class CTerminalWindow : Form
+    {
+        private CDebugManager _debugManager;
+        private TextBox _text;
+        private int _nBufferSize = 65536;
+
+        public CTerminalWindow(LabInstrument instrument)
+        {
+            Text = "Terminal - " + instrument.Title;
+            Width = 600;
+            Height = 400;
+            _text = new TextBox();
+            _text.Multiline = true;
+            _text.ReadOnly = true;
+            _text.ScrollBars = ScrollBars.Both;
+            _text.WordWrap = false;
+            _text.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 9f);
+            _text.Dock = DockStyle.Fill;
+            Controls.Add(_text);
+            FormClosed += delegate { SetDebuggerManager(null); };
+        }
+
+        public int NBufferSize
+        {
+            get { return _nBufferSize; }
+            set
+            {
+                _nBufferSize = value;
+                ShowText();
+            }
+        }
+
+        public void SetDebuggerManager(CDebugManager debugManager)
+        {
+            if (_debugManager != null)
+            {
+                _debugManager.Updated -= DebugManager_Updated;
+            }
+            _debugManager = debugManager;
+            if (_debugManager != null)
+            {
+                _debugManager.Updated += DebugManager_Updated;
+            }
+            ShowText();
+        }
+
+        private void DebugManager_Updated(object sender, EventArgs e)
+        {
+            // raised on the communication thread
+            if (IsHandleCreated && !IsDisposed)
+            {
+                BeginInvoke(new MethodInvoker(ShowText));
+            }
+        }
+
+        private void ShowText()
+        {
+            if (_debugManager == null || IsDisposed)
+            {
+                return;
+            }
+            string text = _debugManager.GetText();
+            if (_nBufferSize > 0 && text.Length > _nBufferSize)
+            {
+                text = text.Substring(text.Length - _nBufferSize);
+            }
+            _text.Text = text;
+            _text.SelectionStart = text.Length;
+            _text.ScrollToCaret();
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using BelraBex;
+using ECUtilLib;
+using Xunit;
+
+namespace Tests
+{
+    public class CoreTests
+    {
+        static double Evaluate(string line, out bool ok, out string error)
+        {
+            CParser parser = new CParser();
+            parser.Mode = CParser.eMode.Calculate;
+            parser.Line = line;
+            double value;
+            ok = parser.Analyze(out value);
+            error = parser.Error;
+            return value;
+        }
+
+        [Fact]
+        public void ParserEvaluatesExpressions()
+        {
+            bool ok;
+            string error;
+            Assert.Equal(14.0, Evaluate("2+3*4", out ok, out error), 9);
+            Assert.True(ok);
+            Assert.Equal(3.0, Evaluate("8-3-2", out ok, out error), 9);
+            Assert.Equal(20.0, Evaluate("(2+3)*4", out ok, out error), 9);
+            Assert.Equal(5.0, Evaluate("SQRT(16)+1", out ok, out error), 9);
+            Assert.Equal(8.0, Evaluate("POW(2,3)", out ok, out error), 9);
+        }
+
+        [Fact]
+        public void ParserReportsSyntaxErrors()
+        {
+            bool ok;
+            string error;
+            Evaluate("(2+3", out ok, out error);
+            Assert.False(ok);
+            Assert.False(string.IsNullOrEmpty(error));
+        }
+
+        [Fact]
+        public void ObservablesConvertUnitsAndKeepTheirType()
+        {
+            VoltageObservable v = new VoltageObservable(1.5, VoltageUnits.V);
+            Assert.Equal(1500.0, v.getValue(VoltageUnits.mV), 9);
+            TimeObservable t = new TimeObservable(2, TimeUnits.hr);
+            Assert.Equal(120.0, t.getValue(TimeUnits.min), 9);
+            TimeObservable copy = (TimeObservable)t.Clone();
+            Assert.Equal(7200.0, copy.getValue(TimeUnits.sec), 9);
+            Assert.Equal(ObservableType.Time, copy.Type);
+
+            CurrentObservable sum = new CurrentObservable(1, CurrentUnits.A);
+            sum.Add(new CurrentObservable(500, CurrentUnits.mA));
+            Assert.Equal(1.5, sum.getValue(CurrentUnits.A), 9);
+            Assert.ThrowsAny<Exception>(() => sum.Add(new VoltageObservable(1, VoltageUnits.V)));
+        }
+
+        [Fact]
+        public void StateObservableTestsItsBits()
+        {
+            StateObservable state = new StateObservable(0x800u | 0x100000u);
+            Assert.True(state.GetRampGeneratorStatus());
+            Assert.True(state.GetEdgeMarker());
+            Assert.False(state.GetPulseGeneratorStatus());
+            Assert.False(state.GetFrequencyToggleBit());
+        }
+
+        [Fact]
+        public void RingBufferKeepsItsNewestEntries()
+        {
+            ListQueue<int> queue = new ListQueue<int>(3);
+            for (int i = 1; i <= 5; i++)
+            {
+                queue.Enqueue(i);
+            }
+            Assert.Equal(new[] { 3, 4, 5 }, queue.ToArray());
+            Assert.Equal(3, queue[0]);
+            Assert.Equal(5, queue.Data[queue.GetStopIndex()]);
+            Assert.Equal(3, queue.Data[queue.GetStartIndex()]);
+            queue.Clear();
+            Assert.Equal(-1, queue.GetStopIndex());
+        }
+
+        [Fact]
+        public void DataLoggerWritesBufferedLinesToItsFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            CDataLogger logger = new CDataLogger();
+            logger.LogDir = dir;
+            logger.FileName = Path.Combine(dir, "run.txt");
+            Assert.True(logger.Open());
+            logger.AppendBuffer("1\t2\r\n");
+            Assert.True(logger.Write());
+            logger.AppendBuffer("3\t4\r\n");
+            logger.WaitClose();
+            Assert.Equal("1\t2\r\n3\t4\r\n", File.ReadAllText(logger.FileName));
+            Assert.False(logger.Write("5"));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TcpLinkTalksToALoopbackListener()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            ECTCPLink link = new ECTCPLink(IPAddress.Loopback, port, "lab");
+            link.DebugManager = new CDebugManager();
+            try
+            {
+                Assert.True(link.Connect());
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    link.Write("*IDN?\r\n");
+                    byte[] buffer = new byte[7];
+                    int read = 0;
+                    while (read < buffer.Length)
+                    {
+                        read += stream.Read(buffer, read, buffer.Length - read);
+                    }
+                    Assert.Equal("*IDN?\r\n", Encoding.ASCII.GetString(buffer));
+                    byte[] reply = Encoding.ASCII.GetBytes("EC301,1\r\n");
+                    stream.Write(reply, 0, reply.Length);
+                    StringBuilder line = new StringBuilder();
+                    link.ReadLine(ref line, 2000);
+                    Assert.Equal("EC301,1", line.ToString());
+                    Assert.Contains("*IDN?", link.DebugManager.GetText());
+                }
+            }
+            finally
+            {
+                link.Disconnect();
+                listener.Stop();
+            }
+            Assert.False(link.IsConnected());
+        }
+
+        [Fact]
+        public void TcpLinkReportsARefusedConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            ECTCPLink link = new ECTCPLink(IPAddress.Loopback, port, "lab");
+            Assert.False(link.Connect());
+            Assert.False(string.IsNullOrEmpty(link.ErrorMessage));
+            Assert.False(link.IsConnected());
+        }
+
+        [Fact]
+        public void LabDataSurvivesABinaryRoundTrip()
+        {
+            LabData data = new LabData(null);
+            Assert.True(data.CreateObservableStorage(new ObservableInfo(ObservableTag.T, ObservableType.Time, TimeUnits.usec), typeof(double)));
+            Assert.True(data.CreateObservableStorage(new ObservableInfo("E", ObservableType.Potential, VoltageUnits.V), typeof(double)));
+            Assert.False(data.CreateObservableStorage(new ObservableInfo("X", ObservableType.Potential, VoltageUnits.V), typeof(string)));
+            for (int i = 0; i < 3; i++)
+            {
+                data.StoreObservable(new TimeObservable(ObservableTag.T, i, TimeUnits.sec));
+                data.StoreObservable(new VoltageObservable("E", 0.1 * i, VoltageUnits.V));
+            }
+
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, data);
+            stream.Position = 0;
+            LabData copy = (LabData)formatter.Deserialize(stream);
+
+            Assert.Equal(3, copy.GetObservableList("E").Count);
+            Assert.Equal(0.2, copy.getObservable("E", 2).getValue(VoltageUnits.V), 9);
+            Assert.Equal(200.0, copy.getObservable("E", new TimeObservable(2, TimeUnits.sec)).getValue(VoltageUnits.mV), 6);
+            Assert.Null(copy.GetObservableList("missing"));
+        }
+
+        [Fact]
+        public void ControlKeepsItsActionsThroughARoundTrip()
+        {
+            LabControl control = new LabControl();
+            control.AddAction(new NullLubAction());
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, control);
+            stream.Position = 0;
+            LabControl copy = (LabControl)formatter.Deserialize(stream);
+            Assert.Single(copy.ECActions);
+            copy.AddAction(new NullLubAction());
+            Assert.Equal(2, copy.ECActions.Count);
+        }
+    }
+}
