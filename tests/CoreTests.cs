@@ -183,6 +183,17 @@ namespace Tests
         }
 
         [Fact]
+        public void LabDataFindsASinglePointByItsTime()
+        {
+            LabData data = new LabData(null);
+            data.CreateObservableStorage(new ObservableInfo(ObservableTag.T, ObservableType.Time, TimeUnits.usec), typeof(double));
+            data.CreateObservableStorage(new ObservableInfo("I", ObservableType.Current, CurrentUnits.A), typeof(double));
+            data.StoreObservable(new TimeObservable(ObservableTag.T, 5, TimeUnits.msec));
+            data.StoreObservable(new CurrentObservable("I", 2, CurrentUnits.mA));
+            Assert.Equal(2.0, data.getObservable("I", new TimeObservable(5, TimeUnits.msec)).getValue(CurrentUnits.mA), 9);
+        }
+
+        [Fact]
         public void ControlKeepsItsActionsThroughARoundTrip()
         {
             LabControl control = new LabControl();

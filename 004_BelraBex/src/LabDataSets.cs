@@ -83,8 +83,8 @@ namespace BelraBex
     {
       int startIndex = data.GetStartIndex();
       int stopIndex = data.GetStopIndex();
-      // When stop is after start, the buffer is treated as one sorted run.
-      if (stopIndex > startIndex)
+      // When stop is not before start, the buffer is treated as one sorted run.
+      if (stopIndex >= startIndex)
       {
         return data.Data.BinarySearch(val);
       }
