@@ -4,11 +4,7 @@ namespace MelroTor
 	/// <summary>
 	/// Abstract base for QCM actions; it adds nothing to LabAction.
 	/// </summary>
-	public abstract class QCMAction: LabAction
+	public abstract partial class QCMAction
 	{
-
-        public QCMAction()
-		{
-        }
 	} 
 }

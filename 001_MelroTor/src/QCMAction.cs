@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 namespace MelroTor
 {
 //**********************************QCMAction*************************************/
-    public abstract class QCMAction : LabAtomicStep
+    public abstract partial class QCMAction : LabAtomicStep
     {
         public QCMAction()
         {
@@ -14,10 +14,10 @@ namespace MelroTor
         }
 
         /// <summary>
-        /// Reads nothing from info; QCMStep restores its own saved fields.
+        /// Restores the base fields; QCMStep restores its own saved fields.
         /// </summary>
         protected QCMAction(SerializationInfo info, StreamingContext context)
-            :base()
+            :base(info, context)
         {}
 
         /// <summary>

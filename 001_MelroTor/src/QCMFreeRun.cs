@@ -347,6 +347,7 @@ namespace MelroTor
 
                         aLink.ReadLine(ref sbStatus, 2000);
                         this.Frequency = Convert.ToDouble(sbStatus.ToString());
+                        sbStatus.Clear();
 
                         aLink.ReadLine(ref sbStatus, 2000);
                         this.Resistance = Convert.ToDouble(sbStatus.ToString());

@@ -24,7 +24,7 @@ namespace MelroTor
                              1.ToString()  +" sec",
                              10.ToString() +" sec",
                            };
-        private GateRangeConverter()
+        public GateRangeConverter()
         {
             foreach (string s in _tables)
             {
@@ -119,14 +119,8 @@ namespace MelroTor
 
 
         TreeNode _nodeRoot;
-        private string _remark;
-        private string _operatorName;
 
         private LinkType _linkTyp;
-
-        // instrument run meta data
-        private DateTime _date;
-        private LabControl _parentControl;
 
         private int _boardID;
         private IPAddress _ip;
@@ -145,7 +139,7 @@ namespace MelroTor
             _port = 1680;
             _nodeRoot = new TreeNode(parentControl.ToString());
             _nodeRoot.ImageIndex = 0;
-            _linkTyp = LinkType.LinkTCP;
+            _linkTyp = LinkType.EtherNet;
             _comSettings.LinkTyp = _linkTyp;
             _title = "QCM200";
             CommonInit();
@@ -333,7 +327,7 @@ namespace MelroTor
 
 
                 
-                aLink.Write("I",true);
+                aLink.Write(RemoteCommands.IDN, true);
 
                 strBuilder = new StringBuilder();
 
@@ -479,6 +473,8 @@ namespace MelroTor
                 Frequency = 0;
                 Resistance = 0;
            }
+            ((QCMInstrumentPanel)_instrumentPanel).Frequency = Frequency;
+            ((QCMInstrumentPanel)_instrumentPanel).Resistance = Resistance;
         }
         public void QueryStatus()
         {
@@ -515,11 +511,10 @@ namespace MelroTor
 
         private void EnablePolling(bool bEnable)
         {
-            // && binds tighter than ||: this starts polling when enabling without a project, or
-            // when a project exists and is idle with the worker not busy, even if bEnable is
-            // false.
-            if ( bEnable && _parentProject == null ||
-                 _parentProject != null && (!_parentProject.IsRunning() && !_worker.IsBusy))
+            // Polling starts when enabling without a project, or when the project is idle and the
+            // worker is not busy.
+            if ( bEnable && (_parentProject == null ||
+                 (!_parentProject.IsRunning() && (_worker == null || !_worker.IsBusy))))
             {
                     StartIdleLoop();
             }

@@ -27,67 +27,11 @@ namespace MelroTor
         }
 
 
-        protected int _gateTimeActualValue;
-
-        /// <summary>
-        /// The setter writes _gate and the sampling rate; the getter returns _gateTimeActualValue,
-        /// which the setter does not change.
-        /// </summary>
-        [Description("Gate Time")]
-        public int GateTime
-        {
-            set
-            {
-                _gate.setValue(value, TimeUnits.msec);
-                _samplingRate.SamplingRate = (double)value;
-
-            }
-            get
-            {
-                return (_gateTimeActualValue);
-            }
-
-        }
-
-
-        protected QCMStep()
-        {
-            CommonInit();
-        }
-
-
-
-
-        /// <summary>
-        /// Calculate total time of this step
-        /// </summary>
-        /// <returns></returns>
-        protected override TimeObservable GetTotalStepTime()
-        {
-            TimeObservable totalTime;
-            // Cloned so the relation change below leaves Duration itself untouched.
-            totalTime = (TimeObservable)this.Duration.Clone();
-            totalTime.setRelation(actRelation.INVALID);
-            return totalTime;
-        }
-
-        public override void GetObjectData(SerializationInfo info, StreamingContext context)
-        {
-            base.GetObjectData(info, context);
-
-        }
-        protected override void CommonInit()
-        {
-            base.CommonInit();
-
-        }
-
-
         /// <summary>
         /// Polling run: one query per gate step until the step's duration is covered, reporting
         /// each sample with progress.
         /// </summary>
-        protected virtual bool Run(List<LabInstrument> instrumentList, LabControl parentCtl, System.ComponentModel.BackgroundWorker worker)
+        protected override bool Run(List<LabInstrument> instrumentList, LabControl parentCtl, System.ComponentModel.BackgroundWorker worker)
         {
             QCMInstrument instrument = null;
             foreach (LabInstrument anInstrument in instrumentList)
@@ -105,6 +49,7 @@ namespace MelroTor
             ClearData();
             TimeObservable _totalTime = GetTotalStepTime();
             TimeObservable _elapsed = (TimeObservable)_elapsedTime.Clone();
+            _elapsedTime.Value = 0;
 
             do
             {
@@ -116,9 +61,9 @@ namespace MelroTor
 
                 instrument.QueryObservables();
 
-                QCMInstrumentPanel panel = (QCMInstrumentPanel)instrument._instrumentPanel;
-                FrequencyObservable _frequency = new FrequencyObservable(ObservableTag.F, panel.Frequency);
-                ResistanceObservable _resistance = new ResistanceObservable(ObservableTag.R, panel.Resistance);
+                QCMInstrumentPanel panel = (QCMInstrumentPanel)instrument.InstrumentPanel;
+                FrequencyObservable _frequency = new FrequencyObservable(ObservableTag.F, panel.Frequency, FrequencyUnits.Hz);
+                ResistanceObservable _resistance = new ResistanceObservable(ObservableTag.R, panel.Resistance, ResistanceUnits.Ohm);
 
 
                 TimeObservable _step = new TimeObservable(_gateTimeActualValue, TimeUnits.msec);
@@ -143,10 +88,9 @@ namespace MelroTor
 
                 LabDataBlob dataBlob = new LabDataBlob();
                 TimeObservable et = (TimeObservable)this._elapsedTime.Clone();
-                et.Begin = _elapsed.Value;
                 dataBlob.AddObservable(et);
-                dataBlob.AddObservable(_frequency.Clone());
-                dataBlob.AddObservable(_resistance.Clone());
+                dataBlob.AddObservable((LabObservable)_frequency.Clone());
+                dataBlob.AddObservable((LabObservable)_resistance.Clone());
 
 
                 worker.ReportProgress(_progress, dataBlob);
@@ -165,7 +109,7 @@ namespace MelroTor
         /// <param name="instrumentList"></param>
         /// <param name="parentCtl">parent control of this step</param>
         /// <returns></returns>
-        public virtual bool VirtualRun(ECVirtualLink virtLink, List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
+        public override bool VirtualRun(ECVirtualLink virtLink, List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
         {
             ClearData();
 
@@ -201,9 +145,9 @@ namespace MelroTor
 
                      // Synthetic frequency. The cosine term divides by elapsed ms, so at elapsed 0
                      // its argument is infinite.
-                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / (_elapsedTime.getValue(TimeUnits.msec))), 20000);
+                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / (_elapsedTime.getValue(TimeUnits.msec))), FrequencyUnits.Hz);
                      // Negative generator output is clamped to 0 before scaling by 0.1.
-                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), 0.1 * Math.Max(nValue1, 0));
+                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), ResistanceUnits.Ohm);
 
 
 
@@ -214,10 +158,9 @@ namespace MelroTor
                 LabDataBlob dataBlob = new LabDataBlob();
 
                 TimeObservable et =(TimeObservable)this._elapsedTime.Clone();
-                et.Begin = _elapsed.Value;
                 dataBlob.AddObservable(et);
-                dataBlob.AddObservable(_frequency.Clone());
-                dataBlob.AddObservable(_resistance.Clone());
+                dataBlob.AddObservable((LabObservable)_frequency.Clone());
+                dataBlob.AddObservable((LabObservable)_resistance.Clone());
 
 
                 _elapsedTime.Add(_step);

@@ -38,7 +38,7 @@ namespace MelroTor
 
 
         [Description("Select gate time"),
-        TypeConverter(typeof(QCMStep.GateRangeConverter)),
+        TypeConverter(typeof(GateRangeConverter)),
         Category("QCM Settings"), DisplayName("Gate Time")]
         public int GateTime
         {
@@ -105,6 +105,7 @@ namespace MelroTor
         {
             _dataNew = new QCMData(this);
             this._gateTimeActualValue = this._gatetable[this._gateTime];
+            CommonInit();
         }
 
         /// <summary>
@@ -212,12 +213,6 @@ namespace MelroTor
             return this.Duration;
         }
 
-
-        //********Run
-        protected override bool Run(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker)
-        {            
-            return base.Run(instrumentList, parentCtl, worker);
-        }
 
         protected virtual void Preprocessing()
         {

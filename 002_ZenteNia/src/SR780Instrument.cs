@@ -330,7 +330,7 @@ namespace ZenteNia
 
 			_nodeRoot = new TreeNode(parentControl.ToString());
 			_nodeRoot.ImageIndex = 0;
-			_linkTyp = LinkType.COM;
+			_linkTyp = LinkType.Serial;
 			_comSettings.LinkTyp = _linkTyp;
 			_title = "NORRELIX780";
 			_instrumentSettings = new SR780InstrumentSettings(this);
@@ -568,7 +568,7 @@ namespace ZenteNia
 				dlg.ShowDialog();
 
 
-				this.QueryCommand("*OPC?\r", out returnVal);
+				this.QueryCommand("*OPC?\r", ref returnVal);
 				// in SR780, sine is not displayed when analyser is busy
 				RunCommand("OUTX 1\r");
 				RunCommand("MGRP 0, 2\r");
@@ -629,14 +629,10 @@ namespace ZenteNia
             // The worker starts by resetting and reconfiguring the instrument, so every start of
             // the idle loop repeats the full initialisation.
             InitInstrument();
-            // Polling is skipped while an experiment runs so it cannot interleave with experiment
-            // traffic, but the panel still refreshes every cycle.
+            // The loop only refreshes the panel; it sends no queries, so it cannot interleave with
+            // experiment traffic.
             while (_worker.CancellationPending == false)
             {
-                //query instrument only when experiment is not running
-                if (_parentControl.IsRunning() == false)
-                    QueryObservables();
-
                 //report current readings to UI
                 SR780InstrumentPanel panel = (SR780InstrumentPanel)_instrumentPanel;
                 panel.UpdateValues();
@@ -700,7 +696,7 @@ namespace ZenteNia
             {
                 // 0 means the query failed or the status was zero, while 0xFF means the reply
                 // could not be read as a byte.
-                if (QueryCommand("*ESR?\n", out sResponse))            
+                if (QueryCommand("*ESR?\n", ref sResponse))            
                   status = Convert.ToByte(sResponse.ToString());
             }
             catch
@@ -732,13 +728,12 @@ namespace ZenteNia
         private void EnablePolling(bool bEnable)
         {
             // With no parent project polling starts at once. With a project it starts only when
-            // the project is idle and the worker is not busy, and _worker must exist at that
-            // point.
+            // the project is idle and the worker is not busy.
             if (bEnable == true && _parentProject == null)
             {
                 StartIdleLoop();
             }
-            else if (bEnable == true && _parentProject != null && _parentProject.IsRunning() == false && _worker.IsBusy == false)
+            else if (bEnable == true && _parentProject != null && _parentProject.IsRunning() == false && (_worker == null || _worker.IsBusy == false))
             {
                 StartIdleLoop();
             }
@@ -803,7 +798,7 @@ namespace ZenteNia
         /// <param name="output">Response</param>
         /// <param name="timeout">Reading timeout</param>
         /// <returns></returns>
-        public bool QueryCommand(string input, out string output, int timeout = 3000)
+        public override bool QueryCommand(string input, ref string output, int timeout = 3000)
         {
             CommunicationLock();
             output = string.Empty;
@@ -896,7 +891,7 @@ namespace ZenteNia
             "1 nA/V"
         };
 
-        UserConstantConverter()
+        public UserConstantConverter()
         {
             // populate value array
             this.AddValues(_tables);

@@ -245,15 +245,15 @@ namespace ZenteNia
 			// example, 10 Hz to 1000 Hz with 3 points gives 10, 100, 1000 (log) or 10, 505, 1000
 			// (linear). Both divide by PointNumber - 1, so a single point gives a 0/0 step, and
 			// the log form needs a non-zero start.
-			this.nTotalNumber = this.instrument.InstrumentSettings.PointNumber;
-			double freq_start = this.instrument.InstrumentSettings.FrequencyStart;
-			double freq_stop = this.instrument.InstrumentSettings.FrequencyStop;
+			this.nTotalNumber = this.InstrumentSettings.PointNumber;
+			double freq_start = this.InstrumentSettings.FrequencyStart;
+			double freq_stop = this.InstrumentSettings.FrequencyStop;
 			this.freqTable.Clear();
 			for (int n = 0; n < nTotalNumber; n++)
 			{
 				this.freqTable.Add(0);
 			}
-			if (this.instrument.InstrumentSettings.FreqType == SR780Instrument.FrequencyType.Logarithmic)
+			if (this.InstrumentSettings.FreqType == SR780Instrument.FrequencyType.Logarithmic)
 			{
 				double Ratio = Math.Pow((freq_stop / freq_start), 1.0 / (nTotalNumber - 1));
 				for (int n = 0; n < nTotalNumber; n++)
@@ -570,7 +570,7 @@ namespace ZenteNia
 				else
 				{
 					string buffer = string.Empty;
-					this.instrument.QueryCommand("SSFR?\r", out buffer, 3000);
+					this.instrument.QueryCommand("SSFR?\r", ref buffer, 3000);
 
 					try
 					{
@@ -650,7 +650,7 @@ namespace ZenteNia
 			this.UnlockBuffer();
 
 			// Set StopEvent if enough data is acquired
-			if (this.currentFrequencyIndex + 1 >= this.nTotalNumber)
+			if (this.currentFrequencyIndex >= this.nTotalNumber)
 			{
 				this.m_boolStop = true;
 				this._timer.Stop();

@@ -38,6 +38,14 @@ namespace DorviDor
 		{
 			_parent = parent;
 		}
+		public void SetParent(ECInstrumentSettings parent)
+		{
+			_parent = parent;
+		}
+		public ECInstrumentSettings GetParent()
+		{
+			return _parent;
+		}
 		/// <summary>
 		/// Only the five values are restored; the minimums keep their field initial values, so a
 		/// boosted minimum is not carried across serialization.
@@ -95,9 +103,8 @@ namespace DorviDor
 			}
 		}
 		/// <summary>
-		/// Pushes period, open time and both delays in one pass; returns false if any call throws,
-		/// and any calls made before the throw have already taken effect. CICorrection is not sent
-		/// here.
+		/// Pushes period, open time, both delays and the correction in one pass; returns false if
+		/// any call throws, and any calls made before the throw have already taken effect.
 		/// </summary>
 		public bool UpdateInstrument()
 		{
@@ -111,6 +118,7 @@ namespace DorviDor
 					_parent.Instrument.SetCIOpenTime(_ciOpenTime);
 					_parent.Instrument.SetCIOpenDelay(_ciOpenDelay);
 					_parent.Instrument.SetCIClosedDelay(_ciClosedDelay);
+					_parent.Instrument.SetCICorr(_ciCorrection);
 				}
 			}
 			catch(Exception) 
@@ -157,7 +165,7 @@ namespace DorviDor
 					{
 						_ciPeriod =  _ciPeriodMin;
 					}
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetCIPeriod(_ciPeriod);
 				}
@@ -193,7 +201,7 @@ namespace DorviDor
 				{
 					_ciOpenTime = _ciOpenTimeMin;
 				}
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetCIOpenTime(_ciOpenTime);
 				}
@@ -217,7 +225,7 @@ namespace DorviDor
 				{
 					_ciOpenDelay = _ciOpenDelayMin;
 				}
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetCIOpenDelay(_ciOpenDelay);
 				}
@@ -253,7 +261,7 @@ namespace DorviDor
 				{
 					_ciClosedDelay = _ciClosedDelayMin;
 				}
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetCIClosedDelay(_ciClosedDelay);
 				}
@@ -286,7 +294,7 @@ namespace DorviDor
 			// Unlike the timing values, the correction has no minimum and is sent unclamped.
 			set {
 				_ciCorrection = value;
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetCICorr(_ciCorrection);
 				}

@@ -231,6 +231,10 @@ namespace DorviDor
         {
             return ACDFilterConverter.getTables()[IADCfilterType];
         }
+        /// <summary>
+        /// Index of the ACDFilterConverter table; 0 applies no filter.
+        /// </summary>
+        public enum ADCfilterType { filterOff = 0 };
         public class ACDFilterConverter : StringRangeConverter
         {
             private static string[] _tables = { "None", "10 Hz lowpass", "10 kHz (anti-alias)" };

@@ -248,6 +248,14 @@ namespace DorviDor
         } //class ExternalLoopModeConverter
 
         public enum ExternalInputValue { Disabled, AddToScan, DirectControl };
+        public const int EXTINPUT_FRONTPANEL = (int)ExternalInputValue.Disabled;
+        public const int EXTINPUT_ADD = (int)ExternalInputValue.AddToScan;
+        public const int EXTINPUT_DIFFERENTIAL = (int)ExternalInputValue.DirectControl;
+
+        /// <summary>
+        /// Index of the standard bandwidth table (1MHz to 10Hz); only the slowest one is named.
+        /// </summary>
+        public enum ControlBandwidth { verySlow = 5 };
       
 
         public class FeedbackTypeConverter : StringRangeConverter

@@ -46,6 +46,26 @@ namespace DorviDor
             protected set { _offsetIndex = value; }
         }
         
+        // Numeric tables in mA (rates in mA/s), indexed like the labels.
+        private List<double> _currentRangeTable = new List<double>();
+        private List<double> _currentRangeMaxTable = new List<double>();
+        private List<double> _maxRateTable = new List<double>();
+        private List<double> _minRateTable = new List<double>();
+
+        public List<double> CurrentRangeTableValues { get { return _currentRangeTable; } }
+        public List<double> CurrentRangeMaxTableValues { get { return _currentRangeMaxTable; } }
+        public List<double> MaxRateTableValues { get { return _maxRateTable; } }
+        public List<double> MinRateTableValues { get { return _minRateTable; } }
+
+        public void AddValuesToCurrentRangeTable(double[] values) { _currentRangeTable.AddRange(values); }
+        public void AddValuesToCurrentRangeMaxTable(double[] values) { _currentRangeMaxTable.AddRange(values); }
+        public void AddValuesToMaxRateTable(double[] values) { _maxRateTable.AddRange(values); }
+        public void AddValuesToMinRateTable(double[] values) { _minRateTable.AddRange(values); }
+        public void AddValueToCurrentRangeTable(double value) { _currentRangeTable.Add(value); }
+        public void AddValueToCurrentRangeMaxTable(double value) { _currentRangeMaxTable.Add(value); }
+        public void AddValueToMaxRateTable(double value) { _maxRateTable.Add(value); }
+        public void AddValueToMinRateTable(double value) { _minRateTable.Add(value); }
+
 		string[] _tables = {"1A","100mA","10mA","1mA", "100µA","10µA","1µA","100nA","10nA","1nA"};
 		CurrentRangeType _currentRangeType = CurrentRangeType.None;
         public CurrentRangeType CurrentRangeType1

@@ -211,11 +211,12 @@ namespace DorviDor
                     this.Unlock();
                     return true;
                 }
-                else
-                    return false;
+                this.Unlock();
+                return false;
             }
             catch (System.Exception)
             {
+                this.Unlock();
                 return false;
             }
         }

@@ -555,7 +555,7 @@ namespace DorviDor
                 string.Empty, true, true);
 
 
-            // Ten flags are added here. UnRegisterStateObservables removes that same number.
+            // Ten flags are added here. UnRegisterStateObservables removes the same ten.
             this.AddObservable(infoRampStatus);
             this.AddObservable(infoRampCycle);
             this.AddObservable(infoPulseStatus);
@@ -571,10 +571,13 @@ namespace DorviDor
         protected void UnRegisterStateObservables()
         {
             this.UnRegisterObservable(ObservableTag.State);
-            // Ten removals, one for each flag added in RegisterStateObservables. Keep the count
-            // matched if flags are added or removed.
-            for (int i = 0; i < 10; i++)
-                this.RemoveObservable(ObservableTag.State);
+            // One removal for each flag added in RegisterStateObservables. Keep the tags matched
+            // if flags are added or removed.
+            foreach (string tag in new string[] { ObservableTag.RAMP_STATUS, ObservableTag.RAMP_CYCLE,
+                ObservableTag.PULSE_STATUS, ObservableTag.PULSE_EDGE, ObservableTag.PULSE_SYNC_TOGGLE,
+                ObservableTag.ARBITRARY_WAVEFORM_STATUS, ObservableTag.ARBITRARY_WAVEFORM_TOGGLE,
+                ObservableTag.CE_BIT, ObservableTag.CURRENT_RANGE, ObservableTag.FREQUENCY_TOGGLE })
+                this.RemoveObservable(tag);
         }
 
         protected ECAtomicStep(SerializationInfo info, StreamingContext context)
@@ -594,7 +597,6 @@ namespace DorviDor
             if (_localSerializationVersion_ECAtomicStep >= 2)
             {
                 this._samplingAverage = info.GetInt32("samplingAverage");
-                _samplingAverage = 1;
             }
             if(_localSerializationVersion_ECAtomicStep >= 3)
             {

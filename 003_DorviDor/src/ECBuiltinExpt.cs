@@ -340,15 +340,15 @@ namespace DorviDor
         public override void RegisterObservables(LabProject project)
         {
             base.RegisterObservables(project);
-            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.E, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.SECOND_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.I, ObservableType.GALVANOSTAT, CurrentUnits.mA, typeof(double), AxisType.Y_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.T, ObservableType.TIME, TimeUnits.usec, typeof(double), AxisType.X_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.TEMP, ObservableType.TEMPERATURE, TemperatureUnits.celcius, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.CALCULATED, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.E, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.SECOND_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.I, ObservableType.GALVANOSTAT, CurrentUnits.mA, typeof(double), AxisType.Y_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.T, ObservableType.TIME, TimeUnits.usec, typeof(double), AxisType.X_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.ACTIVE, ObservableTag.TEMP, ObservableType.TEMPERATURE, TemperatureUnits.celcius, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
             // Auxiliary channels are registered but start inactive.
-            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.S_AUX, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX1, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX2, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.CALCULATED, "", true, true));
-            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX3, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.CALCULATED, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.S_AUX, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX1, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX2, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
+            RegisterObservable(new ECObservableInfo(ObservableState.INACTIVE, ObservableTag.AUX3, ObservableType.POTENTIOSTAT, VoltageUnits.mV, typeof(double), AxisType.FIRST_AXIS, ObservableInfoType.ORIGINAL, "", true, true));
             RegisterStateObservables();
         }
         public override void UnregisterObservables(LabProject project)

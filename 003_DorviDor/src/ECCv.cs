@@ -186,8 +186,8 @@ namespace DorviDor
                 return true;
             }
 
-            // Potentials and the voltage rate are accepted here without a range check.
-            if (paramName == "E1" || paramName == "E2" || paramName == "VRate")
+            // Potentials are accepted here without a range check.
+            if (paramName == "E1" || paramName == "E2")
             {
                 return true;
             }
@@ -496,7 +496,6 @@ namespace DorviDor
                     Utils.Message(msg);
                 }
 
-                this._irate = value;
                 this.UpdateParameters();
             }
         }

@@ -382,7 +382,7 @@ namespace DorviDor
         protected override void SendStartExptCommand(LabInstrument instrument)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(RemoteCommands.CEENAB + " 0");
+            sb.Append(RemoteCommands.CEENAB(0));
             sb.Append(RemoteCommands.DELIMITER);
 
             //Dont send potential range command

@@ -381,9 +381,8 @@ namespace DorviDor
 		/// <summary>
 		/// Creates a instrument instance
 		/// </summary>
-		public ECInstrument()
+		public ECInstrument() : this(null)
 		{
-			_instrumentSettings = new ECInstrumentSettings(this);
 		}
 
 		#region Factory
@@ -452,7 +451,7 @@ namespace DorviDor
 				_instrumentPanel = new ECInstrumentPanel();
 				_instrumentPanel.Instrument = this;
 			}
-			_instrumentType = "EC310";		
+			_instrumentType = "EC301";		
 			_startGenerating = false;
 
 			// Every range slot gets an empty coefficient set, so table reads and writes never meet
@@ -1066,6 +1065,7 @@ namespace DorviDor
 						if (!bConnected)
 						{
 							link.Close();
+							return false;
 						}
 					
 						// The instrument must be registered with the communications class so we can
@@ -1154,7 +1154,7 @@ namespace DorviDor
 			{
 				// It is safe to cancel if experiment is not running
 				// Make sure as well that this call doesn't override any BDP
-				if (!_parentControl.IsRunning() && IsConnected() && _LiveUpdate)
+				if ((_parentControl == null || !_parentControl.IsRunning()) && IsConnected() && _LiveUpdate)
 				{
 					// Update Observables values
 					QueryObservables();
@@ -1406,7 +1406,7 @@ namespace DorviDor
 			// or when a project exists that is idle with an idle worker. In the second case it
 			// starts whatever bEnable is.
 			if (bEnable && _parentProject == null || 
-				(_parentProject != null && !_parentProject.IsRunning() && !_worker.IsBusy))
+				(_parentProject != null && !_parentProject.IsRunning() && (_worker == null || !_worker.IsBusy)))
 			{ StartIdleLoop();	 }
 		}
 		#endregion
@@ -2652,6 +2652,9 @@ namespace DorviDor
 			int ret = 0;
 			bool returnValue = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.CLBWTH(0), "\r\n"),
 				out ret, 3000);
+			// SetBandwidth adds 2 with a booster, so the reply is shifted back before storing.
+			if (InstrumentSettings.BoosterIndex > 0)
+				ret = ret - 2;
 			if (returnValue)
 			{
 				if (InstrumentSettings.ControlLoopSettings.controlLoopBandwidth != ret)
@@ -2716,9 +2719,10 @@ namespace DorviDor
 					.getValue(VoltageUnits.mV) != ret)
 				{
 					// The instrument reports millivolts and the observable is set in volts. For
-					// example, 1500 becomes 1.5 V.
+					// example, 1500 becomes 1.5 V. The setter also stores the mV value that is
+					// saved and sent.
 					InstrumentSettings.ControlLoopSettings.ComplianceSettingObservable
-						.Assign((double)(ret / 1000.0), VoltageUnits.V);
+						= new VoltageObservable(ret / 1000.0, VoltageUnits.V);
 				}
 			}
 			return returnValue;
@@ -2761,21 +2765,21 @@ namespace DorviDor
 			// Differential control is cleared first, so no mix of the add and differential modes
 			// is active while switching.
 			RunCommand(RemoteCommands.DCNTRL(0), true, 0, 3000);
-			if (value == ECInstrumentSettings.ControlLoopSettings.EXTINPUT_FRONTPANEL)
+			if (value == ControlLoopSettings.EXTINPUT_FRONTPANEL)
 			{
 				// option 0
 				RunCommand(RemoteCommands.ADDSCN(0), true, 0, 3000);
 				RunCommand(RemoteCommands.DCNTRL(0), true, 0, 3000);
 			}
 			else
-			if (value == ECInstrumentSettings.ControlLoopSettings.EXTINPUT_ADD)
+			if (value == ControlLoopSettings.EXTINPUT_ADD)
 			{
 				//option 1
 				RunCommand(RemoteCommands.DCNTRL(0), true, 0, 3000);
 				RunCommand(RemoteCommands.ADDSCN(1), true, 0, 3000);
 			}
 			else
-			if (value == ECInstrumentSettings.ControlLoopSettings.EXTINPUT_DIFFERENTIAL)
+			if (value == ControlLoopSettings.EXTINPUT_DIFFERENTIAL)
 			{
 				// option 2
 				RunCommand(RemoteCommands.ADDSCN(0), true, 0, 3000);
@@ -2802,11 +2806,11 @@ namespace DorviDor
 				int res = 0;
 				// Only the three known combinations are mapped. Both flags set maps to 0.
 				if (isAddScn == 0 && isDCntrl == 0)
-					res = ECInstrumentSettings.ControlLoopSettings.EXTINPUT_FRONTPANEL;
+					res = ControlLoopSettings.EXTINPUT_FRONTPANEL;
 				else if (isAddScn == 1 && isDCntrl == 0)
-					res = ECInstrumentSettings.ControlLoopSettings.EXTINPUT_ADD;
+					res = ControlLoopSettings.EXTINPUT_ADD;
 				else if (isAddScn == 0 && isDCntrl == 1)
-					res = ECInstrumentSettings.ControlLoopSettings.EXTINPUT_DIFFERENTIAL;
+					res = ControlLoopSettings.EXTINPUT_DIFFERENTIAL;
 				if (InstrumentSettings.ControlLoopSettings.ExternalInputMode != res)
 				{
 					InstrumentSettings.ControlLoopSettings.ExternalInputMode = res;

@@ -512,6 +512,8 @@ namespace DorviDor
             {
                 _boosterEnabled = (bool)info.GetValue("boosterEnabled", typeof(bool));
                 _boosterType = (boosterType)info.GetValue("boosterType", typeof(boosterType));
+                // OnDeserialization rebuilds the booster from _boosterIndex, so it comes from these.
+                _boosterIndex = _boosterEnabled ? (int)_boosterType : (int)boosterType.None;
 
             }
             if (_localSerializationVersion_ECInstrumentSettings >= 3)

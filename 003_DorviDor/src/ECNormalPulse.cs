@@ -187,9 +187,8 @@ namespace DorviDor
                     this._I2 = (CurrentObservable)info.GetValue("I2", typeof(CurrentObservable));
                     this._nstepsI = (uint)info.GetValue("nStepsI", typeof(uint));
                     this._DI = (CurrentObservable)info.GetValue("DI", typeof(CurrentObservable));
-                    // Only version 2 sets _nsteps from the saved mode. After a version 1 load it
-                    // keeps its default of zero until a Steps setter runs. GetTotalStepTime and
-                    // CalculateVirtualForm read _nsteps.
+                    // _nsteps follows the saved mode. UpdateFeedbackMode, run by CommonInit, sets it
+                    // again for every load. GetTotalStepTime and CalculateVirtualForm read _nsteps.
                     if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode) {
                         _nsteps = _nstepsE;
                     } else {
@@ -342,6 +341,7 @@ namespace DorviDor
             AttributeHelper.SetBrowsable(this, "DE", feedbackType == eFeedbackType.ePotentiostatMode);
             AttributeHelper.SetBrowsable(this, "E3", feedbackType == eFeedbackType.ePotentiostatMode);
             AttributeHelper.SetBrowsable(this, "StepsE", feedbackType == eFeedbackType.ePotentiostatMode);
+            _nsteps = (feedbackType == eFeedbackType.eGalvanostatMode) ? _nstepsI : _nstepsE;
 
             base.UpdateFeedbackMode(feedbackType);
 
@@ -893,7 +893,7 @@ namespace DorviDor
             pulse.T3 = _T3;
 
             pulse.SamplingRate = SamplingRate.Value;
-            TimeObservable readTime = new TimeObservable(SamplingRate.Value, TimeUnits.msec);
+            TimeObservable readTime = new TimeObservable(SamplingRate.getValue(TimeUnits.msec), TimeUnits.msec);
 
             // The shared elapsed time restarts at zero. The copy taken above keeps the earlier
             // value.
@@ -933,7 +933,7 @@ namespace DorviDor
                     percent = 100;
 
                 LabDataBlob[] results = new LabDataBlob[1];
-                TimeObservable timeO = new TimeObservable(ObservableTag.T, _elapsedTime.Value, TimeUnits.msec);
+                TimeObservable timeO = new TimeObservable(ObservableTag.T, _elapsedTime.getValue(TimeUnits.msec), TimeUnits.msec);
                 VoltageObservable voltageO = new VoltageObservable(ObservableTag.E, vout, VoltageUnits.V);
                 CurrentObservable currentO = new CurrentObservable(ObservableTag.I, iout, CurrentUnits.A);
                 ecInstrument.setDisplayObservable("I", currentO);
@@ -946,7 +946,7 @@ namespace DorviDor
                 worker.ReportProgress(percent, results);
                 Application.DoEvents();
                 // The loop ends once elapsed time reaches the duration or the user cancels.
-                // Samples advance by SamplingRate ms.
+                // Samples advance by one sampling period.
                 if (_elapsedTime.getValue(TimeUnits.msec) >= duration.getValue(TimeUnits.msec))
                 {
                     break;
@@ -972,17 +972,20 @@ namespace DorviDor
         {
             StandardObservable result = null;
             double eSetpoint = 0;
+            double ePeak = 0;
             double eIncrement = 0;
             LabUnits units= LabUnits.None;
             if (etype == eFeedbackType.ePotentiostatMode) {
                 result = new VoltageObservable();
                 eSetpoint = _E1.getValue(VoltageUnits.mV);
-                eIncrement = _E2.getValue(VoltageUnits.mV);
+                ePeak = _E2.getValue(VoltageUnits.mV);
+                eIncrement = _DE.getValue(VoltageUnits.mV);
                 units = VoltageUnits.mV;
             } else {
                 result = new CurrentObservable();
                 eSetpoint = _I1.getValue(CurrentUnits.mA);
-                eIncrement = _I2.getValue(CurrentUnits.mA);
+                ePeak = _I2.getValue(CurrentUnits.mA);
+                eIncrement = _DI.getValue(CurrentUnits.mA);
                 units = CurrentUnits.mA;
             }
 
@@ -996,12 +999,12 @@ namespace DorviDor
             // The time since settling is split into whole periods of T2 + T3. Before the settle
             // time ends, the cast to int rounds toward zero, so step comes out as 0.
             int step = (int)((dTime - dSettle) / dT);
-            // The stepped value applies only during the first dT3 of each period and only for the
-            // first _nsteps periods. At other times the base setpoint is returned.
-            if (step < _nsteps && dTime >= (dSettle + step * dT) && dTime <= (dSettle + step * dT + dT3)) {
-                // For step n the level is base + (n+1) * E2/I2. For example, E1=0 and E2=100 mV
+            // The pulse applies only during the first dT2 of each period and only for the first
+            // _nsteps periods. At other times the base setpoint is returned.
+            if (step < _nsteps && dTime >= (dSettle + step * dT) && dTime <= (dSettle + step * dT + dT2)) {
+                // For step n the level is E2/I2 + n * DE/DI. For example, E2=100 mV and DE=100 mV
                 // give 100, 200, 300 mV.
-                result.Value = eSetpoint + (step + 1) * eIncrement;
+                result.Value = ePeak + step * eIncrement;
             }
             return result;
         }

@@ -90,8 +90,8 @@ namespace DorviDor
 		{
             if (_instrumentSettings != null)
             {
-                _instrumentSettings.MiscSettings.EADCfilterType = eADCFilter.eNofilter;
-                _instrumentSettings.MiscSettings.IADCfilterType = eADCFilter.eNofilter;
+                _instrumentSettings.MiscSettings.EADCfilterType = (int)eADCFilter.eNofilter;
+                _instrumentSettings.MiscSettings.IADCfilterType = (int)eADCFilter.eNofilter;
             }
 		}
         #endregion

@@ -79,8 +79,8 @@ namespace DorviDor
 			: base(true)
 		{
             _instrumentSettings = new ECInstrumentSettings(this);
-            _instrumentSettings.MiscSettings.IADCfilterType = (int)MiscSettings.ADCfilterType.filterOff;
-            _instrumentSettings.MiscSettings.EADCfilterType = (int)MiscSettings.ADCfilterType.filterOff;
+            _instrumentSettings.MiscSettings.IADCfilterType = (int)CMiscSettings.ADCfilterType.filterOff;
+            _instrumentSettings.MiscSettings.EADCfilterType = (int)CMiscSettings.ADCfilterType.filterOff;
             _instrumentSettings.ControlLoopSettings.controlLoopBandwidth = (int)ControlLoopSettings.ControlBandwidth.verySlow;
             _instrumentSettings.BLocal = true;
             _frequencyRangeSettings = new CFrequencyRangeSettings(this);
@@ -529,16 +529,15 @@ namespace DorviDor
             }
             set
             {
-                // Start is clamped to at least 0.001 Hz. The upper check reads the current
-                // _frequencyStart rather than the incoming value.
+                // Start is clamped to 0.001 - 102400 Hz.
                 if (value.getValue(FrequencyUnits.Hz) < 0.001)
                 {
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
-                    value.Value = 0.001;
+                    value.Value = 102400.0;
                     value.Unit = FrequencyUnits.Hz;
                 }
                 _frequencyStart = value;
@@ -563,11 +562,10 @@ namespace DorviDor
                     value.Value = 0.001;
                     value.Unit = FrequencyUnits.Hz;
                 }
-                // As in FrequencyStart, the upper check here reads _frequencyStart rather than the
-                // value being set.
-                if (_frequencyStart.getValue(FrequencyUnits.Hz) > 102400.0)
+                // As in FrequencyStart, the stop is clamped to 0.001 - 102400 Hz.
+                if (value.getValue(FrequencyUnits.Hz) > 102400.0)
                 {
-                    value.Value = 0.001;
+                    value.Value = 102400.0;
                     value.Unit = FrequencyUnits.Hz;
                 }
                 _frequencyStop = value;
@@ -1039,10 +1037,10 @@ namespace DorviDor
             else if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.eGalvanostatMode)
             {
                 double currentRange = InstrumentSettings.GetCurrentRangeValue();
-                // In galvanostat mode the amplitude is sent as a rounded ratio of I0 in microamps
-                // to the current range value.
+                // In galvanostat mode the amplitude and the offset are sent as rounded ratios of
+                // I0 and IOffset in microamps to the current range value.
                 amplitude = Utils.getRoundValue((I0.getValue(CurrentUnits.mA)*1000.0) / currentRange);
-                voffset = (int)VOffset.getValue(VoltageUnits.mV);
+                voffset = Utils.getRoundValue((IOffset.getValue(CurrentUnits.mA)*1000.0) / currentRange);
             }
 
             sb.Append("EISAMP " + amplitude);
@@ -1337,10 +1335,10 @@ namespace DorviDor
                 _instrument.Prerun();
             }
 
-            // The settle span is _nSettleCycles periods of nFreq, scaled by 1e9 rather than 1e12.
-            // With the default 16 cycles at 10 Hz that is 16e9 / 1e7 = 1600 us, and the floor
-            // below then raises it to the 320 ms settle frequency time.
-            long nSamplingTime = (long)(_nSettleCycles * 1000000000L / nFreq);
+            // The settle span is _nSettleCycles periods of nFreq (in µHz), in µs. With the
+            // default 16 cycles at 10 Hz that is 16e12 / 1e7 = 1.6 s; the floor below raises a
+            // shorter span to the 320 ms settle frequency time.
+            long nSamplingTime = (long)(_nSettleCycles * 1000000000000L / nFreq);
 
             if (nSamplingTime < _settleFrequencyTime.getValue(TimeUnits.usec))
             {

@@ -446,7 +446,7 @@ namespace DorviDor
             }
             set
             {
-                // NOTE - Added if !=0 clause because the value set to 0 is ok and we don't want the warning to come up
+                // NOTE - A zero step is ok and is stored without the limit check, so no warning comes up
                 if (value.Value != 0)
                 {
                     if (!InstrumentSettings.SetVoltageLimits(value, E2))
@@ -455,6 +455,8 @@ namespace DorviDor
                         Utils.Message(errMessage);
                     }
                 }
+                else
+                    _E2.Value = 0;
                 UpdateParameters();
             }
         }
@@ -827,12 +829,12 @@ namespace DorviDor
 
                 // Check validity of parameters as per action class's logic
                 string str = "";
-                // Invalid parameters, a missing instrument and a missing link all return true
-                // after at most a message; false is returned only when an exception is caught.
+                // Invalid parameters return false after a message; a missing instrument or link
+                // returns true.
                 if (!CheckParametersValidity(out str))
                 {
                     Utils.Message(str);
-                    return true;
+                    return false;
                 }
 
                 if (instrument == null)     // no instrument found or error
@@ -873,13 +875,11 @@ namespace DorviDor
                     totalTime = _duration;
                 }
 
+                instrument.BurstMode = BurstMode;
+
                 // Disable burst mode if not clipped time
                 if (!_bClippedTime)
                     instrument.BurstMode = false;
-
-                // This assignment overrides the line above, so the instrument always ends up with
-                // this experiment's BurstMode value.
-                instrument.BurstMode = BurstMode;
 
                 // Send the start expt command
                 SendStartExptCommand(instrument);

@@ -36,6 +36,8 @@ namespace DorviDor
         public void SetParent(ECInstrumentSettings parent)
         {
             _parent = parent;
+            _ciSettings.SetParent(parent);
+            _positiveFeedbackSettings.SetParent(parent);
         }
         /// <summary>
         /// This leaves _parent null, so SetParent must be called before UpdateInstrument can
@@ -88,10 +90,10 @@ namespace DorviDor
             {
                 if (_parent.Instrument != null)
                 {
-                    // Enable and type go to the instrument only under current feedback. The CI and
-                    // positive-feedback sub-settings below are updated whatever the feedback type
-                    // is.
-                    if ( _parent.ControlLoopSettings.feedbacktype == eFeedbackType.Current)
+                    // Enable and type go to the instrument only in potentiostat mode, the only mode
+                    // with IR compensation. The CI and positive-feedback sub-settings below are
+                    // updated whatever the feedback type is.
+                    if ( _parent.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
                     {
                         _parent.Instrument.SetIRCompensation(_EnabledIR);
                         _parent.Instrument.SetIRType(_irType);
@@ -125,9 +127,9 @@ namespace DorviDor
             set
             {
                 _EnabledIR = value;
-                // The enable flag is sent only over a connected link. Without a link only the
-                // field changes, and UpdateInstrument sends it later.
-                if (_parent != null && _parent.Instrument != null && _parent.Instrument.ActiveLink != null && _parent.Instrument.ActiveLink.IsConnected())
+                // The enable flag is sent only over a connected link and for settings that are not
+                // local. Otherwise only the field changes, and UpdateInstrument sends it later.
+                if (_parent != null && !_parent.BLocal && _parent.Instrument != null && _parent.Instrument.ActiveLink != null && _parent.Instrument.ActiveLink.IsConnected())
                 {
                     _parent.Instrument.SetIRCompensation(_EnabledIR);
                     // Assigning through the property, not the field, sends the current type to the
@@ -163,9 +165,9 @@ namespace DorviDor
                 // other value hides both.
                 BelraBex.AttributeHelper.SetBrowsable(this, "PositiveFeedbackSettings", _irType == 1);
                 BelraBex.AttributeHelper.SetBrowsable(this, "CISettings", _irType == 0);
-                // Unlike EnabledIR, the type is sent whenever an instrument exists, connected or
-                // not.
-                if (_parent != null && _parent.Instrument != null)
+                // Unlike EnabledIR, the type is sent whenever an instrument exists and the settings
+                // are not local, connected or not.
+                if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
                 {
                     _parent.Instrument.SetIRType(_irType);
                 }

@@ -29,6 +29,10 @@ namespace DorviDor
 		{
 			_parent = parent;
 		}
+		public void SetParent(ECInstrumentSettings parent)
+		{
+			_parent = parent;
+		}
 		/// <summary>
 		/// This constructor does not call the base serialization constructor, while GetObjectData
 		/// does write the base data.
@@ -81,7 +85,7 @@ namespace DorviDor
 				// The value is stored and sent unchecked; the 0 to 3 range lives only in the
 				// RangeValidation attribute.
 				_positiveFeedback = value;
-				if (_parent != null && _parent.Instrument != null)
+				if (_parent != null && !_parent.BLocal && _parent.Instrument != null)
 				{
 					_parent.Instrument.SetPFBack(_positiveFeedback);
 				}

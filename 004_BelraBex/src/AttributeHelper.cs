@@ -18,7 +18,9 @@ namespace BelraBex
             ReadOnlyAttribute attr=  (ReadOnlyAttribute) TypeDescriptor.GetProperties(parent.GetType())[ParameterName].Attributes[typeof(ReadOnlyAttribute)];
             // Fails with a null reference if the property has no ReadOnlyAttribute or the private
             // field name differs on the running framework.
-            FieldInfo fild = attr.GetType().GetField("isReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
+            // Mono keeps the value in the auto-property's backing field instead.
+            FieldInfo fild = attr.GetType().GetField("isReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)
+                ?? attr.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
             fild.SetValue(attr, bRead);
             
 
@@ -31,7 +33,8 @@ namespace BelraBex
 
             // Writes a private framework field by reflection; the exception below fires when the
             // field name is not present.
-            FieldInfo fild = attr.GetType().GetField("browsable", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo fild = attr.GetType().GetField("browsable", BindingFlags.NonPublic | BindingFlags.Instance)
+                ?? attr.GetType().GetField("<Browsable>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
             if (fild == null)
             {
                 throw new Exception("browsable attribute is not defined!");

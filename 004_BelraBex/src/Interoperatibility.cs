@@ -41,8 +41,7 @@ namespace BelraBex
         SAMPLED_ARRAY = Sampled, eSampled = Sampled, eSampledForm = Sampled, ePulse = Sampled, eMeasurement = Sampled,
         Field = UserDefined };
 
-    // observable state : active, not active; eSelectable is a flag OR-ed onto a state
-    [System.Flags]
+    // observable state : active, not active; a selectable visible observable (eSelectable | eVisible) is active
     public enum ObservableState { Active = 0, NotActive = 1,
         ACTIVE = Active, eActive = Active, Visible = Active, eVisible = Active, Selected = Active,
         eEnabled = Active, Write = Active, Normal = Active, Initial = Active, eNominal = Active,
@@ -51,7 +50,7 @@ namespace BelraBex
         INACTIVE = NotActive, eInactive = NotActive, Invisible = NotActive, Disable = NotActive,
         Disabled = NotActive, OFF = NotActive, Read = NotActive, eEXTERNAL = NotActive,
         Empty = NotActive, State_2 = NotActive,
-        eSelectable = 2 };
+        eSelectable = Active };
 
     public enum AxisType { DefaultType, Absciss, LeftOrdinate, RightOrdinate,
         X_AXIS = Absciss, X = Absciss, x = Absciss, eX = Absciss, BottomX = Absciss, eBottom = Absciss,
