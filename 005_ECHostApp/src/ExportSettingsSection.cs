@@ -32,6 +32,7 @@ namespace ECHostApp
             s_properties.Add(s_propExportFormatType);
         }
 
+        [System.ComponentModel.Editor(typeof(FolderBrowserEditor), typeof(System.Drawing.Design.UITypeEditor))]
         public string ExportDir
         {
             get { return (string)base[s_propExportDir]; }

@@ -47,6 +47,7 @@ namespace ECHostApp
         private UpdateStatus status;
         private DorviDor.ECInstrument _instrument;
         private bool _bDone = false;
+        private List<int> _rangelist = new List<int>();
 
         private LabCalibrationTool calTool;
 
@@ -251,7 +252,7 @@ namespace ECHostApp
             List<string> _stepList = new List<string>();
             string strSteps = textBoxStages.Text;
             strSteps = Utils.ExceptBlanks(strSteps);
-            List<int> _rangelist = new List<int>();
+            _rangelist = new List<int>();
 
             string[] stepsStrArray = strSteps.Split(',');
             try
@@ -293,7 +294,7 @@ namespace ECHostApp
                         if (_rangelist.BinarySearch(number) < 0)
                         {
                             _rangelist.Add(number);
-                            _rangelist.Sort(delegate(int x, int y) { return y.CompareTo(x); });
+                            _rangelist.Sort(delegate(int x, int y) { return x.CompareTo(y); });
                         }
                     }
                 }
@@ -359,7 +360,8 @@ namespace ECHostApp
                 if (ecIns == null) return;
                 if (Calibrate(SetProgressStatus, "Calibrating..", ecIns))
                 {
-                    status = UpdateStatus.eSuccess;
+                    // After a stop, Function_StopCalibration sets the state.
+                    if (status == UpdateStatus.eStartCalibration) status = UpdateStatus.eSuccess;
                 }
                 else
                 {
@@ -385,7 +387,7 @@ namespace ECHostApp
             {
                 calTool.CloseCalSession();
             }
-            status = UpdateStatus.eStopCalibration;
+            status = UpdateStatus.eStoppedCalibration;
             UpdateDialogStatus();
         }
 
@@ -419,6 +421,8 @@ namespace ECHostApp
                         stopHandle.Set();
                         break;
                     }
+                    if (!_bAll && _rangelist.BinarySearch(i) < 0)
+                        continue;
                     // RunStep returns false only when EndLoop fails. bError reports a failed
                     // sub-step. Either one stops the remaining steps.
                     bool ret = RunStep(i, nTotalSteps, callback, ref index, out bError, ecCalTool);
@@ -483,7 +487,7 @@ namespace ECHostApp
                         }
                         
                         index++;
-                        UpdateControlConsole(Color.Green, "Step:" + i.ToString() + "-" + j.ToString() + "-" + k.ToString() + 
+                        UpdateControlConsole(Color.Green, "Step:" + i.ToString() + "-" + j1.ToString() + "-" + k.ToString() + 
                             " is completed OK\r\n");
                         
                     }

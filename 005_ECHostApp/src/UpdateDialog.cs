@@ -10,6 +10,7 @@ namespace ECHostApp
   using BelraBex;
   using DorviDor;
   using MelroTor;
+  using RemoteCommands = DorviDor.RemoteCommands;
   using System.Text.RegularExpressions;
   using System.Threading;
 
@@ -258,7 +259,7 @@ namespace ECHostApp
       try
       {
         string strOffset = string.Empty;
-        instrument.QueryCommand("$calib? rtdadc offsetcode\r\n", out strOffset, 3000);
+        instrument.QueryCommand("$calib? rtdadc offsetcode\r\n", ref strOffset, 3000);
         string[] split = strOffset.Split(',');
         // Only the first comma-separated field is used. For example, a reply of "100,..." gives
         // 100.
@@ -297,7 +298,7 @@ namespace ECHostApp
         int nSize = 0;
         int allsize = 0;
         ushort EC301Type = 0, EC301ID = 0;
-        if (!instrument.CheckFileIntegrity(strFileName, out errorMsg, out EC301Type, out EC301ID, out nSize))
+        if (!instrument.CheckFileIntegrity(strFileName, ref errorMsg, out EC301Type, out EC301ID, out nSize))
         {
           return false;
         }
@@ -624,7 +625,7 @@ namespace ECHostApp
 
 			// The MAC is stored only when the query succeeds. Otherwise _strMac keeps its previous
 			// value.
-			if (_instrument.QueryCommand(RemoteCommands.MACADR + "?" + RemoteCommands.TERMINATOR, out strResponse, 3000))
+			if (_instrument.QueryCommand(RemoteCommands.MACADR + "?" + RemoteCommands.TERMINATOR, ref strResponse, 3000))
       {
         _strMac = strResponse;
       }

@@ -1,0 +1,9 @@
+namespace ECHostApp.Properties
+{
+    /// <summary>
+    /// The program's resources; none are read yet.
+    /// </summary>
+    internal static class Resources
+    {
+    }
+}
