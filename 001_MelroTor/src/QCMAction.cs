@@ -22,8 +22,7 @@ namespace MelroTor
 
         /// <summary>
         /// Uses the first QCMInstrument in the list and returns false only when there is none. A
-        /// virtual link runs RunVirtualExperiment and leaves the stored data untouched. Any other
-        /// link clears the data before Run.
+        /// virtual link runs VirtualRun; any other link clears the data before Run.
         /// </summary>
         public override bool GeneralRun(List<LabInstrument> instrumentList, LabControl parentCtl, BackgroundWorker worker, CallBackDelegate callback)
         {
@@ -42,7 +41,7 @@ namespace MelroTor
 
             if (qCMInstrument.ActiveLink is ECVirtualLink)
             {
-                this.RunVirtualExperiment(qCMInstrument);
+                this.VirtualRun((ECVirtualLink)qCMInstrument.ActiveLink, instrumentList, parentCtl, worker);
             }
             else
             {

@@ -256,6 +256,7 @@ namespace MelroTor
                     }
                     else
                     {
+                        ErrorMessage = theLink.ErrorMessage;
                         theLink.Close();
                         theLink = null;
                     }

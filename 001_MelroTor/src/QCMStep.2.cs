@@ -143,9 +143,9 @@ namespace MelroTor
                     double nValue1 = genOut.getValue(_elapsedTime.Value, _elapsedTime.Unit);
 
 
-                     // Synthetic frequency. The cosine term divides by elapsed ms, so at elapsed 0
-                     // its argument is infinite.
-                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / (_elapsedTime.getValue(TimeUnits.msec))), FrequencyUnits.Hz);
+                     // Synthetic frequency. The cosine term divides by elapsed ms, taken as at least
+                     // 1 ms so that elapsed 0 gives a finite value.
+                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / Math.Max(1.0, _elapsedTime.getValue(TimeUnits.msec))), FrequencyUnits.Hz);
                      // Negative generator output is clamped to 0 before scaling by 0.1.
                      _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), ResistanceUnits.Ohm);
 

@@ -436,6 +436,7 @@ namespace ZenteNia
 					}
 					else
 					{
+						ErrorMessage = link.ErrorMessage;
 						link.Close();
 						link = null;
 					}

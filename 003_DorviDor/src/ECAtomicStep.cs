@@ -1178,10 +1178,9 @@ namespace DorviDor
         {
             DelegateDataBlob del = new DelegateDataBlob(this.MakeLogString);
 
-            AsyncCallback asynCallback = new AsyncCallback(CleanTempData);
-
-            // Formatting runs on a thread-pool thread, and the loop doesn't wait for it.
-            del.BeginInvoke(blobArray, asynCallback, blobArray);
+            // Formatted on this thread, so the lines keep their order and are all buffered before
+            // the run closes the file.
+            del(blobArray);
 
             // Also starts a file write once the logger's timer says its interval has passed.
             if (this.DataLogger.EnabledTickCounter &&

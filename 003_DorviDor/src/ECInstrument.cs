@@ -1074,6 +1074,7 @@ namespace DorviDor
 						link.Instrument.DataStreaming = false;
 						_instrumentPanel.UpdateValues();
 						InstrumentSettings.BLocal = false;
+						InitInstrument();
 						link.FuncAfterMonitor += new MonitorEventHandler(MonitorEventHappened);
 					}
 					else

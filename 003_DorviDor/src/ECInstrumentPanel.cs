@@ -77,6 +77,11 @@ namespace DorviDor
                 return;
             }
 
+            // Connect and Disconnect call this without setting IsConnected.
+            if (Instrument != null)
+            {
+                _isConnected = Instrument.IsConnected();
+            }
             labelConnection.Text = _isConnected ? "EC301 connected" : "EC301 not connected";
             labelCurrent.Text = string.Format("Current: {0:G5} mA", _current.getValue(CurrentUnits.mA));
             labelVoltage.Text = string.Format("Voltage: {0:G5} V", _voltage.getValue(VoltageUnits.V));

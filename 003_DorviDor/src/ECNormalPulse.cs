@@ -820,6 +820,10 @@ namespace DorviDor
                     return false;
                 }
 
+                if (link is ECVirtualLink) {
+                    return VirtualRun((ECVirtualLink)link, instrumentList, parentCtl, worker);
+                }
+
                 string strErr = string.Empty;
                 // Bad parameters stop the run before anything reaches the instrument.
                 if (!CheckParametersValidity(out strErr)) {

@@ -309,7 +309,8 @@ namespace ECHostApp
 
         private void updateBt_Click(object sender, EventArgs e)
         {
-            if (status == UpdateStatus.eReady)
+            // After a stop or an error the button offers "Start Calibration" again.
+            if (status == UpdateStatus.eReady || status == UpdateStatus.eStoppedCalibration || status == UpdateStatus.eCalibrationError)
             {
                 _instrument = GetInstrumentFromList();
                 if (_instrument == null) 

@@ -3,7 +3,8 @@
 // several may share a line, split by ';'. A query (name ending in '?') gets one CR LF line back, a
 // set command gets nothing. After GETBDA 1 the device streams the protocol-2 blocks that
 // ECInstrument.getDataPointsProtocol_2 decodes, until GETBDA 0.
-// The cell is a 1 kOhm resistor: I = E / 1 kOhm, and in galvanostat mode E = I x 1 kOhm.
+// The cell is a 1 kOhm resistor: I = E / 1 kOhm (read inverted while the sine generator runs), and in
+// galvanostat mode E = I x 1 kOhm.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -437,6 +438,8 @@ namespace Devices
         /// Points 0..PPOINT once (level PDATAP k held PHOLDT k ticks of 4 us), then points 1..PPOINT
         /// PLIMIT more times, a point flagged by PINCRM rising by PSTEPS on each repeat. The edge bit
         /// flips at every new level; the sync bit flips after each point whose PINCRM sync flag is set.
+        /// The program ends after the sync point that brings their count above PLIMIT: a single-step
+        /// program flags two points and sends PLIMIT 1 (never 0), so it runs once.
         /// </summary>
         private List<Segment> PulseProgram()
         {
@@ -456,11 +459,10 @@ namespace Devices
                     string[] flags = Recall("PINCRM", new[] { k.ToString() }, "0 0").Split(' ');
                     double level = Number("PDATAP " + k, 0) + (flags[0] == "1" ? r * step : 0);
                     uint bits = ((program.Count & 1) == 1 ? PulseEdge : 0) | ((syncs & 1) == 1 ? PulseSync : 0);
-                    int before = program.Count;
                     Add(program, level, level, Number("PHOLDT " + k, 0) * 4e-6, bits);
-                    if (program.Count > before && flags.Length > 1 && flags[1] == "1")
+                    if (flags.Length > 1 && flags[1] == "1" && ++syncs > repeats)
                     {
-                        syncs++;
+                        return program;
                     }
                 }
             }
@@ -542,7 +544,9 @@ namespace Devices
             {
                 e = level / 1000.0 + noise;
             }
-            i = e / Load;
+            // While the sine generator drives the cell the current channel reads inverted, which
+            // ECSweepSine undoes as it stores the current.
+            i = (_sineOn ? -e : e) / Load;
             if (on)
             {
                 bits |= CellOn;

@@ -1,0 +1,135 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BelraBex;
+using DorviDor;
+using MelroTor;
+using Xunit;
+using ZenteNia;
+
+namespace Tests
+{
+    /// <summary>Each instrument connects through its own Connect, over ECTCPLink, to a stand-in from stubs/Devices.</summary>
+    public class ConnectTests
+    {
+        static T PointAt<T>(T instrument, int port) where T : LabInstrument
+        {
+            instrument.BVerbose = false;
+            instrument.ComSettings.LinkTyp = LinkType.EtherNet;
+            instrument.ComSettings.IP = IPAddress.Loopback;
+            instrument.ComSettings.Port = (uint)port;
+            return instrument;
+        }
+
+        /// <summary>Waits up to 5 s for the idle loop to bring a value.</summary>
+        static bool Within5s(Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(5);
+            while (!done() && DateTime.Now < end)
+            {
+                Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void Ec301ConnectsReadsItsIdentitySendsASettingAndPollsThePanel()
+        {
+            int port = Devices.Program.Start("ec301", 0);
+            ECInstrument ec = PointAt(new ECInstrument(), port);
+            ec.UpdateTimeInterval = 1;
+            ec.InstrumentSettings.MiscSettings.EadcRange = 0;
+            try
+            {
+                Assert.True(ec.Connect());
+                Assert.True(ec.IsConnected());
+                Assert.Contains("EC301", ec.ID);
+                Assert.Equal(22, ec.FpgaVersion);
+                // Connect reads the front panel settings: the stand-in powers up with EADCRG 2.
+                Assert.Equal(2, ec.InstrumentSettings.MiscSettings.EadcRange);
+
+                ec.InstrumentSettings.MiscSettings.EadcRange = 1;
+                ec.InstrumentSettings.BLocal = true;
+                ec.InstrumentSettings.MiscSettings.EadcRange = 0;
+                ec.InstrumentSettings.BLocal = false;
+                Assert.True(ec.QueryEACDRange());
+                Assert.Equal(1, ec.InstrumentSettings.MiscSettings.EadcRange);
+                string terminal = ec.ActiveLink.DebugManager.GetText();
+                Assert.Contains("> EADCRG 1", terminal);
+                Assert.Contains("NORRELIX,EC301", terminal);
+
+                ECInstrumentPanel panel = (ECInstrumentPanel)ec.InstrumentPanel;
+                ec.LiveUpdate = true;
+                Assert.True(Within5s(() => panel.IsConnected && panel.Temperature.Value > 20));
+            }
+            finally
+            {
+                ec.Disconnect();
+                Devices.Program.Stop(port);
+            }
+            Assert.False(ec.IsConnected());
+        }
+
+        [Fact]
+        public void Qcm200ConnectsAndItsIdlePollShowsFrequencyAndResistance()
+        {
+            int port = Devices.Program.Start("qcm200", 0);
+            QCMInstrument qcm = PointAt(new QCMInstrument(), port);
+            try
+            {
+                Assert.True(qcm.Connect());
+                Assert.Contains("QCM200", qcm.ID);
+                QCMInstrumentPanel panel = (QCMInstrumentPanel)qcm.InstrumentPanel;
+                qcm.ParentControl = new LabControl();
+                qcm.IdleAllowed = true;
+                Assert.True(Within5s(() => panel.IsConnected && panel.Frequency > 0));
+                Assert.InRange(panel.Frequency, 4.9e6, 5.1e6);
+                Assert.InRange(panel.Resistance, 100, 1000);
+            }
+            finally
+            {
+                qcm.Disconnect();
+                Devices.Program.Stop(port);
+            }
+        }
+
+        [Fact]
+        public void Sr780ConnectsAndReadsItsIdentity()
+        {
+            int port = Devices.Program.Start("sr780", 0);
+            SR780Instrument sr = PointAt(new SR780Instrument(), port);
+            try
+            {
+                Assert.True(sr.Connect());
+                Assert.Contains("SR780", sr.ID);
+                string reply = null;
+                Assert.True(sr.QueryCommand("SSFR?\r", ref reply));
+                Assert.Equal("0", reply);
+            }
+            finally
+            {
+                sr.Disconnect();
+                Devices.Program.Stop(port);
+            }
+        }
+
+        [Fact]
+        public void ARefusedConnectionLeavesTheInstrumentDisconnected()
+        {
+            QCMInstrument qcm = PointAt(new QCMInstrument(), FreePort());
+            Assert.False(qcm.Connect());
+            Assert.False(qcm.IsConnected());
+            Assert.False(string.IsNullOrEmpty(qcm.ErrorMessage));
+        }
+    }
+}
