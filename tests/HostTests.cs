@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Windows.Forms;
 using BelraBex;
 using DorviDor;
@@ -28,6 +29,63 @@ namespace Tests
             Item(form.MainMenuStrip.Items, name).PerformClick();
         }
 
+        static void AddCv(MainForm form)
+        {
+            foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, "addActionInsideToolStripMenuItem").DropDownItems)
+            {
+                if (item.Text == "ECCv")
+                {
+                    item.PerformClick();
+                }
+            }
+        }
+
+        [Fact]
+        public void ARunFromTheRunMenuStoresItsDataWhichASavedProjectKeeps()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".ecp");
+            int port = Devices.Program.Start("ec301", 0);
+            try
+            {
+                using (MainForm form = new MainForm(new string[0]))
+                {
+                    form.Show();
+                    Click(form, "ec301ToolStripMenuItem");
+                    ECInstrument ec = (ECInstrument)form.Documents[0].ECProject.InstrumentList[0];
+                    ec.BVerbose = false;
+                    ec.ComSettings.LinkTyp = LinkType.EtherNet;
+                    ec.ComSettings.IP = IPAddress.Parse("127.0.0.1");
+                    ec.ComSettings.Port = (uint)port;
+                    Click(form, "connectToolStripMenuItem");
+                    Assert.True(ec.IsConnected());
+                    AddCv(form);
+                    ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes[0].action;
+                    cv.E2 = new VoltageObservable(100, VoltageUnits.mV);
+                    cv.VRate = new VRateObservable(1000, VRateUnits.mVps);
+                    Click(form, "runActionToolStripMenuItem");
+                    for (int i = 0; i < 300 && form.Documents[0].ECProject.IsRunning(); i++)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(100);
+                    }
+                    Assert.False(form.Documents[0].ECProject.IsRunning());
+                    Assert.True(((IStep)cv).getObservableList(cv.getObservableInfoList().Find(info => info.Tag == ObservableTag.I)).Count > 100);
+                    form.Documents[0].FileName = path;
+                    Click(form, "saveToolStripMenuItem");
+                }
+                using (MainForm form = new MainForm(new[] { path }))
+                {
+                    ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes[0].action;
+                    Assert.True(((IStep)cv).getObservableList(cv.getObservableInfoList().Find(info => info.Tag == ObservableTag.I)).Count > 100);
+                }
+            }
+            finally
+            {
+                Devices.Program.Stop(port);
+                File.Delete(path);
+            }
+        }
+
         [Fact]
         public void ProjectIsSavedAndReopenedFromTheCommandLine()
         {
@@ -36,14 +94,7 @@ namespace Tests
             {
                 Click(form, "ec301ToolStripMenuItem");
                 Click(form, "addControlToolStripMenuItem");
-                ToolStripMenuItem inside = Item(form.MainMenuStrip.Items, "addActionInsideToolStripMenuItem");
-                foreach (ToolStripItem item in inside.DropDownItems)
-                {
-                    if (item.Text == "ECCv")
-                    {
-                        item.PerformClick();
-                    }
-                }
+                AddCv(form);
                 form.Documents[0].FileName = path;
                 Click(form, "saveToolStripMenuItem");
             }
