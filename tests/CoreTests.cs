@@ -12,6 +12,18 @@ namespace Tests
 {
     public class CoreTests
     {
+        /// <summary>The object after a save and load, as the program's files do it.</summary>
+        public static T RoundTrip<T>(T graph)
+        {
+            BinaryFormatter formatter = new BinaryFormatter();
+            using (MemoryStream stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, graph);
+                stream.Position = 0;
+                return (T)formatter.Deserialize(stream);
+            }
+        }
+
         static double Evaluate(string line, out bool ok, out string error)
         {
             CParser parser = new CParser();
@@ -170,11 +182,7 @@ namespace Tests
                 data.StoreObservable(new VoltageObservable("E", 0.1 * i, VoltageUnits.V));
             }
 
-            BinaryFormatter formatter = new BinaryFormatter();
-            MemoryStream stream = new MemoryStream();
-            formatter.Serialize(stream, data);
-            stream.Position = 0;
-            LabData copy = (LabData)formatter.Deserialize(stream);
+            LabData copy = RoundTrip(data);
 
             Assert.Equal(3, copy.GetObservableList("E").Count);
             Assert.Equal(0.2, copy.getObservable("E", 2).getValue(VoltageUnits.V), 9);
@@ -198,11 +206,7 @@ namespace Tests
         {
             LabControl control = new LabControl();
             control.AddAction(new NullLubAction());
-            BinaryFormatter formatter = new BinaryFormatter();
-            MemoryStream stream = new MemoryStream();
-            formatter.Serialize(stream, control);
-            stream.Position = 0;
-            LabControl copy = (LabControl)formatter.Deserialize(stream);
+            LabControl copy = RoundTrip(control);
             Assert.Single(copy.ECActions);
             copy.AddAction(new NullLubAction());
             Assert.Equal(2, copy.ECActions.Count);

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Formatters.Binary;
 using BelraBex;
 using DorviDor;
 using Xunit;
@@ -10,17 +9,6 @@ namespace Tests
 {
     public class DorviDorTests
     {
-        static T RoundTrip<T>(T graph)
-        {
-            BinaryFormatter formatter = new BinaryFormatter();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                formatter.Serialize(stream, graph);
-                stream.Position = 0;
-                return (T)formatter.Deserialize(stream);
-            }
-        }
-
         static string Errors(ECAction action)
         {
             string errors;
@@ -127,7 +115,7 @@ namespace Tests
             cv.InstrumentSettings.ControlLoopSettings.feedbacktype = eFeedbackType.eGalvanostatMode;
             cv.InstrumentSettings.currentRangeIndex = 1;
 
-            ECCv loaded = RoundTrip(cv);
+            ECCv loaded = CoreTests.RoundTrip(cv);
             Assert.Equal("Scan A", loaded.Title);
             Assert.Equal(800.0, loaded.E2.getValue(VoltageUnits.mV), 6);
             Assert.Equal(50.0, loaded.VRate.getValue(VRateUnits.mVps), 6);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using BelraBex;
@@ -18,17 +17,6 @@ namespace Tests
 {
     public class QcmSr780Tests
     {
-        static T RoundTrip<T>(T graph)
-        {
-            BinaryFormatter formatter = new BinaryFormatter();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                formatter.Serialize(stream, graph);
-                stream.Position = 0;
-                return (T)formatter.Deserialize(stream);
-            }
-        }
-
         /// <summary>
         /// The factory registers only the plug-ins loaded at its first use, so all three are
         /// loaded here first.
@@ -58,7 +46,7 @@ namespace Tests
                 steps[n].Title = "Step " + n;
                 steps[n].GateTime = 2 * n;
                 steps[n].Duration = new TimeObservable(30 + n, TimeUnits.sec);
-                QCMStep loaded = RoundTrip(steps[n]);
+                QCMStep loaded = CoreTests.RoundTrip(steps[n]);
                 Assert.Equal("Step " + n, loaded.Title);
                 Assert.Equal(2 * n, loaded.GateTime);
                 Assert.Equal(30.0 + n, loaded.Duration.getValue(TimeUnits.sec), 9);
@@ -86,7 +74,7 @@ namespace Tests
             s.Coupling1 = SR780Instrument.ChannelCoupling.AC;
             s.UserConstant = 3;
 
-            SR780Sweep loaded = RoundTrip(sweep);
+            SR780Sweep loaded = CoreTests.RoundTrip(sweep);
             s = loaded.InstrumentSettings;
             Assert.Equal(5.0, s.FrequencyStart);
             Assert.Equal(5000.0, s.FrequencyStop);
