@@ -174,6 +174,21 @@ namespace Tests
             {
                 ec.Disconnect();
                 Devices.Program.Stop(port);
+            }
+
+            // From release 1.50 the same file asks for the RTD recalibration after the burn.
+            port = Devices.Program.Start("ec301", 0, "1.50");
+            ec = Connected(port);
+            try
+            {
+                Assert.True(ec.RunCommand(RemoteCommands.DIAGMD(1), true, 0, 3000));
+                Assert.True(ClickingOk(() => ec.PrepareUpdateFirmware(file), messages));
+                Assert.True(ec.NeedRTDCal);
+            }
+            finally
+            {
+                ec.Disconnect();
+                Devices.Program.Stop(port);
                 File.Delete(file);
             }
         }

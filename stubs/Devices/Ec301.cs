@@ -5,6 +5,8 @@
 // ECInstrument.getDataPointsProtocol_2 decodes, until GETBDA 0.
 // The cell is a 1 kOhm resistor: I = E / 1 kOhm (read inverted while the sine generator runs), and in
 // galvanostat mode E = I x 1 kOhm.
+// *IDN? ends in the firmware release given at start (default 3.00). A burn leaves it unchanged: the
+// host sends only the image, without the file's version text.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -29,6 +31,7 @@ namespace Devices
         private static readonly string[] ErrorText = { "No error", "Unknown error", "Query Error", "Device Error", "Command Error" };
 
         private readonly Random _random = new Random();
+        private readonly string _release;
         private Connection _c;
         private bool _cellOn;
         private string _standardRange = "4";
@@ -60,13 +63,14 @@ namespace Devices
             public uint Bits;
         }
 
-        public Ec301()
+        public Ec301(string release)
         {
+            _release = release;
             // Power-on values of what ECInstrument queries, matching its own setting defaults; a 5 A
             // booster is attached (BSTRTY), switched off.
             string[] defaults = { "IRANGE 4", "ECMODE 0", "CELIMT 1", "CELIMV 3000", "CIPERD 100", "CIOPEN 200",
                 "CIDLAY 0 17", "CIDLAY 1 50", "IRTYPE 1", "EADCRG 2", "EADCFL 2", "IADCFL 2", "AVGEXP 8", "SCANEM 1",
-                "BSTRTY 1", "BSTREN 0" };
+                "BSTRTY 1", "BSTREN 0", "$CALIB rtdadc offsetcode 32868" };
             foreach (string line in defaults)
             {
                 string[] parts = line.Split(' ');
@@ -143,7 +147,7 @@ namespace Devices
             switch (name)
             {
                 case "*IDN":
-                    return "NORRELIX,EC301,0,3.00";
+                    return "NORRELIX,EC301,0," + _release;
                 case "FPGARV":
                     return "22";
                 case "GETBDP":
@@ -240,6 +244,13 @@ namespace Devices
                     _imageOk = false;
                     _armedSize = 0;
                     return "0";
+                case "$CALIB":
+                    // The RTD offset is set as a code (decimal, or hex ending in h) and read back
+                    // as code - 32768, the way the host's UpgradeRTDCalibration restores it.
+                    string code = Recall(name, args, "32768");
+                    return code.EndsWith("h", StringComparison.OrdinalIgnoreCase)
+                        ? (Convert.ToInt32(code.TrimEnd('h', 'H'), 16) - 32768).ToString()
+                        : ((int)Parse(code, 32768) - 32768).ToString();
                 default:
                     return Recall(name, args, "0");
             }

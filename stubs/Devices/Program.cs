@@ -2,7 +2,7 @@
 // the EC301 potentiostat (DorviDor), the QCM200 crystal microbalance (MelroTor) and the SR780
 // analyzer (ZenteNia). No instrument exists here; each device listens on 127.0.0.1 and answers
 // as the instrument would with a dummy load on it.
-// Usage: mono Devices.exe [-v] ec301|qcm200|sr780 [port] [ec301|qcm200|sr780 [port] ...]
+// Usage: mono Devices.exe [-v] ec301|qcm200|sr780 [port] [--release x.yy] [ec301|qcm200|sr780 [port] ...]
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -41,7 +41,7 @@ namespace Devices
                     continue;
                 }
                 string name = args[i];
-                if (Create(name) == null)
+                if (Create(name, null) == null)
                 {
                     return Usage();
                 }
@@ -54,7 +54,13 @@ namespace Devices
                 {
                     port = DefaultPort;
                 }
-                Console.WriteLine("{0} listening on 127.0.0.1:{1}", name.ToLowerInvariant(), Start(name, port));
+                string release = "3.00";
+                if (i + 2 < args.Length && args[i + 1] == "--release")
+                {
+                    release = args[i + 2];
+                    i += 2;
+                }
+                Console.WriteLine("{0} listening on 127.0.0.1:{1}", name.ToLowerInvariant(), Start(name, port, release));
                 started++;
             }
             if (started == 0)
@@ -67,11 +73,11 @@ namespace Devices
 
         /// <summary>
         /// Starts a device listening on 127.0.0.1:port (0 = a free port) on a background thread and
-        /// returns the port it listens on; Stop(port) ends it.
+        /// returns the port it listens on; Stop(port) ends it. release: the EC301's firmware release.
         /// </summary>
-        public static int Start(string name, int port)
+        public static int Start(string name, int port, string release = "3.00")
         {
-            Device device = Create(name);
+            Device device = Create(name, release);
             if (device == null)
             {
                 throw new ArgumentException("unknown device " + name);
@@ -105,15 +111,15 @@ namespace Devices
 
         private static int Usage()
         {
-            Console.Error.WriteLine("usage: mono Devices.exe [-v] ec301|qcm200|sr780 [port] [...]   (default port {0})", DefaultPort);
+            Console.Error.WriteLine("usage: mono Devices.exe [-v] ec301|qcm200|sr780 [port] [--release x.yy] [...]   (default port {0})", DefaultPort);
             return 1;
         }
 
-        private static Device Create(string name)
+        private static Device Create(string name, string release)
         {
             switch (name.ToLowerInvariant())
             {
-                case "ec301": return new Ec301();
+                case "ec301": return new Ec301(release);
                 case "qcm200": return new Qcm200();
                 case "sr780": return new Sr780();
                 default: return null;
