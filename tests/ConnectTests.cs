@@ -13,7 +13,8 @@ namespace Tests
     /// <summary>Each instrument connects through its own Connect, over ECTCPLink, to a stand-in from stubs/Devices.</summary>
     public class ConnectTests
     {
-        static T PointAt<T>(T instrument, int port) where T : LabInstrument
+        /// <summary>The instrument set to the stand-in on this port, as the property grid sets it.</summary>
+        internal static T PointAt<T>(T instrument, int port) where T : LabInstrument
         {
             instrument.BVerbose = false;
             instrument.ComSettings.LinkTyp = LinkType.EtherNet;

@@ -23,14 +23,12 @@ namespace Tests
         sealed class Cell : IDisposable
         {
             public readonly int Port = Devices.Program.Start("ec301", 0);
-            public readonly ECInstrument Ec = new ECInstrument { BVerbose = false };
+            public readonly ECInstrument Ec = new ECInstrument();
             public List<LabInstrument> List { get { return new List<LabInstrument> { Ec }; } }
 
             public Cell(bool connect = true)
             {
-                Ec.ComSettings.LinkTyp = LinkType.EtherNet;
-                Ec.ComSettings.IP = IPAddress.Loopback;
-                Ec.ComSettings.Port = (uint)Port;
+                ConnectTests.PointAt(Ec, Port);
                 Assert.True(!connect || Ec.Connect());
             }
 

@@ -16,11 +16,7 @@ namespace Tests
     {
         static ECInstrument Connected(int port)
         {
-            ECInstrument ec = new ECInstrument();
-            ec.BVerbose = false;
-            ec.ComSettings.LinkTyp = LinkType.EtherNet;
-            ec.ComSettings.IP = IPAddress.Loopback;
-            ec.ComSettings.Port = (uint)port;
+            ECInstrument ec = ConnectTests.PointAt(new ECInstrument(), port);
             Assert.True(ec.Connect());
             return ec;
         }

@@ -93,11 +93,7 @@ namespace Tests
 
         static T Connected<T>(T instrument, int port) where T : LabInstrument
         {
-            instrument.BVerbose = false;
-            instrument.ComSettings.LinkTyp = LinkType.EtherNet;
-            instrument.ComSettings.IP = IPAddress.Loopback;
-            instrument.ComSettings.Port = (uint)port;
-            Assert.True(instrument.Connect());
+            Assert.True(ConnectTests.PointAt(instrument, port).Connect());
             return instrument;
         }
 
