@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using BelraBex;
 using ECUtilLib;
@@ -12,18 +11,6 @@ namespace Tests
 {
     public class CoreTests
     {
-        /// <summary>The object after a save and load, as the program's files do it.</summary>
-        public static T RoundTrip<T>(T graph)
-        {
-            BinaryFormatter formatter = new BinaryFormatter();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                formatter.Serialize(stream, graph);
-                stream.Position = 0;
-                return (T)formatter.Deserialize(stream);
-            }
-        }
-
         static double Evaluate(string line, out bool ok, out string error)
         {
             CParser parser = new CParser();
@@ -182,7 +169,7 @@ namespace Tests
                 data.StoreObservable(new VoltageObservable("E", 0.1 * i, VoltageUnits.V));
             }
 
-            LabData copy = RoundTrip(data);
+            LabData copy = Utils.DeepClone(data);
 
             Assert.Equal(3, copy.GetObservableList("E").Count);
             Assert.Equal(0.2, copy.getObservable("E", 2).getValue(VoltageUnits.V), 9);
@@ -206,7 +193,7 @@ namespace Tests
         {
             LabControl control = new LabControl();
             control.AddAction(new NullLubAction());
-            LabControl copy = RoundTrip(control);
+            LabControl copy = Utils.DeepClone(control);
             Assert.Single(copy.ECActions);
             copy.AddAction(new NullLubAction());
             Assert.Equal(2, copy.ECActions.Count);

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using BelraBex;
+using ECUtilLib;
 using DorviDor;
 using Xunit;
 
@@ -115,7 +116,7 @@ namespace Tests
             cv.InstrumentSettings.ControlLoopSettings.feedbacktype = eFeedbackType.eGalvanostatMode;
             cv.InstrumentSettings.currentRangeIndex = 1;
 
-            ECCv loaded = CoreTests.RoundTrip(cv);
+            ECCv loaded = Utils.DeepClone(cv);
             Assert.Equal("Scan A", loaded.Title);
             Assert.Equal(800.0, loaded.E2.getValue(VoltageUnits.mV), 6);
             Assert.Equal(50.0, loaded.VRate.getValue(VRateUnits.mVps), 6);

@@ -46,7 +46,7 @@ namespace Tests
                 steps[n].Title = "Step " + n;
                 steps[n].GateTime = 2 * n;
                 steps[n].Duration = new TimeObservable(30 + n, TimeUnits.sec);
-                QCMStep loaded = CoreTests.RoundTrip(steps[n]);
+                QCMStep loaded = Utils.DeepClone(steps[n]);
                 Assert.Equal("Step " + n, loaded.Title);
                 Assert.Equal(2 * n, loaded.GateTime);
                 Assert.Equal(30.0 + n, loaded.Duration.getValue(TimeUnits.sec), 9);
@@ -74,7 +74,7 @@ namespace Tests
             s.Coupling1 = SR780Instrument.ChannelCoupling.AC;
             s.UserConstant = 3;
 
-            SR780Sweep loaded = CoreTests.RoundTrip(sweep);
+            SR780Sweep loaded = Utils.DeepClone(sweep);
             s = loaded.InstrumentSettings;
             Assert.Equal(5.0, s.FrequencyStart);
             Assert.Equal(5000.0, s.FrequencyStop);

@@ -1,6 +1,5 @@
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
+using ECUtilLib;
 
 namespace DorviDor
 {
@@ -51,20 +50,6 @@ namespace DorviDor
             propertyGrid.SelectedObject = settings;
         }
 
-        /// <summary>
-        /// Copies a settings object through its own serialization, so only the saved values come
-        /// along; the parent links have to be set again.
-        /// </summary>
-        protected static T Copy<T>(T settings)
-        {
-            BinaryFormatter formatter = new BinaryFormatter();
-            using (MemoryStream stream = new MemoryStream())
-            {
-                formatter.Serialize(stream, settings);
-                stream.Position = 0;
-                return (T)formatter.Deserialize(stream);
-            }
-        }
     }
 
     internal class ControlLoopEditor : SettingsEditorForm
@@ -74,7 +59,7 @@ namespace DorviDor
         public ControlLoopEditor(ControlLoopSettings settings)
         {
             Text = "Control Loop Settings";
-            _settings = Copy(settings);
+            _settings = Utils.DeepClone(settings);
             _settings.SetParent(settings.GetParent());
             _settings.controlLoopBandwidthConverter = settings.controlLoopBandwidthConverter;
             _settings.ComplianceSettingMax = settings.ComplianceSettingMax;
@@ -96,7 +81,7 @@ namespace DorviDor
         public CISettingsEditor(CISettings settings)
         {
             Text = "CI Settings";
-            _settings = Copy(settings);
+            _settings = Utils.DeepClone(settings);
             _settings.SetParent(settings.GetParent());
             // The minimums are not saved, so they are copied before any value is edited.
             _settings.CiPeriodMin = settings.CiPeriodMin;
