@@ -1,9 +1,13 @@
 using System;
+using System.ComponentModel;
+using System.Drawing.Design;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Windows.Forms;
 using BelraBex;
+using DorviDor;
 using ECUtilLib;
 using Xunit;
 
@@ -197,6 +201,34 @@ namespace Tests
             Assert.Single(copy.ECActions);
             copy.AddAction(new NullLubAction());
             Assert.Equal(2, copy.ECActions.Count);
+        }
+
+        [Fact]
+        public void PropertyGridEditsAPotentialThroughItsEditorAndSetter()
+        {
+            ECCv cv = new ECCv();
+            PropertyDescriptor e2 = TypeDescriptor.GetProperties(cv)["E2"];
+            UITypeEditor editor = (UITypeEditor)e2.GetEditor(typeof(UITypeEditor));
+            // As the user does in the open dialog: 500, mV, OK.
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms)
+                {
+                    if (!(f is ObservableEditor))
+                        continue;
+                    f.Controls[0].Text = "500";
+                    ComboBox units = (ComboBox)f.Controls[1];
+                    units.SelectedIndex = units.FindStringExact("mV");
+                    ((Button)f.Controls[2]).PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
+            e2.SetValue(cv, editor.EditValue(null, null, e2.GetValue(cv)));
+            timer.Dispose();
+            Assert.Equal("500 (mV)", e2.Converter.ConvertToString(cv.E2));
+            Assert.Equal(10.0, cv.Duration.getValue(TimeUnits.sec), 9);
         }
     }
 }

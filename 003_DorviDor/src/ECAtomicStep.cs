@@ -404,6 +404,7 @@ namespace DorviDor
         [RefreshProperties(RefreshProperties.All)]
         [Browsable(true)]
         [TypeConverter(typeof(SampleRateRangeConverter))]
+        [Editor(typeof(System.Drawing.Design.UITypeEditor), typeof(System.Drawing.Design.UITypeEditor))]
         [Description("The time interval in which the instrument samples the data")]
         public override TimeObservable SamplingRate
         {

@@ -11,6 +11,8 @@ namespace BelraBex
     /// before combining.
     /// </summary>
     [Serializable]
+    [System.ComponentModel.Editor(typeof(ObservableTypeEditor), typeof(System.Drawing.Design.UITypeEditor))]
+    [System.ComponentModel.TypeConverter(typeof(StandardObservableConverter))]
     public class StandardObservable : GenericDoubleObservable, ICloneable, IComparable
     {
         public StandardObservable()
