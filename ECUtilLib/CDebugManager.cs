@@ -1,13 +1,15 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace ECUtilLib
 {
     /// <summary>
     /// Keeps the last nBufferSize characters of what a link sends and receives, for the terminal
     /// window. Commands are shown on their own line after "> ". Received bytes are shown as text
-    /// (Terminator turned into a line break) or, with BHex, as hex. While caching (binary data
-    /// streaming during a run) BNone drops received data and BCompact shows only its size, and
+    /// (Terminator turned into a line break, any other non-printable byte into its hex code in angle
+    /// brackets) or, with BHex, as hex. While caching (binary data streaming during a run) BNone
+    /// drops received data and BCompact shows only its size, and
     /// Updated is raised only by FireEvent and StopCaching.
     /// </summary>
     public class CDebugManager
@@ -91,7 +93,7 @@ namespace ECUtilLib
                 }
                 else
                 {
-                    string text = Utils.GetString(data, offset, count);
+                    string text = Regex.Replace(Utils.GetString(data, offset, count), "[^\\x20-\\x7E\\r\\n\\t]", m => "<" + ((int)m.Value[0]).ToString("X2") + ">");
                     if (!string.IsNullOrEmpty(Terminator))
                     {
                         text = text.Replace(Terminator, Environment.NewLine);

@@ -49,7 +49,7 @@ namespace Tests
         }
 
         /// <summary>Runs call while a UI timer clicks OK on each message box and keeps its text.</summary>
-        static T ClickingOk<T>(Func<T> call, List<string> messages)
+        internal static T ClickingOk<T>(Func<T> call, List<string> messages)
         {
             HashSet<Form> seen = new HashSet<Form>();
             Timer timer = new Timer { Interval = 100 };

@@ -1,9 +1,13 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using BelraBex;
 using DorviDor;
 using ECHostApp;
+using MelroTor;
 using Xunit;
 
 namespace Tests
@@ -29,15 +33,71 @@ namespace Tests
             Item(form.MainMenuStrip.Items, name).PerformClick();
         }
 
-        static void AddCv(MainForm form)
+        static void AddCv(MainForm form, string type = "ECCv")
         {
             foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, "addActionInsideToolStripMenuItem").DropDownItems)
             {
-                if (item.Text == "ECCv")
+                if (item.Text == type)
                 {
                     item.PerformClick();
                 }
             }
+        }
+
+        /// <summary>An EC301 added through the menu, pointed at the stand-in and connected through the menu.</summary>
+        static ECInstrument ConnectedEc(MainForm form, int port)
+        {
+            form.Show();
+            Click(form, "ec301ToolStripMenuItem");
+            ECInstrument ec = (ECInstrument)form.Documents[0].ECProject.InstrumentList[0];
+            ec.BVerbose = false;
+            ec.ComSettings.LinkTyp = LinkType.EtherNet;
+            ec.ComSettings.IP = IPAddress.Parse("127.0.0.1");
+            ec.ComSettings.Port = (uint)port;
+            Click(form, "connectToolStripMenuItem");
+            Assert.True(ec.IsConnected());
+            return ec;
+        }
+
+        /// <summary>Runs test on a new main window with an EC301 connected to a stand-in started for it.</summary>
+        static void WithEc301(System.Action<MainForm, ECInstrument> test)
+        {
+            int port = Devices.Program.Start("ec301", 0);
+            try
+            {
+                using (MainForm form = new MainForm(new string[0]))
+                {
+                    test(form, ConnectedEc(form, port));
+                }
+            }
+            finally
+            {
+                Devices.Program.Stop(port);
+            }
+        }
+
+        /// <summary>A short CV added inside the selected node and run from the Run menu to its end.</summary>
+        static ECCv RunCv(MainForm form, int repeat = 1)
+        {
+            AddCv(form);
+            ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes.Last().action;
+            cv.E2 = new VoltageObservable(100, VoltageUnits.mV);
+            cv.VRate = new VRateObservable(1000, VRateUnits.mVps);
+            cv.Repeat = repeat;
+            Run(form);
+            return cv;
+        }
+
+        static void Run(MainForm form)
+        {
+            Click(form, "runActionToolStripMenuItem");
+            for (int i = 0; i < 300 && form.Documents[0].ECProject.IsRunning(); i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.False(form.Documents[0].ECProject.IsRunning());
+            Application.DoEvents();
         }
 
         [Fact]
@@ -49,26 +109,8 @@ namespace Tests
             {
                 using (MainForm form = new MainForm(new string[0]))
                 {
-                    form.Show();
-                    Click(form, "ec301ToolStripMenuItem");
-                    ECInstrument ec = (ECInstrument)form.Documents[0].ECProject.InstrumentList[0];
-                    ec.BVerbose = false;
-                    ec.ComSettings.LinkTyp = LinkType.EtherNet;
-                    ec.ComSettings.IP = IPAddress.Parse("127.0.0.1");
-                    ec.ComSettings.Port = (uint)port;
-                    Click(form, "connectToolStripMenuItem");
-                    Assert.True(ec.IsConnected());
-                    AddCv(form);
-                    ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes[0].action;
-                    cv.E2 = new VoltageObservable(100, VoltageUnits.mV);
-                    cv.VRate = new VRateObservable(1000, VRateUnits.mVps);
-                    Click(form, "runActionToolStripMenuItem");
-                    for (int i = 0; i < 300 && form.Documents[0].ECProject.IsRunning(); i++)
-                    {
-                        Application.DoEvents();
-                        System.Threading.Thread.Sleep(100);
-                    }
-                    Assert.False(form.Documents[0].ECProject.IsRunning());
+                    ConnectedEc(form, port);
+                    ECCv cv = RunCv(form);
                     Assert.True(((IStep)cv).getObservableList(cv.getObservableInfoList().Find(info => info.Tag == ObservableTag.I)).Count > 100);
                     form.Documents[0].FileName = path;
                     Click(form, "saveToolStripMenuItem");
@@ -121,6 +163,85 @@ namespace Tests
                 Assert.True(actionNode.lineManager.Count > 0);
             }
             File.Delete(path);
+        }
+
+        [Fact]
+        public void RemovingTwiceRemovesTheActionThenItsDisconnectedInstrument()
+        {
+            WithEc301((form, ec) =>
+            {
+                AddCv(form);
+                Click(form, "removeToolStripMenuItem");
+                Assert.Single(form.Documents[0].Root.Nodes);
+                Assert.Empty(form.Documents[0].Root.Nodes[0].Nodes);
+                Click(form, "removeToolStripMenuItem");
+                Assert.Empty(form.Documents[0].Root.Nodes);
+                Assert.Empty(form.Documents[0].ECProject.InstrumentList);
+                Assert.False(ec.IsConnected());
+                Assert.False(Item(form.MainMenuStrip.Items, "removeToolStripMenuItem").Enabled);
+            });
+        }
+
+        [Fact]
+        public void AnActionWithRepeat2RunsTwice()
+        {
+            WithEc301((form, ec) =>
+            {
+                RunCv(form, 2);
+                Assert.Equal(2, Regex.Matches(ec.ActiveLink.DebugManager.GetText(), "RAMPST").Count);
+            });
+        }
+
+        [Fact]
+        public void AQcm200RefusedShowsWhyAndSetToVirtualRunsQcmStepFromTheRunMenu()
+        {
+            using (MainForm form = new MainForm(new string[0]))
+            {
+                form.Show();
+                Click(form, "qcm200ToolStripMenuItem");
+                QCMInstrument qcm = ConnectTests.PointAt((QCMInstrument)form.Documents[0].ECProject.InstrumentList[0], 1);
+                List<string> messages = new List<string>();
+                EcToolTests.ClickingOk(() =>
+                {
+                    Click(form, "connectToolStripMenuItem");
+                    qcm.ComSettings.LinkTyp = LinkType.Virtual;
+                    Click(form, "connectToolStripMenuItem");
+                    return 0;
+                }, messages);
+                Assert.Contains("refused", Assert.Single(messages));
+                Assert.True(qcm.IsConnected());
+                AddCv(form, "QCMStep");
+                QCMStep step = (QCMStep)form.Documents[0].Root.Nodes[0].Nodes[0].action;
+                step.GateTime = 0;
+                step.Duration = new TimeObservable(0.3, TimeUnits.sec);
+                List<LabDataBlob> plotted = new List<LabDataBlob>();
+                form.Documents[0].ECProject.Runner.ProgressChanged += (s, e) => plotted.Add((LabDataBlob)e.UserState);
+                Run(form);
+                Assert.Equal(3, plotted.Count);
+                Assert.All(plotted, b => Assert.Equal(200, b[2].Value, 6));
+                qcm.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void TheTerminalShowsACommandAndItsReplyAlsoAfterARun()
+        {
+            WithEc301((form, ec) =>
+            {
+                Click(form, "terminalToolStripMenuItem");
+                Form terminal = Application.OpenForms.OfType<CTerminalWindow>().Single();
+                TextBox text = (TextBox)terminal.Controls[0];
+                Assert.Contains("> *IDN?", text.Text);
+                Assert.Contains("NORRELIX,EC301", text.Text);
+                RunCv(form);
+                Click(form, "disconnectToolStripMenuItem");
+                Click(form, "connectToolStripMenuItem");
+                Application.DoEvents();
+                string afterRun = text.Text.Substring(text.Text.LastIndexOf("RAMPST"));
+                Assert.Contains("> *IDN?", afterRun);
+                Assert.Contains("NORRELIX,EC301", afterRun);
+                terminal.Close();
+            });
         }
     }
 }

@@ -334,7 +334,6 @@ namespace ECHostApp
             // 
             // cursorStatusLabel
             // 
-            this.cursorStatusLabel.AutoSize = false;
             this.cursorStatusLabel.BorderSides = System.Windows.Forms.ToolStripStatusLabelBorderSides.Right;
             this.cursorStatusLabel.Name = "cursorStatusLabel";
             this.cursorStatusLabel.Size = new System.Drawing.Size(160, 17);

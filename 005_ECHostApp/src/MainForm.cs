@@ -459,16 +459,27 @@ namespace ECHostApp
         private void removeToolStripMenuItem_Click(object sender, EventArgs e)
         {
             STreeNode node = SelectedNode;
-            STreeNode parent = (STreeNode)treeView1.SelectedNode.Parent.Tag;
+            TreeNode parentNode = treeView1.SelectedNode.Parent;
+            STreeNode parent = (STreeNode)parentNode.Tag;
+            if (node.action is LabInstrument && ((LabInstrument)node.action).IsConnected())
+            {
+                ((LabInstrument)node.action).Disconnect();
+            }
             parent.Nodes.Remove(node);
             ((LabControl)parent.action).RemoveAction(node.action);
             Doc.ECProject.InstrumentList.Remove(node.action as LabInstrument);
             treeView1.SelectedNode.Remove();
+            treeView1.SelectedNode = parentNode;
         }
 
         private void connectToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SelectedInstrument.Connect();
+            LabInstrument instrument = SelectedInstrument;
+            instrument.ErrorMessage = null;
+            if (!instrument.Connect() && !string.IsNullOrEmpty(instrument.ErrorMessage))
+            {
+                MessageBox.Show(this, instrument.ErrorMessage, "Connect");
+            }
             UpdateUIStates();
         }
 
@@ -536,7 +547,7 @@ namespace ECHostApp
 
         /// <summary>
         /// After every Prerun, a control left with BSync set runs its actions together, each on
-        /// its own thread; otherwise they run one after the other.
+        /// its own thread; otherwise they run one after the other. Each runs Repeat times until Stop.
         /// </summary>
         private void runner_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -550,8 +561,11 @@ namespace ECHostApp
                 LabAction action = node.action;
                 ThreadStart run = () =>
                 {
-                    action.GeneralRun(instruments, action.Parent, runner, ShowStatus);
-                    action.AfterRun(instruments, action.Parent, runner);
+                    for (int i = 0; i < action.Repeat && !runner.CancellationPending; i++)
+                    {
+                        action.GeneralRun(instruments, action.Parent, runner, ShowStatus);
+                        action.AfterRun(instruments, action.Parent, runner);
+                    }
                 };
                 if (together)
                 {
