@@ -81,6 +81,50 @@ namespace Tests
             Assert.False(ec.IsConnected());
         }
 
+        /// <summary>A front panel setting that differs from the program's survives Connect; the booster's range table follows the booster.</summary>
+        [Fact]
+        public void Ec301ConnectReadsTheFrontPanelBeforeItsSettingsGoLive()
+        {
+            using (EcRunTests.Cell cell = new EcRunTests.Cell())
+            {
+                // The stand-in's range and positive feedback now differ from the program's.
+                Assert.True(cell.Ec.RunCommand("IRANGE 3;PFBACK 0.5\r\n", false));
+                cell.Ec.Disconnect();
+                Assert.True(cell.Ec.Connect());
+                Assert.Equal("0.5", cell.Query("PFBACK?"));
+                Assert.Equal(0.5f, cell.Ec.InstrumentSettings.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback);
+
+                // The stand-in reports a 5 A booster (BSTRTY 1).
+                cell.Ec.InstrumentSettings.BoosterIndex = 1;
+                Assert.Equal(CurrentRangeConverter.CurrentRangeType.Only_5A, cell.Ec.InstrumentSettings.CurrentRangeConverter.CurrentRangeType1);
+                Assert.Equal("11", cell.Query("IRANGE?"));
+                cell.Ec.InstrumentSettings.BoosterIndex = 0;
+                Assert.Equal(CurrentRangeConverter.CurrentRangeType.Standard, cell.Ec.InstrumentSettings.CurrentRangeConverter.CurrentRangeType1);
+            }
+        }
+
+        /// <summary>With Live Update on before Connect, the idle poll waits for Connect: the settings read equal the stand-in's.</summary>
+        [Fact]
+        public void Ec301LiveUpdateOnBeforeConnectLeavesTheSettingsIntact()
+        {
+            using (EcRunTests.Cell cell = new EcRunTests.Cell(false))
+            {
+                ECInstrumentSettings settings = cell.Ec.InstrumentSettings;
+                cell.Ec.UpdateTimeInterval = 0;
+                cell.Ec.LiveUpdate = true;
+                Assert.True(cell.Ec.Connect());
+                cell.Ec.LiveUpdate = false;
+                Assert.Equal("4", cell.Query("IRANGE?"));
+                Assert.Equal(3, settings.currentRangeIndex);
+                Assert.Equal("1", cell.Query("CELIMT?"));
+                Assert.True(settings.ControlLoopSettings.ComplianceLimit);
+                Assert.Equal("0", cell.Query("DCNTRL?"));
+                Assert.Equal(0, settings.ControlLoopSettings.ExternalInputMode);
+                Assert.Equal("2", cell.Query("EADCRG?"));
+                Assert.Equal(2, settings.MiscSettings.EadcRange);
+            }
+        }
+
         [Fact]
         public void Qcm200ConnectsAndItsIdlePollShowsFrequencyAndResistance()
         {

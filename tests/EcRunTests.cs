@@ -20,7 +20,7 @@ namespace Tests
     public class EcRunTests
     {
         /// <summary>A stand-in started for the test and an ECInstrument connected to it over EtherNet.</summary>
-        sealed class Cell : IDisposable
+        internal sealed class Cell : IDisposable
         {
             public readonly int Port = Devices.Program.Start("ec301", 0);
             public readonly ECInstrument Ec = new ECInstrument();
@@ -119,6 +119,7 @@ namespace Tests
             [InlineData("NormalPulse", 120, 0, 100, 200, 300)]
             [InlineData("DifferentialPulse", 120, 20, 40, 60, 100, 120, 140)]
             [InlineData("DifferentialNormalPulse", 360, 0, 100, 200, 300, 400)]
+            [InlineData("DifferentialNormalPulse2", 240, 0, 100, 200, 300)]
             [InlineData("SquareWave", 100, 100, 200, 250, 300, 350, 400, 450, 500, 550, 650)]
             [InlineData("Step", 200, 500, 1000)]
             [InlineData("HoldTime", 200, 500)]
@@ -131,6 +132,7 @@ namespace Tests
                     case "NormalPulse": action = new ECNormalPulse { Ts = Ms(5), T2 = Ms(20), T3 = Ms(20), StepsE = 3 }; break;
                     case "DifferentialPulse": action = new ECDifferentialPulse { Ts = Ms(5), T2 = Ms(20), T3 = Ms(20), E3 = MV(60) }; break;
                     case "DifferentialNormalPulse": action = new ECDifferentialNormalPulse { Ts = Ms(5), T2 = Ms(20), T3 = Ms(20), T4 = Ms(20), Steps = 3 }; break;
+                    case "DifferentialNormalPulse2": action = new ECDifferentialNormalPulse { Ts = Ms(5), T2 = Ms(20), T3 = Ms(20), T4 = Ms(20), E4 = MV(300) }; break;
                     case "SquareWave": action = new ECSquareWave { Ts = Ms(5), T2 = Ms(20) }; break;
                     case "Step": action = new ECStep { T1 = Ms(100), T2 = Ms(100) }; break;
                     case "HoldTime": action = new ECHoldTime { T1 = Ms(200) }; break;
@@ -148,6 +150,23 @@ namespace Tests
                     OhmsLaw(blobs);
                     Assert.All(Vals(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV), v => Assert.Contains(levels, l => Math.Abs(v - l) < 1));
                 }
+            }
+
+            /// <summary>In a pulse experiment's data file the rows at the pulse edges have the header's columns too.</summary>
+            [Fact]
+            public void PulseDataFileRowsHaveTheHeadersColumns()
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "ecrun-" + Guid.NewGuid().ToString("N"));
+                using (Cell cell = new Cell())
+                {
+                    ECNormalPulse np = New(new ECNormalPulse { Ts = Ms(5), T2 = Ms(20), T3 = Ms(20), StepsE = 3 });
+                    np.DataLogger = new CDataLogger { LogDir = dir, Delimiter = DelType.COMMA, bLogging = true };
+                    Assert.NotEmpty(Vals(Run.Through(np, cell.List), ObservableTag.E_SAMPLED, VoltageUnits.mV));
+                    string[] lines = File.ReadAllLines(Directory.GetFiles(dir).Single());
+                    int columns = lines.Single(l => l.StartsWith("T(usec)")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                    Assert.Empty(lines.Where(l => l.StartsWith("+") && l.Split(',').Length != columns));
+                }
+                Directory.Delete(dir, true);
             }
         }
 
@@ -202,6 +221,22 @@ namespace Tests
                     Assert.All(Vals(blobs, ObservableTag.ZR, ResistanceUnits.Ohm), z => Assert.InRange(z, 995, 1005));
                     Assert.All(Vals(blobs, ObservableTag.PHASE, AngleUnits.Degrees), p => Assert.InRange(p, -1, 1));
                 }
+            }
+
+            /// <summary>With logging on, the sweep sine writes a row per frequency to its data file and closes it.</summary>
+            [Fact]
+            public void SweepSineLogsEachPointAndClosesItsDataFile()
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "ecrun-" + Guid.NewGuid().ToString("N"));
+                using (Cell cell = new Cell())
+                {
+                    ECSweepSine eis = New(new ECSweepSine { PointNumber = 2, FrequencyStart = new FrequencyObservable(1, FrequencyUnits.kHz), FrequencyStop = new FrequencyObservable(1.5, FrequencyUnits.kHz) });
+                    eis.DataLogger = new CDataLogger { LogDir = dir, Delimiter = DelType.COMMA, bLogging = true };
+                    Run.Through(eis, cell.List);
+                    Assert.False(eis.DataLogger.bOpen);
+                    Assert.Equal(2, File.ReadAllLines(Directory.GetFiles(dir).Single()).Count(l => l.StartsWith("+")));
+                }
+                Directory.Delete(dir, true);
             }
 
             /// <summary>With a 50 mV, 100 Hz sine on the cell, the free runs record it; the lock-in file gives |Z|.</summary>

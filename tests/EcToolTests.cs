@@ -213,5 +213,37 @@ namespace Tests
                 File.Delete(file);
             }
         }
+
+        /// <summary>Field calibration of the listed EC301, disconnected from the stand-in, ends in an error.</summary>
+        [Fact]
+        public void FieldCalibrationOfADisconnectedEc301EndsInAnError()
+        {
+            int port = Devices.Program.Start("ec301", 0);
+            try
+            {
+                using (ECHostApp.MainForm form = new ECHostApp.MainForm(new string[0]))
+                using (ECHostApp.FieldCalibrationDialog dialog = new ECHostApp.FieldCalibrationDialog())
+                {
+                    HostTests.Click(form, "ec301ToolStripMenuItem");
+                    ConnectTests.PointAt(form.Documents[0].ECProject.InstrumentList[0], port);
+                    HostTests.Click(form, "connectToolStripMenuItem");
+                    HostTests.Click(form, "disconnectToolStripMenuItem");
+                    dialog.Show();
+                    ((ListView)dialog.Controls.Find("listInstruments", true)[0]).Items[0].Selected = true;
+                    Control close = dialog.Controls.Find("CloseButton", true)[0];
+                    ((Button)dialog.Controls.Find("updateBt", true)[0]).PerformClick();
+                    for (int i = 0; i < 100 && !close.Enabled; i++)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(50);
+                    }
+                    Assert.Equal("Calibration Error ...", dialog.Controls.Find("labelStatus", true)[0].Text);
+                }
+            }
+            finally
+            {
+                Devices.Program.Stop(port);
+            }
+        }
     }
 }

@@ -24,7 +24,7 @@ namespace Tests
             return null;
         }
 
-        static void Click(MainForm form, string name)
+        internal static void Click(MainForm form, string name)
         {
             Item(form.MainMenuStrip.Items, name).PerformClick();
         }

@@ -1140,7 +1140,7 @@ namespace DorviDor
 
         }
 
-        void LogData(ref bool bHeader, List<LabDataBlob> blobList)
+        protected void LogData(ref bool bHeader, List<LabDataBlob> blobList)
         {
             if ((this.DataLogger == null) || (this.DataLogger.bLogging == false))
             {
@@ -1166,6 +1166,10 @@ namespace DorviDor
                 LabDataBlob newBlob = new LabDataBlob();
                 for (int j = 0; j < blobList[i].Size; j++)
                 {
+                    // Values sampled at the pulse edges come only on some rows; the header's
+                    // columns, taken from the first row, leave them out.
+                    if (GetObservableInfo(blobList[i][j].Tag) is SampledNormalPulseObservableInfo)
+                        continue;
                     LabObservable observable = new StandardObservable(blobList[i][j].Tag, blobList[i][j].Value, blobList[i][j].Unit);
                     newBlob.AddObservable(observable);
                 }

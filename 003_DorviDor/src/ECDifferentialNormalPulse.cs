@@ -1009,8 +1009,8 @@ namespace DorviDor
             sb.Append(RemoteCommands.DELIMITER);
 
             // Only the increment flags for index 5 differ between the two branches. The choice
-            // depends solely on whether the sent loop limit is 1.
-            if (nsteps == 1)
+            // depends solely on whether the step count is 1.
+            if (_nsteps == 1)
             {        // DNPulse
                 sb.Append("PINCRM 0 0 0 ");
                 sb.Append(RemoteCommands.DELIMITER);

@@ -1039,6 +1039,8 @@ namespace DorviDor
 			bool bConnected = false;
 		
 			ComLink link = null;
+			// Connect talks alone: the idle poll waits for the link until the settings are read.
+			CommunicationLock();
 			try
 			{
 				link = ActiveLink;
@@ -1073,8 +1075,10 @@ namespace DorviDor
 						link.Instrument = this;
 						link.Instrument.DataStreaming = false;
 						_instrumentPanel.UpdateValues();
-						InstrumentSettings.BLocal = false;
+						// The settings are read (or sent) before they go live, so no setter sends
+						// the program's old values first.
 						InitInstrument();
+						InstrumentSettings.BLocal = false;
 						link.FuncAfterMonitor += new MonitorEventHandler(MonitorEventHappened);
 					}
 					else
@@ -1096,6 +1100,10 @@ namespace DorviDor
 				}
 				MessageBox.Show(e.Message);
 				return false;
+			}
+			finally
+			{
+				CommunicationUnlock();
 			}
 
 			if (bConnected)

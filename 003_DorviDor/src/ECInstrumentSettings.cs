@@ -318,7 +318,7 @@ namespace DorviDor
             }
             set
             {
-                bool bEqual = _boosterIndex == value;
+                int oldIndex = _boosterIndex;
                 if (_instrument != null && _bLocal == false)
                 {
                     // When connected, a non-zero choice is replaced by the booster type reported
@@ -328,11 +328,6 @@ namespace DorviDor
                         _boosterIndex = (int)_boosterType;
                     else
                         _boosterIndex = 0;
-
-                    // bEqual is compared again against the index actually applied. If the value
-                    // the user picked differs from it, the range and loop converters are still
-                    // rebuilt.
-                    bEqual = _boosterIndex == value;
 
                     // The CE must be off before switching booster mode. If the query fails, CE is
                     // switched off anyway.
@@ -360,7 +355,8 @@ namespace DorviDor
                  
                 }
 
-                if (!bEqual)
+                // The range and loop converters are rebuilt when the applied index changed.
+                if (_boosterIndex != oldIndex)
                 {
 
                     SetCurrentRangeAndLoopBandwithIndexForBooster(_boosterIndex);

@@ -915,6 +915,7 @@ namespace DorviDor
                 SendStartExperiment(instrument, nFreq);
 
                 List<LabDataBlob> blobList = new List<LabDataBlob>();
+                bool bHeader = false;
 
                 long nAccumulatedTime = 0;
 
@@ -966,6 +967,7 @@ namespace DorviDor
 
                         if (blobList.Count > 0)
                         {
+                            LogData(ref bHeader, blobList);
                             // Progress is i*100/PointNumber. It uses integer division and never
                             // reaches 100 inside the loop.
                             worker.ReportProgress((int)(i * 100 / PointNumber), blobList.ToArray());
@@ -982,6 +984,12 @@ namespace DorviDor
                 Utils.Message(en.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 _bRunSuccesfully = false;
                 return false;
+            }
+            finally
+            {
+                // The data file the base Run opened is closed however the sweep ends.
+                if (DataLogger != null)
+                    DataLogger.WaitClose();
             }
             return true;
         }

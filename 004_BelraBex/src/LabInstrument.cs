@@ -558,14 +558,14 @@ namespace BelraBex
 
         protected void CommunicationLock()
         {
-            // Reader lock with infinite timeout; several callers may hold it at once, so it does
-            // not exclude concurrent readers.
-            rwCommunicationLock.AcquireReaderLock(-1);
+            // Writer lock with infinite timeout: one thread talks at a time, and the holder may
+            // take it again.
+            rwCommunicationLock.AcquireWriterLock(-1);
         }
 
         protected void CommunicationUnlock()
         {
-            rwCommunicationLock.ReleaseReaderLock();
+            rwCommunicationLock.ReleaseWriterLock();
         }
         #endregion
     }//end class

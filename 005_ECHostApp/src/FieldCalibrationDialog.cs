@@ -402,7 +402,9 @@ namespace ECHostApp
             calTool = instrument.GetCalibrationTool();
             UpdateControlConsole(Color.Black, "Starting Calibration\r\nWait ...\r\n");
             callback(0, "Please wait, calibrating ...");
-            calTool.OpenCalSession();
+            // A session that does not open ends as a calibration error.
+            if (!calTool.OpenCalSession())
+                return false;
             int nTotalSteps = calTool.GetTotalCalibrationStepsCount();
             StringBuilder buf = new StringBuilder();
             _bDone = false;
