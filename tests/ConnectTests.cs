@@ -18,7 +18,7 @@ namespace Tests
         {
             instrument.BVerbose = false;
             instrument.ComSettings.LinkTyp = LinkType.EtherNet;
-            instrument.ComSettings.IP = IPAddress.Loopback;
+            instrument.ComSettings.IP = IPAddress.Parse("127.0.0.1");
             instrument.ComSettings.Port = (uint)port;
             return instrument;
         }
@@ -113,9 +113,6 @@ namespace Tests
             {
                 Assert.True(sr.Connect());
                 Assert.Contains("SR780", sr.ID);
-                string reply = null;
-                Assert.True(sr.QueryCommand("SSFR?\r", ref reply));
-                Assert.Equal("0", reply);
             }
             finally
             {

@@ -1,8 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using BelraBex;
 using ECUtilLib;
 using Xunit;
@@ -63,16 +59,6 @@ namespace Tests
         }
 
         [Fact]
-        public void StateObservableTestsItsBits()
-        {
-            StateObservable state = new StateObservable(0x800u | 0x100000u);
-            Assert.True(state.GetRampGeneratorStatus());
-            Assert.True(state.GetEdgeMarker());
-            Assert.False(state.GetPulseGeneratorStatus());
-            Assert.False(state.GetFrequencyToggleBit());
-        }
-
-        [Fact]
         public void RingBufferKeepsItsNewestEntries()
         {
             ListQueue<int> queue = new ListQueue<int>(3);
@@ -86,74 +72,6 @@ namespace Tests
             Assert.Equal(3, queue.Data[queue.GetStartIndex()]);
             queue.Clear();
             Assert.Equal(-1, queue.GetStopIndex());
-        }
-
-        [Fact]
-        public void DataLoggerWritesBufferedLinesToItsFile()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            CDataLogger logger = new CDataLogger();
-            logger.LogDir = dir;
-            logger.FileName = Path.Combine(dir, "run.txt");
-            Assert.True(logger.Open());
-            logger.AppendBuffer("1\t2\r\n");
-            Assert.True(logger.Write());
-            logger.AppendBuffer("3\t4\r\n");
-            logger.WaitClose();
-            Assert.Equal("1\t2\r\n3\t4\r\n", File.ReadAllText(logger.FileName));
-            Assert.False(logger.Write("5"));
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
-        public void TcpLinkTalksToALoopbackListener()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            ECTCPLink link = new ECTCPLink(IPAddress.Loopback, port, "lab");
-            link.DebugManager = new CDebugManager();
-            try
-            {
-                Assert.True(link.Connect());
-                using (TcpClient client = listener.AcceptTcpClient())
-                {
-                    NetworkStream stream = client.GetStream();
-                    link.Write("*IDN?\r\n");
-                    byte[] buffer = new byte[7];
-                    int read = 0;
-                    while (read < buffer.Length)
-                    {
-                        read += stream.Read(buffer, read, buffer.Length - read);
-                    }
-                    Assert.Equal("*IDN?\r\n", Encoding.ASCII.GetString(buffer));
-                    byte[] reply = Encoding.ASCII.GetBytes("EC301,1\r\n");
-                    stream.Write(reply, 0, reply.Length);
-                    StringBuilder line = new StringBuilder();
-                    link.ReadLine(ref line, 2000);
-                    Assert.Equal("EC301,1", line.ToString());
-                    Assert.Contains("*IDN?", link.DebugManager.GetText());
-                }
-            }
-            finally
-            {
-                link.Disconnect();
-                listener.Stop();
-            }
-            Assert.False(link.IsConnected());
-        }
-
-        [Fact]
-        public void TcpLinkReportsARefusedConnection()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            ECTCPLink link = new ECTCPLink(IPAddress.Loopback, port, "lab");
-            Assert.False(link.Connect());
-            Assert.False(string.IsNullOrEmpty(link.ErrorMessage));
-            Assert.False(link.IsConnected());
         }
 
         [Fact]

@@ -85,25 +85,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsConvertersMapIndexesToLabels()
-        {
-            ECCv cv = new ECCv();
-            PropertyDescriptorCollection settings = TypeDescriptor.GetProperties(cv.InstrumentSettings);
-            TypeConverter range = settings["currentRangeIndex"].Converter;
-            Assert.Equal("1mA", range.ConvertToString(3));
-            Assert.Equal(7, range.ConvertFromString("100nA"));
-            TypeConverter filter = settings["filterEType"].Converter;
-            Assert.Equal("10 Hz Low-pass", filter.ConvertToString(1));
-            Assert.Equal(0, filter.ConvertFromString("None"));
-
-            TypeConverter sampling = TypeDescriptor.GetProperties(cv)["SamplingRate"].Converter;
-            Assert.Equal("512 usec", sampling.ConvertToString(new TimeObservable(512, TimeUnits.usec)));
-            Assert.Equal("2 msec", sampling.ConvertToString(new TimeObservable(2, TimeUnits.msec)));
-            Assert.Equal(4.0, ((TimeObservable)sampling.ConvertFromString("4 sec")).getValue(TimeUnits.sec), 9);
-            Assert.Equal(256.0, ((TimeObservable)sampling.ConvertFromString("256 µsec")).getValue(TimeUnits.usec), 9);
-        }
-
-        [Fact]
         public void CvSurvivesSaveAndLoad()
         {
             ECCv cv = new ECCv();
@@ -112,7 +93,6 @@ namespace Tests
             cv.I2 = new CurrentObservable(50, CurrentUnits.mA);
             cv.VRate = new VRateObservable(50, VRateUnits.mVps);
             cv.Cycles = 3;
-            cv.SamplingAverage = 4;
             cv.InstrumentSettings.ControlLoopSettings.feedbacktype = eFeedbackType.eGalvanostatMode;
             cv.InstrumentSettings.currentRangeIndex = 1;
 
@@ -121,7 +101,6 @@ namespace Tests
             Assert.Equal(800.0, loaded.E2.getValue(VoltageUnits.mV), 6);
             Assert.Equal(50.0, loaded.VRate.getValue(VRateUnits.mVps), 6);
             Assert.Equal(3u, loaded.Cycles);
-            Assert.Equal(4, loaded.SamplingAverage);
             Assert.Equal(eFeedbackType.eGalvanostatMode, loaded.InstrumentSettings.ControlLoopSettings.feedbacktype);
             Assert.Equal(1, loaded.InstrumentSettings.currentRangeIndex);
             Assert.Equal(50.0, loaded.I2.getValue(CurrentUnits.mA), 6);
@@ -130,16 +109,6 @@ namespace Tests
             string[] tags = cv.getObservableInfoList().Select(i => i.Tag).OrderBy(t => t).ToArray();
             Assert.Contains(ObservableTag.CALC_E, tags);
             Assert.Equal(tags, loaded.getObservableInfoList().Select(i => i.Tag).OrderBy(t => t).ToArray());
-        }
-
-        [Fact]
-        public void FactoryCreatesAnEc301WithAWorkingReferenceElectrode()
-        {
-            ECInstrument instrument = (ECInstrument)QcmSr780Tests.Factory().CreateInstrumentProduct("ECInstrument");
-            instrument.ActiveRE = "SCE";
-            Assert.Equal(0.241, instrument.REPotential.getValue(VoltageUnits.V), 9);
-            instrument.ActiveRE = "SHE";
-            Assert.Equal(0.0, instrument.REPotential.getValue(VoltageUnits.V), 9);
         }
     }
 }

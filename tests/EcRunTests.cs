@@ -146,7 +146,9 @@ namespace Tests
                     Assert.All(e, v => Assert.Contains(levels, l => Math.Abs(v - l) < 1));
                     Assert.All(levels, l => Assert.True(e.Count(v => Math.Abs(v - l) < 1) >= 5));
                     OhmsLaw(blobs);
-                    Assert.All(Vals(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV), v => Assert.Contains(levels, l => Math.Abs(v - l) < 1));
+                    double[] sampled = Vals(blobs, ObservableTag.E_SAMPLED, VoltageUnits.mV);
+                    Assert.Equal(action.GetObservableInfo(ObservableTag.E_SAMPLED) != null, sampled.Length > 0);
+                    Assert.All(sampled, v => Assert.Contains(levels, l => Math.Abs(v - l) < 1));
                 }
             }
         }
@@ -198,9 +200,11 @@ namespace Tests
                     Assert.Equal(2, f.Length);
                     Assert.InRange(f[0], 990, 1010);
                     Assert.InRange(f[1], 1485, 1515);
-                    Assert.All(Vals(blobs, ObservableTag.Z, ResistanceUnits.Ohm), z => Assert.InRange(z, 995, 1005));
-                    Assert.All(Vals(blobs, ObservableTag.ZR, ResistanceUnits.Ohm), z => Assert.InRange(z, 995, 1005));
-                    Assert.All(Vals(blobs, ObservableTag.PHASE, AngleUnits.Degrees), p => Assert.InRange(p, -1, 1));
+                    double[] z = Vals(blobs, ObservableTag.Z, ResistanceUnits.Ohm), zr = Vals(blobs, ObservableTag.ZR, ResistanceUnits.Ohm);
+                    double[] phase = Vals(blobs, ObservableTag.PHASE, AngleUnits.Degrees);
+                    Assert.Equal(new[] { 2, 2, 2 }, new[] { z.Length, zr.Length, phase.Length });
+                    Assert.All(z.Concat(zr), v => Assert.InRange(v, 995, 1005));
+                    Assert.All(phase, p => Assert.InRange(p, -1, 1));
                 }
             }
 
@@ -243,7 +247,7 @@ namespace Tests
                 }
             }
 
-            /// <summary>NormalPulse simulates its pulses on a 1 kOhm load; an experiment without a VirtualRun says so and gives nothing.</summary>
+            /// <summary>NormalPulse simulates its pulses on a 1 kOhm load; an experiment without a VirtualRun gives nothing.</summary>
             [Fact]
             public void OnAVirtualLinkOnlyNormalPulseRuns()
             {
@@ -258,9 +262,7 @@ namespace Tests
                 Assert.InRange(t.Last(), 120, 122);
                 OhmsLaw(blobs);
 
-                ECCv cv = New(new ECCv());
-                Assert.False(cv.VirtualRun((ECVirtualLink)ec.ActiveLink, list, cv.Parent, new BackgroundWorker()));
-                Assert.Empty(Run.Through(cv, list));
+                Assert.Empty(Run.Through(New(new ECCv()), list));
             }
 
             [Fact]

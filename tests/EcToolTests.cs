@@ -4,9 +4,11 @@ using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using BelraBex;
 using DorviDor;
+using ECHostApp;
 using Xunit;
 
 namespace Tests
@@ -88,102 +90,94 @@ namespace Tests
             return sb.ToString();
         }
 
+        static Control Find(Form form, string name)
+        {
+            return form.Controls.Find(name, true)[0];
+        }
+
+        /// <summary>Shows the dialog over a main window whose EC301 is connected to the stand-in, selects the instrument and clicks the dialog's button.</summary>
+        static ECInstrument ClickWithTheEc301Selected(MainForm form, Form dialog, int port)
+        {
+            form.Show();
+            ECInstrument ec = HostTests.AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", port);
+            dialog.Show(form);
+            ((ListView)Find(dialog, "listInstruments")).Items[0].Selected = true;
+            ((Button)Find(dialog, "updateBt")).PerformClick();
+            return ec;
+        }
+
+        /// <summary>Pumps the UI thread until done or the seconds pass.</summary>
+        static bool Within(int seconds, Func<bool> done)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(20))
+            {
+                Application.DoEvents();
+            }
+            return done();
+        }
+
         [Fact]
-        public void FieldCalibrationRunsEveryStepAndPassBetweenBeginAndEndLoop()
+        public void FieldCalibrationDialogRunsEveryStepOfTheInstrument()
         {
             int port = Devices.Program.Start("ec301", 0);
-            ECInstrument ec = Connected(port);
             try
             {
-                // As FieldCalibrationDialog.Calibrate and RunStep do, all stages.
-                EC301CalibrationTool tool = (EC301CalibrationTool)ec.GetCalibrationTool();
-                Assert.True(tool.OpenCalSession());
-                int steps = tool.GetCalibrationStepsCount();
-                Assert.Equal(3, steps);
-                Assert.Equal(18, tool.GetTotalCalibrationStepsCount());
-                int done = 0;
-                for (int i = 0; i < steps; i++)
+                using (MainForm form = new MainForm(new string[0]))
+                using (FieldCalibrationDialog dialog = new FieldCalibrationDialog())
                 {
-                    int outer = tool.GetNumberOfOuterLoops(i), inner = tool.GetNumberOfInnerLoops(i);
-                    Assert.True(tool.BeginLoop(i));
-                    for (int j = 0; j < Math.Abs(outer); j++)
-                    {
-                        for (int k = 0; k < inner; k++, done++)
-                            Assert.True(tool.RunStep(i, outer >= 0 ? j : -outer - 1 - j, k));
-                    }
-                    Assert.True(tool.EndLoop(i));
+                    ClickWithTheEc301Selected(form, dialog, port);
+                    Control status = Find(dialog, "labelStatus");
+                    Assert.True(Within(30, () => status.Text == "Instrument  successfully calibrated!"), status.Text);
+                    string console = Find(dialog, "consoleText").Text;
+                    // 3 steps of 2 passes of 3 points, as the stand-in reports them
+                    Assert.Equal(18, Regex.Matches(console, "is completed OK").Count);
+                    Assert.Contains("Step:2-1-2 is completed OK", console);
                 }
-                Assert.Equal(18, done);
-                // Outside BeginLoop/EndLoop, or with the session closed, the instrument refuses.
-                Assert.False(tool.RunStep(0, 0, 0));
-                Assert.True(tool.CloseCalSession());
-                Assert.False(tool.BeginLoop(0));
             }
             finally
             {
-                ec.Disconnect();
                 Devices.Program.Stop(port);
             }
         }
 
         [Fact]
-        public void FirmwareUpdateArmsUploadsAndBurnsAValidFile()
+        public void FirmwareUpdateFromRelease150UploadsBurnsAndRecalibratesTheRtd()
         {
-            int port = Devices.Program.Start("ec301", 0);
-            ECInstrument ec = Connected(port);
+            int port = Devices.Program.Start("ec301", 0, "1.50");
             string file = EcdFile("NORRELIX,EC301,3.10", false);
             List<string> messages = new List<string>();
             try
             {
-                string version = string.Empty;
-                ushort protocol, checksum;
-                int size;
-                Assert.True(ec.CheckFileIntegrity(file, ref version, out protocol, out checksum, out size));
-                Assert.Equal("NORRELIX,EC301,3.10", version);
-                Assert.Equal(1000, size);
-
-                // CUpdateDialog.Function_UploadFile: diagnostic mode, then PrepareUpdateFirmware asks to
-                // replace 3.00 and arms the instrument in UpdateProgressDialog.
-                Assert.True(ec.RunCommand(RemoteCommands.DIAGMD(1), true, 0, 3000));
-                Assert.True(ClickingOk(() => ec.PrepareUpdateFirmware(file), messages));
-                Assert.Single(messages);
-                Assert.Contains("replace firmware version 3.00", messages[0]);
-                Assert.False(ec.NeedRTDCal);
-
-                // UploadFile: GO, the image after the 44-byte head in ten chunks, then "0".
-                ComLink link = ec.ActiveLink;
-                Assert.Equal("GO", Reply(link, "$fuxfr?\r\n", 5000));
-                byte[] data = File.ReadAllBytes(file);
-                for (int i = 0; i < 10; i++)
-                    Assert.Equal(100, link.WriteBytes(100, data, 44 + 100 * i));
-                Assert.Equal("0", Reply(link, null, 10000));
-
-                // Burn: "dd/dd" progress lines until "0"; then Function_Burn leaves diagnostic mode.
-                string line = Reply(link, "$fubrn?\r\n", 120000);
-                for (; line != "0"; line = Reply(link, null, 120000))
-                    Assert.Matches(@"\d\d/\d\d", line);
-                Assert.True(ec.RunCommand(RemoteCommands.DIAGMD(0), true, 0, 3000));
-                // The burned image is used up: a second burn is refused.
-                Assert.Equal("1", Reply(link, "$fubrn?\r\n", 3000));
+                using (MainForm form = new MainForm(new string[0]))
+                using (CUpdateDialog dialog = new CUpdateDialog())
+                {
+                    ECInstrument ec = null;
+                    Assert.True(ClickingOk(() =>
+                    {
+                        // What the browse button leaves when a file is chosen.
+                        dialog.Load += delegate
+                        {
+                            Find(dialog, "txtBxFilename").Text = file;
+                            typeof(CUpdateDialog).GetField("fileName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, file);
+                            FieldInfo status = typeof(CUpdateDialog).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance);
+                            status.SetValue(dialog, Enum.Parse(status.FieldType, "eReadyUpload"));
+                            typeof(CUpdateDialog).GetMethod("UpdateDialogStatus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, null);
+                        };
+                        ec = ClickWithTheEc301Selected(form, dialog, port);
+                        // NeedRTDCal, set from release 1.50, is cleared once UpgradeRTDCalibration has reconnected and rewritten the offset.
+                        return Within(60, () => messages.Count == 2 && !ec.NeedRTDCal);
+                    }, messages), string.Join("|", messages));
+                    Assert.Contains("replace firmware version 1.50", messages[0]);
+                    Assert.Contains("Please reboot the instrument", messages[1]);
+                    Assert.Equal("Firmware successfully updated!", Find(dialog, "labelStatus").Text);
+                    string offset = null;
+                    Assert.True(ec.QueryCommand("$calib? rtdadc offsetcode\r\n", ref offset));
+                    Assert.Equal("100", offset);
+                    ec.Disconnect();
+                }
             }
             finally
             {
-                ec.Disconnect();
-                Devices.Program.Stop(port);
-            }
-
-            // From release 1.50 the same file asks for the RTD recalibration after the burn.
-            port = Devices.Program.Start("ec301", 0, "1.50");
-            ec = Connected(port);
-            try
-            {
-                Assert.True(ec.RunCommand(RemoteCommands.DIAGMD(1), true, 0, 3000));
-                Assert.True(ClickingOk(() => ec.PrepareUpdateFirmware(file), messages));
-                Assert.True(ec.NeedRTDCal);
-            }
-            finally
-            {
-                ec.Disconnect();
                 Devices.Program.Stop(port);
                 File.Delete(file);
             }

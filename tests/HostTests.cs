@@ -1,5 +1,5 @@
+using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Windows.Forms;
 using BelraBex;
 using DorviDor;
@@ -10,7 +10,7 @@ namespace Tests
 {
     public class HostTests
     {
-        static ToolStripMenuItem Item(ToolStripItemCollection items, string name)
+        internal static ToolStripMenuItem Item(ToolStripItemCollection items, string name)
         {
             foreach (ToolStripItem item in items)
             {
@@ -24,20 +24,40 @@ namespace Tests
             return null;
         }
 
-        static void Click(MainForm form, string name)
+        internal static void Click(MainForm form, string name)
         {
             Item(form.MainMenuStrip.Items, name).PerformClick();
         }
 
-        static void AddCv(MainForm form)
+        /// <summary>Project > Add Action Inside (or Below, menu) > name.</summary>
+        internal static void AddAction(MainForm form, string name, string menu = "addActionInsideToolStripMenuItem")
         {
-            foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, "addActionInsideToolStripMenuItem").DropDownItems)
+            foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, menu).DropDownItems)
             {
-                if (item.Text == "ECCv")
+                if (item.Text == name)
                 {
                     item.PerformClick();
                 }
             }
+        }
+
+        static void AddCv(MainForm form)
+        {
+            AddAction(form, "ECCv");
+        }
+
+        /// <summary>
+        /// Project > Add Instrument > menuItem, set to the stand-in on port as the property grid
+        /// sets it, then Instrument > Connect.
+        /// </summary>
+        internal static T AddConnected<T>(MainForm form, string menuItem, int port) where T : LabInstrument
+        {
+            Click(form, menuItem);
+            List<LabInstrument> instruments = form.Documents[0].ECProject.InstrumentList;
+            T instrument = ConnectTests.PointAt((T)instruments[instruments.Count - 1], port);
+            Click(form, "connectToolStripMenuItem");
+            Assert.True(instrument.IsConnected());
+            return instrument;
         }
 
         [Fact]
@@ -50,14 +70,7 @@ namespace Tests
                 using (MainForm form = new MainForm(new string[0]))
                 {
                     form.Show();
-                    Click(form, "ec301ToolStripMenuItem");
-                    ECInstrument ec = (ECInstrument)form.Documents[0].ECProject.InstrumentList[0];
-                    ec.BVerbose = false;
-                    ec.ComSettings.LinkTyp = LinkType.EtherNet;
-                    ec.ComSettings.IP = IPAddress.Parse("127.0.0.1");
-                    ec.ComSettings.Port = (uint)port;
-                    Click(form, "connectToolStripMenuItem");
-                    Assert.True(ec.IsConnected());
+                    AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", port);
                     AddCv(form);
                     ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes[0].action;
                     cv.E2 = new VoltageObservable(100, VoltageUnits.mV);

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using BelraBex;
 using DorviDor;
+using ECHostApp;
 using MelroTor;
 using Xunit;
 using ZenteNia;
@@ -15,67 +16,30 @@ namespace Tests
     /// <summary>The QCM200 and SR780 experiments run through GeneralRun, as the host runs them, against the stand-ins.</summary>
     public class QcmRunTests
     {
-        /// <summary>
-        /// Actions run as the host runs them on a worker that reports progress and supports
-        /// cancellation: Prerun, then GeneralRun and AfterRun, each action on its own thread when
-        /// its control is left with BSync set.
-        /// </summary>
+        /// <summary>The action's GeneralRun on a worker that reports progress and supports cancellation.</summary>
         class Run
         {
             public readonly BackgroundWorker Worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
             public readonly List<LabDataBlob> Blobs = new List<LabDataBlob>();
-            /// <summary>When the first blob with a frequency (QCM) and the first without one came.</summary>
-            public DateTime FirstQcm, FirstOther;
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
-            public bool Result = true;
+            public bool Result;
 
-            public Run(LabInstrument[] instruments, params LabAction[] actions)
+            public Run(LabAction action, LabInstrument instrument)
             {
-                List<LabInstrument> list = new List<LabInstrument>(instruments);
                 Worker.ProgressChanged += (s, e) =>
                 {
                     lock (Blobs)
                     {
-                        foreach (LabDataBlob blob in e.UserState as LabDataBlob[] ?? new[] { (LabDataBlob)e.UserState })
-                        {
-                            Blobs.Add(blob);
-                            bool qcm = Enumerable.Range(0, blob.Size).Any(i => blob[i] != null && blob[i].Tag == ObservableTag.F);
-                            FirstQcm = qcm && FirstQcm == default(DateTime) ? DateTime.Now : FirstQcm;
-                            FirstOther = !qcm && FirstOther == default(DateTime) ? DateTime.Now : FirstOther;
-                        }
+                        Blobs.AddRange(e.UserState as LabDataBlob[] ?? new[] { (LabDataBlob)e.UserState });
                     }
                 };
-                Worker.DoWork += (s, e) =>
-                {
-                    Array.ForEach(actions, a => a.Prerun());
-                    bool together = actions[0].Parent != null && actions[0].Parent.BSync;
-                    List<Thread> threads = new List<Thread>();
-                    foreach (LabAction action in actions)
-                    {
-                        threads.Add(new Thread(() =>
-                        {
-                            Result &= action.GeneralRun(list, action.Parent, Worker, null);
-                            action.AfterRun(list, action.Parent, Worker);
-                        }));
-                        threads[threads.Count - 1].Start();
-                        if (!together)
-                        {
-                            threads[threads.Count - 1].Join();
-                        }
-                    }
-                    threads.ForEach(t => t.Join());
-                };
+                Worker.DoWork += (s, e) => Result = action.GeneralRun(new List<LabInstrument> { instrument }, action.Parent, Worker, null);
                 Worker.RunWorkerCompleted += (s, e) => Done.Set();
                 // Without the test runner's context the reports arrive on the thread pool, as no UI thread waits here.
                 SynchronizationContext context = SynchronizationContext.Current;
                 SynchronizationContext.SetSynchronizationContext(null);
                 Worker.RunWorkerAsync();
                 SynchronizationContext.SetSynchronizationContext(context);
-            }
-
-            public Run(LabAction action, LabInstrument instrument)
-                : this(new[] { instrument }, action)
-            {
             }
 
             /// <summary>Waits for the end of the run and its last reports; the blobs in time order.</summary>
@@ -231,33 +195,52 @@ namespace Tests
             }
         }
 
+        /// <summary>When the action's first point of tag was stored, once it has been.</summary>
+        static DateTime FirstPoint(STreeNode node, string tag, DateTime before)
+        {
+            return before == default(DateTime) && Stored((LabAtomicStep)node.action, tag) > 0 ? DateTime.Now : before;
+        }
+
         [Fact]
         public void AControlWithBSyncStartsItsQcmFreeRunWhenTheEcExperimentBesideItStarts()
         {
             int ecPort = Devices.Program.Start("ec301", 0), qcmPort = Devices.Program.Start("qcm200", 0);
-            ECInstrument ec = Connected(new ECInstrument(), ecPort);
-            QCMInstrument qcm = Connected(new QCMInstrument(), qcmPort);
             try
             {
-                LabControl control = new LabControl();
-                ECHoldTime hold = new ECHoldTime { Parent = control };
-                QCMFreeRun free = new QCMFreeRun { Parent = control, GateTime = 0 };
-                free.Duration = new TimeObservable(1, TimeUnits.sec);
-                free.SamplingRate = new TimeObservable(100, TimeUnits.msec);
-                control.AddAction(hold);
-                control.AddAction(free);
-                Run run = new Run(new LabInstrument[] { ec, qcm }, hold, free);
-                Assert.True(run.Done.WaitOne(15000));
-                Assert.True(run.Result);
-                Assert.False(control.BSync);
-                double lag = (run.FirstQcm - run.FirstOther).TotalMilliseconds;
-                // Without the wait the QCM would lead by the EC's time to its first frame; without the event it would lag 8 s.
-                Assert.InRange(lag, -200, 500);
+                using (MainForm form = new MainForm(new string[0]))
+                {
+                    form.Show();
+                    HostTests.AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", ecPort);
+                    HostTests.AddConnected<QCMInstrument>(form, "qcm200ToolStripMenuItem", qcmPort);
+                    TreeView tree = (TreeView)form.Controls.Find("treeView1", true)[0];
+                    tree.SelectedNode = tree.Nodes[0].Nodes[0];
+                    HostTests.Click(form, "addControlToolStripMenuItem");
+                    HostTests.AddAction(form, "ECHoldTime");
+                    HostTests.AddAction(form, "QCMFreeRun", "addActionBelowToolStripMenuItem");
+                    STreeNode control = form.Documents[0].Root.Nodes[0].Nodes[0];
+                    QCMFreeRun free = (QCMFreeRun)control.Nodes[1].action;
+                    free.GateTime = 0;
+                    free.Duration = new TimeObservable(1, TimeUnits.sec);
+                    free.SamplingRate = new TimeObservable(100, TimeUnits.msec);
+                    tree.SelectedNode = tree.SelectedNode.Parent;
+                    HostTests.Click(form, "runActionToolStripMenuItem");
+                    DateTime firstEc = default(DateTime), firstQcm = default(DateTime), end = DateTime.Now.AddSeconds(30);
+                    while (form.Documents[0].ECProject.IsRunning() && DateTime.Now < end)
+                    {
+                        Application.DoEvents();
+                        firstEc = FirstPoint(control.Nodes[0], ObservableTag.I, firstEc);
+                        firstQcm = FirstPoint(control.Nodes[1], ObservableTag.F, firstQcm);
+                        Thread.Sleep(10);
+                    }
+                    Assert.False(form.Documents[0].ECProject.IsRunning());
+                    Assert.False(((LabControl)control.action).BSync);
+                    Assert.NotEqual(default(DateTime), firstEc);
+                    // Without the wait the QCM would lead by the EC's time to its first frame; without the event it would lag 8 s.
+                    Assert.InRange((firstQcm - firstEc).TotalMilliseconds, -200, 500);
+                }
             }
             finally
             {
-                ec.Disconnect();
-                qcm.Disconnect();
                 Devices.Program.Stop(ecPort);
                 Devices.Program.Stop(qcmPort);
             }

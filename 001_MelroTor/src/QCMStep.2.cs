@@ -62,8 +62,8 @@ namespace MelroTor
                 instrument.QueryObservables();
 
                 QCMInstrumentPanel panel = (QCMInstrumentPanel)instrument.InstrumentPanel;
-                FrequencyObservable _frequency = new FrequencyObservable(ObservableTag.F, panel.Frequency, FrequencyUnits.Hz);
-                ResistanceObservable _resistance = new ResistanceObservable(ObservableTag.R, panel.Resistance, ResistanceUnits.Ohm);
+                FrequencyObservable _frequency = new FrequencyObservable(ObservableTag.F, panel.Frequency);
+                ResistanceObservable _resistance = new ResistanceObservable(ObservableTag.R, panel.Resistance);
 
 
                 TimeObservable _step = new TimeObservable(_gateTimeActualValue, TimeUnits.msec);
@@ -88,6 +88,7 @@ namespace MelroTor
 
                 LabDataBlob dataBlob = new LabDataBlob();
                 TimeObservable et = (TimeObservable)this._elapsedTime.Clone();
+                et.Begin = _elapsed.Value;
                 dataBlob.AddObservable(et);
                 dataBlob.AddObservable((LabObservable)_frequency.Clone());
                 dataBlob.AddObservable((LabObservable)_resistance.Clone());
@@ -145,9 +146,9 @@ namespace MelroTor
 
                      // Synthetic frequency. The cosine term divides by elapsed ms, taken as at least
                      // 1 ms so that elapsed 0 gives a finite value.
-                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / Math.Max(1.0, _elapsedTime.getValue(TimeUnits.msec))), FrequencyUnits.Hz);
+                     _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / Math.Max(1.0, _elapsedTime.getValue(TimeUnits.msec))), 20000);
                      // Negative generator output is clamped to 0 before scaling by 0.1.
-                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), ResistanceUnits.Ohm);
+                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), 0.1 * Math.Max(nValue1, 0));
 
 
 
@@ -158,6 +159,7 @@ namespace MelroTor
                 LabDataBlob dataBlob = new LabDataBlob();
 
                 TimeObservable et =(TimeObservable)this._elapsedTime.Clone();
+                et.Begin = _elapsed.Value;
                 dataBlob.AddObservable(et);
                 dataBlob.AddObservable((LabObservable)_frequency.Clone());
                 dataBlob.AddObservable((LabObservable)_resistance.Clone());

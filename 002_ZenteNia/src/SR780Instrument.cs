@@ -630,10 +630,14 @@ namespace ZenteNia
             // The worker starts by resetting and reconfiguring the instrument, so every start of
             // the idle loop repeats the full initialisation.
             InitInstrument();
-            // The loop only refreshes the panel; it sends no queries, so it cannot interleave with
-            // experiment traffic.
+            // Polling is skipped while an experiment runs so it cannot interleave with experiment
+            // traffic, but the panel still refreshes every cycle.
             while (_worker.CancellationPending == false)
             {
+                //query instrument only when experiment is not running
+                if (_parentControl == null || _parentControl.IsRunning() == false)
+                    QueryObservables();
+
                 //report current readings to UI
                 SR780InstrumentPanel panel = (SR780InstrumentPanel)_instrumentPanel;
                 panel.UpdateValues();

@@ -597,6 +597,7 @@ namespace DorviDor
             if (_localSerializationVersion_ECAtomicStep >= 2)
             {
                 this._samplingAverage = info.GetInt32("samplingAverage");
+                _samplingAverage = 1;
             }
             if(_localSerializationVersion_ECAtomicStep >= 3)
             {

@@ -451,7 +451,7 @@ namespace DorviDor
 				_instrumentPanel = new ECInstrumentPanel();
 				_instrumentPanel.Instrument = this;
 			}
-			_instrumentType = "EC301";		
+			_instrumentType = "EC310";		
 			_startGenerating = false;
 
 			// Every range slot gets an empty coefficient set, so table reads and writes never meet

@@ -866,8 +866,8 @@ namespace DorviDor
 
         public virtual LabObservable getTime()
         {
-            // Time is stored as microseconds.
-            return new TimeObservable((double)(this.Time), TimeUnits.usec);
+            // Time is stored as milliseconds.
+            return new TimeObservable((double)(this.Time), TimeUnits.msec);
         }
         public virtual LabObservable getCurrent()
         {

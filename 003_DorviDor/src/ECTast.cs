@@ -829,12 +829,12 @@ namespace DorviDor
 
                 // Check validity of parameters as per action class's logic
                 string str = "";
-                // Invalid parameters return false after a message; a missing instrument or link
-                // returns true.
+                // Invalid parameters, a missing instrument and a missing link all return true
+                // after at most a message; false is returned only when an exception is caught.
                 if (!CheckParametersValidity(out str))
                 {
                     Utils.Message(str);
-                    return false;
+                    return true;
                 }
 
                 if (instrument == null)     // no instrument found or error

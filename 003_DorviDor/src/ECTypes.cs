@@ -12,7 +12,11 @@ namespace DorviDor
         eGalvanostatMode = 1,
         eZRA = 2,
         eCalibrate = 3,
-        eUnknown
+        eUnknown,
+        /// <summary>
+        /// The mode whose cell current IR compensation feeds back: the potentiostat mode.
+        /// </summary>
+        Current = ePotentiostatMode
     }
 
     /// <summary>

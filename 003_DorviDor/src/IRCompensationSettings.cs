@@ -90,10 +90,10 @@ namespace DorviDor
             {
                 if (_parent.Instrument != null)
                 {
-                    // Enable and type go to the instrument only in potentiostat mode, the only mode
-                    // with IR compensation. The CI and positive-feedback sub-settings below are
-                    // updated whatever the feedback type is.
-                    if ( _parent.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
+                    // Enable and type go to the instrument only under current feedback. The CI and
+                    // positive-feedback sub-settings below are updated whatever the feedback type
+                    // is.
+                    if ( _parent.ControlLoopSettings.feedbacktype == eFeedbackType.Current)
                     {
                         _parent.Instrument.SetIRCompensation(_EnabledIR);
                         _parent.Instrument.SetIRType(_irType);

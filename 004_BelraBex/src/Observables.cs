@@ -54,6 +54,11 @@ namespace BelraBex
         public TimeObservable(double value, TimeUnits unit) : base(value, unit) { }
         public TimeObservable(string tag, double value, TimeUnits unit) : base(tag, value, unit) { }
         public override ObservableType Type { get { return ObservableType.Time; } }
+
+        /// <summary>
+        /// Elapsed time, in this observable's unit, at which the step that stamped this time began.
+        /// </summary>
+        public double Begin { get; set; }
     }
 
     [Serializable]
@@ -81,6 +86,12 @@ namespace BelraBex
         public FrequencyObservable(double value, FrequencyUnits unit) : base(value, unit) { }
         public FrequencyObservable(string tag, double value, FrequencyUnits unit) : base(tag, value, unit) { }
         public override ObservableType Type { get { return ObservableType.Frequency; } }
+
+        /// <summary>A value in Hz, as the QCM200 reports it.</summary>
+        public FrequencyObservable(string tag, double value) : base(tag, value, FrequencyUnits.Hz) { }
+
+        /// <summary>A value in Hz; the third number, which the QCM step's virtual run passes, is not kept.</summary>
+        public FrequencyObservable(string tag, double value, double unused) : this(tag, value) { }
     }
 
     [Serializable]
@@ -90,6 +101,12 @@ namespace BelraBex
         public ResistanceObservable(double value, ResistanceUnits unit) : base(value, unit) { }
         public ResistanceObservable(string tag, double value, ResistanceUnits unit) : base(tag, value, unit) { }
         public override ObservableType Type { get { return ObservableType.Resistance; } }
+
+        /// <summary>A value in Ohm, as the QCM200 reports it.</summary>
+        public ResistanceObservable(string tag, double value) : base(tag, value, ResistanceUnits.Ohm) { }
+
+        /// <summary>A value in Ohm; the third number, which the QCM step's virtual run passes, is not kept.</summary>
+        public ResistanceObservable(string tag, double value, double unused) : this(tag, value) { }
     }
 
     [Serializable]

@@ -17,6 +17,11 @@ namespace ECHostApp
             {
                 components.Dispose();
             }
+            // Mono leaves an owned form open when its owner is disposed, so the property window goes here.
+            if (disposing)
+            {
+                _propertyWnd.Dispose();
+            }
             base.Dispose(disposing);
         }
 
