@@ -198,7 +198,15 @@ namespace Tests
         /// <summary>When the action's first point of tag was stored, once it has been.</summary>
         static DateTime FirstPoint(STreeNode node, string tag, DateTime before)
         {
-            return before == default(DateTime) && Stored((LabAtomicStep)node.action, tag) > 0 ? DateTime.Now : before;
+            try
+            {
+                return before == default(DateTime) && Stored((LabAtomicStep)node.action, tag) > 0 ? DateTime.Now : before;
+            }
+            catch (IndexOutOfRangeException)
+            {
+                // read while the run was storing a point: the next poll sees it
+                return before;
+            }
         }
 
         [Fact]
