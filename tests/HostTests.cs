@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using BelraBex;
@@ -14,7 +13,7 @@ namespace Tests
 {
     public class HostTests
     {
-        static ToolStripMenuItem Item(ToolStripItemCollection items, string name)
+        internal static ToolStripMenuItem Item(ToolStripItemCollection items, string name)
         {
             foreach (ToolStripItem item in items)
             {
@@ -33,30 +32,35 @@ namespace Tests
             Item(form.MainMenuStrip.Items, name).PerformClick();
         }
 
-        static void AddCv(MainForm form, string type = "ECCv")
+        /// <summary>Project > Add Action Inside (or Below, menu) > name.</summary>
+        internal static void AddAction(MainForm form, string name, string menu = "addActionInsideToolStripMenuItem")
         {
-            foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, "addActionInsideToolStripMenuItem").DropDownItems)
+            foreach (ToolStripItem item in Item(form.MainMenuStrip.Items, menu).DropDownItems)
             {
-                if (item.Text == type)
+                if (item.Text == name)
                 {
                     item.PerformClick();
                 }
             }
         }
 
-        /// <summary>An EC301 added through the menu, pointed at the stand-in and connected through the menu.</summary>
-        static ECInstrument ConnectedEc(MainForm form, int port)
+        static void AddCv(MainForm form)
         {
-            form.Show();
-            Click(form, "ec301ToolStripMenuItem");
-            ECInstrument ec = (ECInstrument)form.Documents[0].ECProject.InstrumentList[0];
-            ec.BVerbose = false;
-            ec.ComSettings.LinkTyp = LinkType.EtherNet;
-            ec.ComSettings.IP = IPAddress.Parse("127.0.0.1");
-            ec.ComSettings.Port = (uint)port;
+            AddAction(form, "ECCv");
+        }
+
+        /// <summary>
+        /// Project > Add Instrument > menuItem, set to the stand-in on port as the property grid
+        /// sets it, then Instrument > Connect.
+        /// </summary>
+        internal static T AddConnected<T>(MainForm form, string menuItem, int port) where T : LabInstrument
+        {
+            Click(form, menuItem);
+            List<LabInstrument> instruments = form.Documents[0].ECProject.InstrumentList;
+            T instrument = ConnectTests.PointAt((T)instruments[instruments.Count - 1], port);
             Click(form, "connectToolStripMenuItem");
-            Assert.True(ec.IsConnected());
-            return ec;
+            Assert.True(instrument.IsConnected());
+            return instrument;
         }
 
         /// <summary>Runs test on a new main window with an EC301 connected to a stand-in started for it.</summary>
@@ -67,7 +71,8 @@ namespace Tests
             {
                 using (MainForm form = new MainForm(new string[0]))
                 {
-                    test(form, ConnectedEc(form, port));
+                    form.Show();
+                    test(form, AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", port));
                 }
             }
             finally
@@ -109,7 +114,8 @@ namespace Tests
             {
                 using (MainForm form = new MainForm(new string[0]))
                 {
-                    ConnectedEc(form, port);
+                    form.Show();
+                    AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", port);
                     ECCv cv = RunCv(form);
                     Assert.True(((IStep)cv).getObservableList(cv.getObservableInfoList().Find(info => info.Tag == ObservableTag.I)).Count > 100);
                     form.Documents[0].FileName = path;
@@ -210,7 +216,7 @@ namespace Tests
                 }, messages);
                 Assert.Contains("refused", Assert.Single(messages));
                 Assert.True(qcm.IsConnected());
-                AddCv(form, "QCMStep");
+                AddAction(form, "QCMStep");
                 QCMStep step = (QCMStep)form.Documents[0].Root.Nodes[0].Nodes[0].action;
                 step.GateTime = 0;
                 step.Duration = new TimeObservable(0.3, TimeUnits.sec);
