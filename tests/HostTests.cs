@@ -230,6 +230,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEc301SetToVirtualRunsNormalPulsesVirtualDataFromTheRunMenu()
+        {
+            using (MainForm form = new MainForm(new string[0]))
+            {
+                form.Show();
+                Click(form, "ec301ToolStripMenuItem");
+                form.Documents[0].ECProject.InstrumentList[0].ComSettings.LinkTyp = LinkType.Virtual;
+                AddAction(form, "ECNormalPulse");
+                int plotted = 0;
+                form.Documents[0].ECProject.Runner.ProgressChanged += (s, e) => plotted++;
+                Run(form);
+                Assert.True(plotted > 100);
+                Assert.Equal("Done", form.Controls.OfType<StatusStrip>().Single().Items["statusLabel"].Text);
+            }
+        }
+
+        [Fact]
         public void TheTerminalShowsACommandAndItsReplyAlsoAfterARun()
         {
             WithEc301((form, ec) =>

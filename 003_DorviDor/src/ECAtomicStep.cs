@@ -339,7 +339,7 @@ namespace DorviDor
             if (ecInstrument == null) return;
 
             ComLink activeLink = ecInstrument.ActiveLink;
-            if (activeLink == null) return;
+            if (activeLink == null || !activeLink.IsConnected()) return;
 
             // drain whatever is still pending on the link
             int bufferSize = 10000;
