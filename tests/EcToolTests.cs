@@ -215,23 +215,17 @@ namespace Tests
             int port = Devices.Program.Start("ec301", 0);
             try
             {
-                using (ECHostApp.MainForm form = new ECHostApp.MainForm(new string[0]))
-                using (ECHostApp.FieldCalibrationDialog dialog = new ECHostApp.FieldCalibrationDialog())
+                using (MainForm form = new MainForm(new string[0]))
+                using (FieldCalibrationDialog dialog = new FieldCalibrationDialog())
                 {
-                    HostTests.Click(form, "ec301ToolStripMenuItem");
-                    ConnectTests.PointAt(form.Documents[0].ECProject.InstrumentList[0], port);
-                    HostTests.Click(form, "connectToolStripMenuItem");
+                    form.Show();
+                    HostTests.AddConnected<ECInstrument>(form, "ec301ToolStripMenuItem", port);
                     HostTests.Click(form, "disconnectToolStripMenuItem");
                     dialog.Show();
-                    ((ListView)dialog.Controls.Find("listInstruments", true)[0]).Items[0].Selected = true;
-                    Control close = dialog.Controls.Find("CloseButton", true)[0];
-                    ((Button)dialog.Controls.Find("updateBt", true)[0]).PerformClick();
-                    for (int i = 0; i < 100 && !close.Enabled; i++)
-                    {
-                        Application.DoEvents();
-                        System.Threading.Thread.Sleep(50);
-                    }
-                    Assert.Equal("Calibration Error ...", dialog.Controls.Find("labelStatus", true)[0].Text);
+                    ((ListView)Find(dialog, "listInstruments")).Items[0].Selected = true;
+                    ((Button)Find(dialog, "updateBt")).PerformClick();
+                    Assert.True(Within(5, () => Find(dialog, "CloseButton").Enabled));
+                    Assert.Equal("Calibration Error ...", Find(dialog, "labelStatus").Text);
                 }
             }
             finally
