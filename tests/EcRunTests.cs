@@ -69,8 +69,6 @@ namespace Tests
                 Thread.Start();
             }
 
-            public int Count { get { lock (Blobs) return Blobs.Count; } }
-
             public static List<LabDataBlob> Through(ECAction action, List<LabInstrument> list)
             {
                 Run run = new Run(action, list);
@@ -298,26 +296,6 @@ namespace Tests
                 OhmsLaw(blobs);
 
                 Assert.Empty(Run.Through(New(new ECCv()), list));
-            }
-
-            [Fact]
-            public void StopEndsTheRunAndTheInstrumentRunsAgain()
-            {
-                using (Cell cell = new Cell())
-                {
-                    ECCv cv = New(new ECCv());
-                    Run run = new Run(cv, cell.List);
-                    DateTime end = DateTime.Now.AddSeconds(10);
-                    while (run.Count < 200 && DateTime.Now < end)
-                        Thread.Sleep(20);
-                    run.Worker.CancelAsync();
-                    cell.Ec.StopJob();
-                    Assert.True(run.Thread.Join(5000));
-                    Assert.InRange(run.Count, 200, 2000);
-
-                    cv = New(new ECCv { E2 = MV(100), VRate = new VRateObservable(1000, VRateUnits.mVps) });
-                    Assert.InRange(Vals(Run.Through(cv, cell.List), ObservableTag.E, VoltageUnits.mV).Max(), 95, 101);
-                }
             }
 
             /// <summary>With logging on, the run's data file has a line per point, in the delimiter and precision asked.</summary>

@@ -107,7 +107,7 @@ namespace Tests
         }
 
         /// <summary>Pumps the UI thread until done or the seconds pass.</summary>
-        static bool Within(int seconds, Func<bool> done)
+        internal static bool Within(int seconds, Func<bool> done)
         {
             for (DateTime end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; System.Threading.Thread.Sleep(20))
             {

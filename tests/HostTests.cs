@@ -188,6 +188,36 @@ namespace Tests
             });
         }
 
+        /// <summary>Run > Stop ends the run; with Live Update on, the EC301's idle poll goes on, and the next run runs.</summary>
+        [Fact]
+        public void RunStopEndsTheRunWhileTheIdlePollGoesOn()
+        {
+            WithEc301((form, ec) =>
+            {
+                ec.UpdateTimeInterval = 1;
+                ec.LiveUpdate = true;
+                AddCv(form);
+                Click(form, "runActionToolStripMenuItem");
+                Assert.True(EcToolTests.Within(10, () => ec.ActiveLink.DebugManager.GetText().Contains("RAMPST")));
+                Click(form, "stopToolStripMenuItem");
+                Assert.True(EcToolTests.Within(5, () => !form.Documents[0].ECProject.IsRunning()));
+                Application.DoEvents();
+                Assert.Equal("Stopped", form.Controls.OfType<StatusStrip>().Single().Items["statusLabel"].Text);
+                // After the run's last command (RAMPRS) the idle poll asks for the temperature again.
+                Assert.True(EcToolTests.Within(5, () =>
+                {
+                    string text = ec.ActiveLink.DebugManager.GetText();
+                    return text.IndexOf("GETRTD", text.LastIndexOf("RAMPRS")) > 0;
+                }));
+
+                ECCv cv = (ECCv)form.Documents[0].Root.Nodes[0].Nodes[0].action;
+                cv.E2 = new VoltageObservable(100, VoltageUnits.mV);
+                cv.VRate = new VRateObservable(1000, VRateUnits.mVps);
+                Run(form);
+                Assert.InRange(((IStep)cv).getObservableList(cv.getObservableInfoList().Find(info => info.Tag == ObservableTag.E)).Max(o => o.getValue(VoltageUnits.mV)), 95, 101);
+            });
+        }
+
         [Fact]
         public void AnActionWithRepeat2RunsTwice()
         {

@@ -14,6 +14,7 @@ namespace BelraBex
         private CDebugManager _debugManager;
         private TextBox _text;
         private int _nBufferSize = 65536;
+        private int _redrawPending;
 
         public CTerminalWindow(LabInstrument instrument)
         {
@@ -57,8 +58,8 @@ namespace BelraBex
 
         private void DebugManager_Updated(object sender, EventArgs e)
         {
-            // raised on the communication thread
-            if (IsHandleCreated && !IsDisposed)
+            // raised on the communication thread; one redraw shows all updates that came while it was pending
+            if (IsHandleCreated && !IsDisposed && System.Threading.Interlocked.Exchange(ref _redrawPending, 1) == 0)
             {
                 BeginInvoke(new MethodInvoker(ShowText));
             }
@@ -66,6 +67,7 @@ namespace BelraBex
 
         private void ShowText()
         {
+            _redrawPending = 0;
             if (_debugManager == null || IsDisposed)
             {
                 return;

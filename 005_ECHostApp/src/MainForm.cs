@@ -614,13 +614,6 @@ namespace ECHostApp
         private void stopToolStripMenuItem_Click(object sender, EventArgs e)
         {
             runner.CancelAsync();
-            foreach (LabInstrument instrument in Doc.ECProject.InstrumentList)
-            {
-                if (instrument.IsConnected())
-                {
-                    instrument.StopJob();
-                }
-            }
         }
 
         #endregion
