@@ -24,6 +24,7 @@ namespace ECUtilLib
 
         private readonly StringBuilder _cache = new StringBuilder();
         private bool _bCaching;
+        private long _nAdded;
 
         public void StartCaching()
         {
@@ -47,8 +48,16 @@ namespace ECUtilLib
 
         public string GetText()
         {
+            long nAdded;
+            return GetText(out nAdded);
+        }
+
+        /// <summary>The cached text; nAdded counts every character ever added to the cache.</summary>
+        public string GetText(out long nAdded)
+        {
             lock (_cache)
             {
+                nAdded = _nAdded;
                 return _cache.ToString();
             }
         }
@@ -57,9 +66,10 @@ namespace ECUtilLib
         {
             lock (_cache)
             {
+                int length = _cache.Length;
                 StartLine();
                 _cache.Append("> ").Append(cmd.TrimEnd('\r', '\n')).Append(Environment.NewLine);
-                Trim();
+                Trim(length);
             }
             Notify();
         }
@@ -73,6 +83,7 @@ namespace ECUtilLib
         {
             lock (_cache)
             {
+                int length = _cache.Length;
                 if (_bCaching && BNone)
                 {
                     return;
@@ -100,7 +111,7 @@ namespace ECUtilLib
                     }
                     _cache.Append(text);
                 }
-                Trim();
+                Trim(length);
             }
             Notify();
         }
@@ -113,8 +124,9 @@ namespace ECUtilLib
             }
         }
 
-        private void Trim()
+        private void Trim(int length)
         {
+            _nAdded += _cache.Length - length;
             if (nBufferSize > 0 && _cache.Length > nBufferSize)
             {
                 _cache.Remove(0, _cache.Length - nBufferSize);

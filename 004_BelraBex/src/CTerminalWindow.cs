@@ -15,6 +15,8 @@ namespace BelraBex
         private TextBox _text;
         private int _nBufferSize = 65536;
         private int _redrawPending;
+        // characters of the debug manager's text shown so far; -1 shows its whole text again
+        private long _nShown = -1;
 
         public CTerminalWindow(LabInstrument instrument)
         {
@@ -38,6 +40,7 @@ namespace BelraBex
             set
             {
                 _nBufferSize = value;
+                _nShown = -1;
                 ShowText();
             }
         }
@@ -53,6 +56,7 @@ namespace BelraBex
             {
                 _debugManager.Updated += DebugManager_Updated;
             }
+            _nShown = -1;
             ShowText();
         }
 
@@ -72,13 +76,25 @@ namespace BelraBex
             {
                 return;
             }
-            string text = _debugManager.GetText();
+            long nAdded;
+            string text = _debugManager.GetText(out nAdded);
             if (_nBufferSize > 0 && text.Length > _nBufferSize)
             {
                 text = text.Substring(text.Length - _nBufferSize);
             }
-            _text.Text = text;
-            _text.SelectionStart = text.Length;
+            long nNew = _nShown < 0 ? long.MaxValue : nAdded - _nShown;
+            _nShown = nAdded;
+            // Mono's TextBox takes seconds to lay out a whole buffer of long lines, so only what is new
+            // is appended; the whole text is set again once the box holds twice what is kept.
+            if (nNew <= text.Length && _text.TextLength <= 2 * text.Length - nNew)
+            {
+                _text.AppendText(text.Substring(text.Length - (int)nNew));
+            }
+            else
+            {
+                _text.Text = text;
+            }
+            _text.SelectionStart = _text.TextLength;
             _text.ScrollToCaret();
         }
     }
