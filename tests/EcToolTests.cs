@@ -90,7 +90,7 @@ namespace Tests
             return sb.ToString();
         }
 
-        static Control Find(Form form, string name)
+        internal static Control Find(Form form, string name)
         {
             return form.Controls.Find(name, true)[0];
         }

@@ -283,10 +283,16 @@ namespace Tests
             {
                 Click(form, "terminalToolStripMenuItem");
                 Form terminal = Application.OpenForms.OfType<CTerminalWindow>().Single();
+                Application.DoEvents();
                 TextBox text = (TextBox)terminal.Controls[0];
                 Assert.Contains("> *IDN?", text.Text);
                 Assert.Contains("NORRELIX,EC301", text.Text);
+                ((ComboBox)EcToolTests.Find(terminal, "Binary data")).SelectedItem = BinaryFormatOutput.COMPACT;
                 RunCv(form);
+                Application.DoEvents();
+                string run = text.Text.Substring(text.Text.LastIndexOf("RAMPST"));
+                Assert.Matches(@"\[\d+ bytes\]", run);
+                Assert.DoesNotContain("<", run);
                 Click(form, "disconnectToolStripMenuItem");
                 Click(form, "connectToolStripMenuItem");
                 Application.DoEvents();

@@ -165,6 +165,7 @@ namespace ECHostApp
                     {
                         instrument.Disconnect();
                     }
+                    instrument.StopTerminal();
                 }
             }
         }
@@ -464,6 +465,10 @@ namespace ECHostApp
             if (node.action is LabInstrument && ((LabInstrument)node.action).IsConnected())
             {
                 ((LabInstrument)node.action).Disconnect();
+            }
+            if (node.action is LabInstrument)
+            {
+                ((LabInstrument)node.action).StopTerminal();
             }
             parent.Nodes.Remove(node);
             ((LabControl)parent.action).RemoveAction(node.action);
