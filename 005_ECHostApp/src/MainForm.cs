@@ -462,13 +462,14 @@ namespace ECHostApp
             STreeNode node = SelectedNode;
             TreeNode parentNode = treeView1.SelectedNode.Parent;
             STreeNode parent = (STreeNode)parentNode.Tag;
-            if (node.action is LabInstrument && ((LabInstrument)node.action).IsConnected())
+            LabInstrument instrument = node.action as LabInstrument;
+            if (instrument != null)
             {
-                ((LabInstrument)node.action).Disconnect();
-            }
-            if (node.action is LabInstrument)
-            {
-                ((LabInstrument)node.action).StopTerminal();
+                if (instrument.IsConnected())
+                {
+                    instrument.Disconnect();
+                }
+                instrument.StopTerminal();
             }
             parent.Nodes.Remove(node);
             ((LabControl)parent.action).RemoveAction(node.action);
