@@ -142,6 +142,8 @@ namespace BelraBex
             }
             long nNew = _nShown < 0 ? long.MaxValue : nAdded - _nShown;
             _nShown = nAdded;
+            // a selection left on text that changes breaks Mono's TextBox, so it goes first
+            _text.Select(_text.TextLength, 0);
             // Mono's TextBox takes seconds to lay out a whole buffer of long lines, so only what is new
             // is appended; the whole text is set again once the box holds twice what is kept.
             if (nNew <= text.Length && _text.TextLength <= 2 * text.Length - nNew)

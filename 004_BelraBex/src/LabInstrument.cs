@@ -538,12 +538,12 @@ namespace BelraBex
         /// </summary>
         public void ShutDownWorker()
         {
-            // Set wakes a loop blocked on the event so it can see the cancellation request.
-            MonitorEvent.Set();
             if (_worker != null)
             {
                 _worker.CancelAsync();
             }
+            // Set wakes a loop blocked on the event so it can see the cancellation request.
+            MonitorEvent.Set();
 
         }
 
