@@ -107,7 +107,7 @@ namespace Tests
         static void OhmsLaw(List<LabDataBlob> blobs, double sign = 1)
         {
             foreach (LabDataBlob b in blobs.Where(b => !double.IsNaN(Val(b, ObservableTag.E, VoltageUnits.mV))))
-                Assert.Equal(sign * Val(b, ObservableTag.E, VoltageUnits.mV) / 1000, Val(b, ObservableTag.I, CurrentUnits.mA), 4);
+                Assert.Equal(sign * Val(b, ObservableTag.E, VoltageUnits.mV) / 1000, Val(b, ObservableTag.I, CurrentUnits.mA), 0.5e-4);
         }
 
         public class Pulses
