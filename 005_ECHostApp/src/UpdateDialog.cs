@@ -501,7 +501,7 @@ namespace ECHostApp
           instrument.Disconnect();
 					AppManager.MainFrm.UpdateUIStates();
         if (instrument.NeedRTDCal && DialogResult.OK ==
-          MessageBox.Show("Attention!\nPlease reboot the instrument\nand then click OK to proceed", "Attention", MessageBoxButtons.OKCancel))
+          ShowOnUiThread("Attention!\nPlease reboot the instrument\nand then click OK to proceed", "Attention", MessageBoxButtons.OKCancel))
 					{
 						// Up to three calibration attempts. NeedRTDCal is cleared only after one
 						// succeeds, so the warning below appears after a cancel or three failures.
@@ -514,7 +514,7 @@ namespace ECHostApp
 							}
 							else
 							{
-								if (DialogResult.Cancel == MessageBox.Show("Failed to calibrate RTD, Retry or Cancel", "Warning", MessageBoxButtons.RetryCancel))
+								if (DialogResult.Cancel == ShowOnUiThread("Failed to calibrate RTD, Retry or Cancel", "Warning", MessageBoxButtons.RetryCancel))
 								{
 									break;
 								}
@@ -522,7 +522,7 @@ namespace ECHostApp
 						}
 						if (instrument.NeedRTDCal)
 						{
-							MessageBox.Show("The updating of the firmware is completed.\nWarning:Failed to calibrate RTD.\nTry to update firmware again to get the correct calibration", "Warning", MessageBoxButtons.OK);
+							ShowOnUiThread("The updating of the firmware is completed.\nWarning:Failed to calibrate RTD.\nTry to update firmware again to get the correct calibration", "Warning", MessageBoxButtons.OK);
 						}
 					}
 
@@ -533,6 +533,15 @@ namespace ECHostApp
         MessageBox.Show("Instrument didn't confirm successful burn");
         return;
       }
+    }
+
+    /// <summary>
+    /// Shows a message box from the burn thread on the UI thread and returns the answer: under Mono,
+    /// a second thread running a message box beside the UI thread can hang the UI thread.
+    /// </summary>
+    private DialogResult ShowOnUiThread(string text, string caption, MessageBoxButtons buttons)
+    {
+      return (DialogResult)Invoke(new Func<DialogResult>(() => MessageBox.Show(text, caption, buttons)));
     }
 
     /// <summary>
