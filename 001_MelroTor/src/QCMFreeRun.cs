@@ -206,7 +206,9 @@ namespace MelroTor
 
                 List<LabDataBlob> dataBlobs = new List<LabDataBlob>();
                 QCMDataPoint[] pts = null;
-                while (!m_boolStop)
+                // Exits only on index 1; WaitAny favours DataEvent, so queued points are drained
+                // before the stop is seen.
+                while (true)
                 {
                     LabDataBlob dataBlob;
                     // Blocks until data is queued or a stop is signalled.
@@ -248,6 +250,9 @@ namespace MelroTor
                         }
                         else
                         {
+                            // An empty signal is cleared too, or WaitAny would keep returning it
+                            // and never see the stop.
+                            DataEvent.Reset();
                             UnlockBuffer();
                         }
 
@@ -290,7 +295,7 @@ namespace MelroTor
 
 		 /// <summary>
 		 /// nElapsed and SamplingTime are both in microseconds. Returns false, with readings reset
-		 /// to -1, if any link I/O or parse fails; nothing is queued then.
+		 /// to -1, if any link I/O or parse fails; filled-in points built before that are still queued.
 		 /// </summary>
 		 private bool AcquireData(double nElapsed, int nGateTime, double SamplingTime, ComLink aLink)
 		 {
@@ -382,6 +387,13 @@ namespace MelroTor
                  }
                  this.Frequency = -1;
                  this.Resistance = -1;
+                 if (pointList != null)
+                 {
+                     LockBuffer();
+                     m_pointList.AddRange(pointList);
+                     DataEvent.Set();
+                     UnlockBuffer();
+                 }
                  return false;
              }
 
