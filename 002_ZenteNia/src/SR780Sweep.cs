@@ -318,7 +318,7 @@ namespace ZenteNia
 			this._timer.Start();
 
 			List<LabDataBlob> blobList = new List<LabDataBlob>();
-			while (this.m_boolStop == false)
+			while (true)
 			{
 				// WaitAny index 1 is StopEvent, which ends the loop. Index 0 is DataEvent, meaning
 				// points are queued.
@@ -418,22 +418,22 @@ namespace ZenteNia
 							buffer.Clear();
 							byte[] TER = new byte[2] { 0x0d, 0x0a };    // {CR,LF}
 							// With eFirst, each point is requested by index and read up to CR LF.
-							// An empty read waits 5 s and returns null, so the same index is
-							// retried on the next tick.
+							// An empty read waits 5 s and returns the points read so far, so the
+							// same index is retried on the next tick.
 							int count = aLink.ReadLine(ref buffer, 3000, TER);
 							if (count == 0)
 							{
 								Thread.Sleep(5000);
-								return null;
+								return pointList != null ? pointList.ToArray() : null;
 							}
 							// y value mean something like resistance
 							string[] words = buffer.ToString().Split(new char[] { ',' });
-							this.ZR = Convert.ToDouble(words[0]);
+							this.ZR = Convert.ToDouble(words[0], System.Globalization.CultureInfo.InvariantCulture);
 							// A reply with a single field is treated as real only, with ZI set to
 							// 0.
 							if (words.Length == 2)
 							{
-								this.ZI = Convert.ToDouble(words[1]);
+								this.ZI = Convert.ToDouble(words[1], System.Globalization.CultureInfo.InvariantCulture);
 							}
 							else
 							{
@@ -623,6 +623,7 @@ namespace ZenteNia
 			}
 			if (this.m_boolStop == true)
 			{
+				this.StopEvent.Set();
 				this.UnlockTimer();
 				return;
 			}
