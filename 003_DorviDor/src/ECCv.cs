@@ -851,7 +851,7 @@ namespace DorviDor
         ///     from that in the Exp level because it is common to all CV experiments.
         /// </summary>
         /// <param name="etype">The experiment mode.</param>
-        /// <param name="dTime">The independent variable, time, in ms.</param>
+        /// <param name="dTime">The independent variable, time, in us.</param>
         /// <returns>The calcuated value.</returns>
         public override StandardObservable CalculateVirtualForm(eFeedbackType etype, double dTime)
         {
@@ -862,7 +862,7 @@ namespace DorviDor
             LabUnits unit = LabUnits.None;
 
             // Get the input parameters and compute the total CV time.
-            dTime /= 1000.0; // ms->sec
+            dTime /= 1000.0; // us->ms
             double dCVTime = 0.0;
             if (etype == eFeedbackType.ePotentiostatMode)
             {
@@ -899,6 +899,11 @@ namespace DorviDor
                 dCVTime = Math.Abs((this._I2.getValue(CurrentUnits.mA) -
                     this._I1.getValue(CurrentUnits.mA)) /
                     this._irate.getValue(ARateUnits.mAps));
+            }
+
+            if (val == null)
+            {
+                return null;
             }
 
             // We use milliseconds for CV Total Time, because the
