@@ -265,7 +265,11 @@ namespace DorviDor
 		{
 			if (_mutex == null)
 			{
-				_mutex = new Mutex(false);
+				Mutex newMutex = new Mutex(false);
+				if (Interlocked.CompareExchange(ref _mutex, newMutex, null) != null)
+				{
+					newMutex.Close();
+				}
 			}
 			int nAppId = System.AppDomain.GetCurrentThreadId();
 			int nThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
