@@ -31,9 +31,8 @@ namespace DorviDor
                 // Ts is capped at T2, compared in microseconds so mixed units compare correctly.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    // Ts now refers to the same object as T2, not a copy, so later changes to one
-                    // may show in the other.
-                    _Ts = T2;
+                    // Ts takes a copy of T2, so the two stay separate instances.
+                    _Ts = T2.Clone() as TimeObservable;
                 }
                 else if (value.Value < 0)
                 {
@@ -568,7 +567,7 @@ namespace DorviDor
                 // setter.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = T2.Clone() as TimeObservable;
                 }
 
                 UpdateParameters();
@@ -1260,9 +1259,15 @@ namespace DorviDor
 
                     SendStartExptCommand(ecInstrument);
                     // Data collection blocks between start and stop, so stop is sent only after it
-                    // returns.
-                    CommonDataProcessing(ecInstrument, tElapsed, tTotal, worker, WaveType.ePulse);
-                    SendStopExptCommand(ecInstrument);
+                    // returns or throws.
+                    try
+                    {
+                        CommonDataProcessing(ecInstrument, tElapsed, tTotal, worker, WaveType.ePulse);
+                    }
+                    finally
+                    {
+                        SendStopExptCommand(ecInstrument);
+                    }
                 }
 
             }
