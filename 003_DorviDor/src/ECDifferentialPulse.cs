@@ -80,11 +80,11 @@ namespace DorviDor
             {
                 // Ts is clamped so it is never longer than T2 or T3.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
-                    _Ts = T2;
+                    _Ts = T2.Clone() as TimeObservable;
                 else
                     _Ts = value;
                 if (_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
-                    _Ts = T3;
+                    _Ts = T3.Clone() as TimeObservable;
 
                 // This goes through the Ts getter, which returns _Ts. A negative result is raised
                 // to zero.
@@ -109,7 +109,7 @@ namespace DorviDor
                 // Shrinking T2 pulls Ts down through the Ts setter, which clamps it again and
                 // recalculates.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
-                    Ts = T2;
+                    Ts = T2.Clone() as TimeObservable;
                 UpdateParameters();
             }
             get { return _T2; }
@@ -125,7 +125,7 @@ namespace DorviDor
             {
                 _T3 = value;
                 if (_Ts.getValue(TimeUnits.usec) > _T3.getValue(TimeUnits.usec))
-                    Ts = T3;
+                    Ts = T3.Clone() as TimeObservable;
                 UpdateParameters();
             }
             get { return _T3; }
@@ -704,7 +704,7 @@ namespace DorviDor
             uint ncount;
             // The step count minus one is sent as the repeat count, because the first pulse is
             // already defined by the data points. A single step is treated specially below.
-            if (_nsteps == 1)
+            if (_nsteps <= 1)
                 ncount = 0;
             else
                 ncount = _nsteps - 1;
