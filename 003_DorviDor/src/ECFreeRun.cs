@@ -210,6 +210,7 @@ namespace DorviDor
             }
             catch (Exception e) {
                 Utils.Message(e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
             return true;
         }
