@@ -506,9 +506,14 @@ namespace DorviDor
 
                 SendStartExptCommand(instrument);
 
-                CommonDataProcessing(instrument, elapsedTime, totalTime, worker, WaveType.eRamp);
-
-                SendStopExptCommand(instrument);
+                try
+                {
+                    CommonDataProcessing(instrument, elapsedTime, totalTime, worker, WaveType.eRamp);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
 			catch (System.Exception ex)
 			{
