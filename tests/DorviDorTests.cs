@@ -109,6 +109,13 @@ namespace Tests
             string[] tags = cv.getObservableInfoList().Select(i => i.Tag).OrderBy(t => t).ToArray();
             Assert.Contains(ObservableTag.CALC_E, tags);
             Assert.Equal(tags, loaded.getObservableInfoList().Select(i => i.Tag).OrderBy(t => t).ToArray());
+
+            // With a booster, the loop bandwidth chosen in its table is kept too.
+            cv.InstrumentSettings.BoosterIndex = (int)ECInstrumentSettings.boosterType.booster5A;
+            cv.InstrumentSettings.ControlLoopSettings.controlLoopBandwidth = 3;
+            loaded = Utils.DeepClone(cv);
+            Assert.Equal((int)ECInstrumentSettings.boosterType.booster5A, loaded.InstrumentSettings.BoosterIndex);
+            Assert.Equal(3, loaded.InstrumentSettings.ControlLoopSettings.controlLoopBandwidth);
         }
     }
 }

@@ -525,7 +525,10 @@ namespace DorviDor
             _controlLoopSettings.SetParent(this);
 
             // IR Settings...started serialing from version 3..but it wasnt that important earlier
-            _irCompensationSettings = (IRCompensationSettings)info.GetValue("irCompensationSettings", typeof(IRCompensationSettings));
+            if (_localSerializationVersion_ECInstrumentSettings >= 3)
+                _irCompensationSettings = (IRCompensationSettings)info.GetValue("irCompensationSettings", typeof(IRCompensationSettings));
+            else
+                _irCompensationSettings = new IRCompensationSettings(this);
 
             
 
@@ -559,7 +562,10 @@ namespace DorviDor
             // Rebuilds the range and control-loop converters from the restored booster index and
             // reapplies the booster limits. The constructor always leaves both converters on
             // Standard, so a saved booster setting only takes effect from here.
+            // The saved loop bandwidth is kept across the rebuild.
+            int savedBandwidth = _controlLoopSettings.controlLoopBandwidth;
             SetCurrentRangeAndLoopBandwithIndexForBooster(_boosterIndex);
+            _controlLoopSettings.controlLoopBandwidth = savedBandwidth;
             UpdateBoosterSettings();
         }
 
