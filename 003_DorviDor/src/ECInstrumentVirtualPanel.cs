@@ -108,8 +108,16 @@ namespace DorviDor
                 }
                 else if (i == 4)
                 {   // top left resize
-                    // Top-right and bottom-left drags pass the rectangle through unchanged.
+                    // Enforce aspect ratio when sizing height
                     rc.Left = rc.Right - (int)((widthRatio * Height) / heightRatio);
+                }
+                else if (i == 5)
+                {   // top right resize
+                    rc.Right = rc.Left + (int)((widthRatio * Height) / heightRatio);
+                }
+                else if (i == 7)
+                {   // bottom left resize
+                    rc.Bottom = rc.Top + (int)((heightRatio * Width) / widthRatio);
                 }
 
                 // Writing the rectangle back is what makes the system apply the corrected size.
