@@ -403,10 +403,15 @@ namespace DorviDor
                 SendStartExptCommand(instrument);
 
                 // Blocks while data is collected, so the stop command is sent only after
-                // processing ends. An exception skips the stop and returns false.
-                CommonDataProcessing(instrument, timeElapsed, stepTime, worker,WaveType.eFreeRun);
-				
-                SendStopExptCommand(instrument);
+                // processing ends. An exception still sends the stop and returns false.
+                try
+                {
+                    CommonDataProcessing(instrument, timeElapsed, stepTime, worker,WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
              
             }
             catch (Exception except)
