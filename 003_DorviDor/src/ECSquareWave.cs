@@ -379,7 +379,7 @@ namespace DorviDor
             {
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = T2.Clone() as TimeObservable;
                 }
                 else if (value.Value < 0)
                 {
@@ -440,7 +440,7 @@ namespace DorviDor
                 // Shrinking T2 below Ts pulls Ts down to match, keeping Ts no greater than T2.
                 if (_Ts.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    Ts = T2;
+                    Ts = T2.Clone() as TimeObservable;
                 }
                 UpdateParameters();
             }
@@ -741,8 +741,8 @@ namespace DorviDor
             sbuilder.Append(RemoteCommands.DELIMITER);
 
             // The pulse limit sent to the instrument is one less than the step count; a count of 0
-            // would wrap this uint to its maximum, and a result of 0 is raised to 1 below.
-            uint psteps = (uint)_nsteps - 1;
+            // gives 0 rather than wrapping, and a result of 0 is raised to 1 below.
+            uint psteps = _nsteps > 0 ? (uint)_nsteps - 1 : 0;
             int e1 = 0, e2 = 0, e3 = 0;
             if ((int)InstrumentSettings.ControlLoopSettings.feedbacktype == ((int)eFeedbackType.ePotentiostatMode))
             {
