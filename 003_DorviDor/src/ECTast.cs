@@ -376,11 +376,10 @@ namespace DorviDor
             set
             {
                 // Ts is capped at T2, so the sample time never exceeds the step interval. A larger
-                // value is replaced by the T2 object itself rather than a copy, so the two share
-                // one instance.
+                // value is replaced by a copy of T2, so the two stay separate instances.
                 if (value.getValue(TimeUnits.usec) > _T2.getValue(TimeUnits.usec))
                 {
-                    _Ts = T2;
+                    _Ts = _T2.Clone() as TimeObservable;
                 }
                 else if (value.Value < 0)
                 {
