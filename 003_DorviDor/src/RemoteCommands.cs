@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace DorviDor
 {
@@ -38,10 +39,10 @@ namespace DorviDor
         public static string CIDLAY(int value1, int value2) { return string.Format("CIDLAY {0} {1} {2}", value1, value2, TERMINATOR); }
         public static string CICORR(int value) { return string.Format("CICORR {0} {1}", value, TERMINATOR); }
         /// <summary>
-        /// Float and double arguments are formatted with the current culture, so the decimal
-        /// separator follows the machine's locale.
+        /// The value is formatted with the invariant culture, so the decimal separator is always
+        /// a period.
         /// </summary>
-        public static string CIPERD(float value) { return string.Format("CIPERD {0} {1}", value, TERMINATOR); }
+        public static string CIPERD(float value) { return string.Format(CultureInfo.InvariantCulture, "CIPERD {0} {1}", value, TERMINATOR); }
         public static string CIOPEN(int value) { return string.Format("CIOPEN {0} {1}", value, TERMINATOR); }
         public static string DCNTRL(int value) { return string.Format("DCNTRL {0} {1}", value, TERMINATOR); }
         public static string DIAGMD(int value) { return string.Format("DIAGMD {0} {1}", value, TERMINATOR); }
@@ -68,10 +69,10 @@ namespace DorviDor
             return string.Format("PHOLDT {0} {1} {2}", step, time, TERMINATOR); 
         }
         /// <summary>
-        /// The format has only one placeholder, so the terminator argument is ignored and the
-        /// result ends with no CR LF.
+        /// The format puts a space between the value and the terminator, like the other formatted
+        /// commands.
         /// </summary>
-        public static string PLIMIT(uint steps) { return string.Format("PLIMIT {0}", steps, TERMINATOR); }
+        public static string PLIMIT(uint steps) { return string.Format("PLIMIT {0} {1}", steps, TERMINATOR); }
         public static string PSTEPS(int value) { return string.Format("PSTEPS {0} {1}", value, TERMINATOR); }
         public static string ROTATE(int value) { return string.Format("ROTATE {0} {1}", value, TERMINATOR); }
         public static string SMPPAR(double dsr, int avg) { return string.Format("$SMPRT {0} {1} {2}", dsr, avg, TERMINATOR); }
