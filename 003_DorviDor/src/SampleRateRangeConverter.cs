@@ -10,7 +10,7 @@ namespace DorviDor
         /// Shortest interval last; entries are matched by index, not by the text.
         /// </summary>
         string[] _tables = { "1024 µsec", "512 µsec", "256 µsec", "128 µsec", "64 µsec", "32 µsec", "16 µsec", "8 µsec", "4 µsec" };
-        private SampleRateRangeConverter() : base()
+        public SampleRateRangeConverter() : base()
 		{	
 			AddValues( _tables );
 		}
