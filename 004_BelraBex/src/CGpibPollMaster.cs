@@ -79,14 +79,22 @@ namespace BelraBex
             AsyncOperation ao = (AsyncOperation)ar.AsyncState;
             // finish the asynchonous operation
 
-            worker.EndInvoke(ar);
+            Exception error = null;
+            try
+            {
+                worker.EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
 
             lock (_sync)
             {
                 _pollTaskIsRunning = false;
             }
 
-            AsyncCompletedEventArgs evt = new AsyncCompletedEventArgs(null, false, null);
+            AsyncCompletedEventArgs evt = new AsyncCompletedEventArgs(error, false, null);
 
             // Marshals the event through the AsyncOperation so subscribers run on the thread that
             // called Start.
