@@ -392,8 +392,7 @@ public bool Analyze(out double value)
 
 		/// <summary>
 		/// Collects digits, '.', an exponent and the exponent's sign, then steps back onto the last
-		/// digit read. The text is parsed as a float in invariant culture, so "1.5e3" gives 1500
-		/// but the value carries only single precision.
+		/// digit read. The text is parsed as a double in invariant culture, so "1.5e3" gives 1500.
 		/// </summary>
 		bool GetNumber(out double Number)
 		{
@@ -479,9 +478,9 @@ public bool Analyze(out double value)
 			GetPrevCh();
 
 			try{
-				// float.Parse also rejects multiple dots, such as "1.2.3", with an exception whose
+				// double.Parse also rejects multiple dots, such as "1.2.3", with an exception whose
 				// message becomes the error.
-				Number=float.Parse(S,System.Globalization.CultureInfo.InvariantCulture);
+				Number=double.Parse(S,System.Globalization.CultureInfo.InvariantCulture);
 				return true;
 			}
 			catch(Exception ex)
