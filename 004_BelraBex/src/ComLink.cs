@@ -328,10 +328,8 @@ namespace BelraBex
 
             if (checkBytes == msg[5])
             {
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-                // ASCII encoding turns any character above 127 into '?', so length bytes of 128 or
-                // more do not survive this decode.
-                length = BitConverter.ToInt32(encoding.GetBytes(msg), 1);
+                // Each character is taken as one raw byte, the same way the checksum reads it.
+                length = BitConverter.ToInt32(Utils.GetBytes(msg), 1);
                 // Adds 8 to the payload length, the same amount CreateFrame adds to the data
                 // block, so the result covers the whole following block.
                 length += 8;
