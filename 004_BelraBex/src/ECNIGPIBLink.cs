@@ -326,7 +326,7 @@ namespace BelraBex
 			{
 				this.LockWrite();
 				int defaultBufferSize = _device.DefaultBufferSize;
-				if( MessageAvailable == _device.SerialPoll())
+				if( (_device.SerialPoll() & MessageAvailable) == MessageAvailable)
 				{
 					buffer = _device.ReadByteArray(n);
 				}
@@ -436,7 +436,7 @@ namespace BelraBex
 				LockBuffer();
 				byte[] data = m_queue.ToArray();
 				n = Utils.SearchBytePattern(DataToWaitFor,data);
-				if(n > 0)
+				if(n >= 0)
 				{
 					bFound=true;
 				}
