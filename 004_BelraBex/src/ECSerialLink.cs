@@ -173,6 +173,8 @@ namespace BelraBex
 
 		public void Dispose()
 		{
+			if(!this._disposed)
+				Close();
 			this._disposed = true;
 		}
 
