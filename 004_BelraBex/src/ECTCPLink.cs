@@ -808,6 +808,7 @@ namespace BelraBex
             int len = nLocation + nLen;
 
 
+            res = Utils.GetString(m_queue.ToArray(), 0, nLocation);
             for (int nCounter = 0; nCounter < len; nCounter++)
             {
                 m_queue.Dequeue();
@@ -892,7 +893,7 @@ namespace BelraBex
         public bool SendMessage(string Message)
         {
             //	Send the message without suppressing the carriage return...
-            return DoSend(Message + "\n\r");
+            return DoSend(Message + "\r\n");
         }
         public bool WaitAndSend(string WaitFor, string Message)
         {
