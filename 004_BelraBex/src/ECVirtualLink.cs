@@ -102,27 +102,27 @@ namespace BelraBex
 
         private void CommandLock()
         {
-            this.rwCommandLock.AcquireReaderLock(-1);
+            this.rwCommandLock.AcquireWriterLock(-1);
         }
 
         private void CommandUnlock()
         {
-            this.rwCommandLock.ReleaseReaderLock();
+            this.rwCommandLock.ReleaseWriterLock();
         }
 
 
         /// <summary>
-        /// Both buffer locks are taken as readers, so they do not exclude each other; several
-        /// threads can change the queues at once.
+        /// Both buffer locks are taken as writers, so only one thread changes the queues at a
+        /// time.
         /// </summary>
         private void Lock()
         {
-            this.rwLock.AcquireReaderLock(-1);
+            this.rwLock.AcquireWriterLock(-1);
         }
 
         private void Unlock()
         {
-            this.rwLock.ReleaseReaderLock();
+            this.rwLock.ReleaseWriterLock();
         }
 
         private void GenerateData()
@@ -181,7 +181,8 @@ namespace BelraBex
             // if the worker is still sleeping or in a delayed reply at that point.
             bool fbReturn = waitKillHandle.WaitOne(6000, false);
             m_bConnected = false;
-            m_CommandBuffer.Clear();
+            if (m_CommandBuffer != null)
+                m_CommandBuffer.Clear();
             if (DebugManager != null)
             {
                 DebugManager.FireEvent();
@@ -198,10 +199,12 @@ namespace BelraBex
             // Each ';'-separated part becomes its own command. Only exact matches such as
             // "*IDN?\r\n" get an answer, so callers must include the terminators.
             string[] cmdArr = cmd.Split(';');
+            CommandLock();
             for (int i = 0; i < cmdArr.Length; i++)
             {
                 m_CommandBuffer.Enqueue(cmdArr[i]);
             }
+            CommandUnlock();
             if (DebugManager != null)
             {
                 DebugManager.AddCommand(cmd);
@@ -276,9 +279,10 @@ namespace BelraBex
             Lock();
             List<byte> nextString = null;
 
-            // This return leaves the reader lock held.
+            // This return releases the lock first.
             if (this.m_dataBuffer == null)
             {
+                Unlock();
                 return 0;
             }
             if (m_dataBuffer.Count > 0)
@@ -330,7 +334,8 @@ namespace BelraBex
 
         private void StopCommander()
         {
-            _commander.CancelAsync();
+            if (_commander != null)
+                _commander.CancelAsync();
             commandHandle.Set();
         }
 
@@ -362,6 +367,10 @@ namespace BelraBex
             if (GetCommandBufferSize() == 0)
             {
                 commandHandle.Reset();
+                if (GetCommandBufferSize() > 0 || _commander.CancellationPending)
+                {
+                    return true;
+                }
             }
             else
             {
