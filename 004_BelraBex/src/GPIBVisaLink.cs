@@ -209,9 +209,9 @@ namespace BelraBex
 				byte[] receivedBytes = m_queue.ToArray();
 				nPos = ECUtilLib.Utils.SearchBytePattern(DataToWaitFor, receivedBytes);
 
-				// A match at index 0 is not counted, so a pattern at the very front of the queue
-				// keeps the loop waiting.
-				if (nPos > 0)
+				// A match at index 0 counts too, so a pattern at the very front of the queue is
+				// consumed.
+				if (nPos >= 0)
 				{
 					// The buffer lock is still held when this breaks out, so the reading and
 					// dequeuing below run under it.
