@@ -94,7 +94,7 @@ namespace BelraBex
             && i.ObservableInfoType != ObservableInfoType.UserDefined)
           {
             // The parser is created only when a usable observable exists. With no such observable
-            // this returns null, and callers that dereference it will fail.
+            // this returns null.
             if (_parser == null)
             {
               _parser = new CParser();
@@ -258,9 +258,9 @@ namespace BelraBex
         {
           // The cast assumes every entry tagged UserDefined is a UserDefinedObservableInfo.
           UserDefinedObservableInfo info = (UserDefinedObservableInfo)i;
-          // All user-defined observables share the single cached parser. Each one sets Line on it
-          // in turn, so the last equation assigned stays loaded.
-          info.Parser = GetParser();
+          // All user-defined observables share the single cached parser when one exists. Each one
+          // sets Line on it in turn, so the last equation assigned stays loaded.
+          info.Parser = GetParser() ?? new CParser();
           info.Parser.Line = info.StrEquation;
           info.ParentAction = this;
         }
