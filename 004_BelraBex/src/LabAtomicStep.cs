@@ -26,8 +26,8 @@ namespace BelraBex
 
 		#region privates
 		/// <summary>
-		/// Only reader locks are ever taken on this lock, so callers never block one another.
-		/// Readers can be taken again on the same thread, which lets RegisterObservable call
+		/// Only writer locks are ever taken on this lock, so callers exclude one another.
+		/// Writers can be taken again on the same thread, which lets RegisterObservable call
 		/// CreateObservableStorage while already holding it.
 		/// </summary>
 		private ReaderWriterLock poolLock = new ReaderWriterLock();
@@ -111,12 +111,12 @@ namespace BelraBex
 		private void LockPool()
 		{
 			// Timeout -1 waits with no limit.
-			poolLock.AcquireReaderLock(-1);
+			poolLock.AcquireWriterLock(-1);
 		}
 
 		private void UnlockPool()
 		{
-			poolLock.ReleaseReaderLock();
+			poolLock.ReleaseWriterLock();
 		}
 
 		/// <summary>
