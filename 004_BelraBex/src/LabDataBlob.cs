@@ -64,9 +64,8 @@ namespace BelraBex
     {
       if (b1[0] is TimeObservable && b2[0] is TimeObservable)
       {
-        // The difference is cast to int. Gaps below 1 truncate to 0 and count as equal, for
-        // example 10.7 - 10.2 gives 0.
-        return (int)(((TimeObservable)b1[0]).Value - ((TimeObservable)b2[0]).Value);
+        // The timestamps are compared directly, so small and large gaps both order correctly.
+        return ((TimeObservable)b1[0]).Value.CompareTo(((TimeObservable)b2[0]).Value);
       }
       else
       {
