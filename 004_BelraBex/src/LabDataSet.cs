@@ -352,11 +352,11 @@ namespace BelraBex
 
         public override List<LabObservable> MakeObservableList()
         {
-            // The snapshot and data.Count are read separately without the lock; a point added in
-            // between can make the index run past the array.
+            // The loop walks the snapshot only; a point added after it is taken waits for the
+            // next call.
             ValueTimeStampInfo[] array = data.ToArray();
             List<LabObservable> obList = new List<LabObservable>();
-            for (int i = 0; i < data.Count; ++i)
+            for (int i = 0; i < array.Length; ++i)
             {
                 double dv = array[i].value;
                 LabObservable ob = MakeObservable(_tag, _units, _obType, dv);
