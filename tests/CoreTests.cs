@@ -52,6 +52,7 @@ namespace Tests
             Assert.Equal(1500.0, v.getValue(VoltageUnits.mV), 9);
             TimeObservable t = new TimeObservable(2, TimeUnits.hr);
             Assert.Equal(120.0, t.getValue(TimeUnits.min), 9);
+            Assert.Equal(100.0, new AreaObservable(1, AreaUnits.sqcm).getValue(AreaUnits.sqmm), 9);
             TimeObservable copy = (TimeObservable)t.Clone();
             Assert.Equal(7200.0, copy.getValue(TimeUnits.sec), 9);
             Assert.Equal(ObservableType.Time, copy.Type);

@@ -448,7 +448,7 @@ namespace BelraBex
         private static unitInfo[] table = {
                    new unitInfo(0,"sqm",1.0,sqm),
                    new unitInfo(1,"sqcm",0.0001,sqcm),
-                   new unitInfo(2,"sqmm",0.00000001,sqmm)
+                   new unitInfo(2,"sqmm",0.000001,sqmm)
                 };
         public override double convert(LabUnits _units, double value)
         {
@@ -1100,20 +1100,19 @@ namespace BelraBex
             }
 
             dictionary = new Dictionary<string, UserDefinedUnits>();
-            int start = 0;
-            // If Default is missing it is added first and the loop starts at 1, so the first saved
-            // pair is not restored.
-            if (!this.nameList.Contains(DefaultName))
+            List<string> savedNames = this.nameList;
+            // If Default is missing it is added first, then every saved pair is restored.
+            if (!savedNames.Contains(DefaultName))
             {
                 this.Add(DefaultName, 1.0);
-                start = 1;
             }
-            for (int i = start; i < this.nameList.Count; i++)
+            for (int i = 0; i < savedNames.Count; i++)
             {
                 // Throws on a name already present, including one equal to Default after the
                 // insert above.
-                dictionary.Add(this.nameList[i], this.unitList[i]);
+                dictionary.Add(savedNames[i], this.unitList[i]);
             }
+            this.nameList = this.dictionary.Keys.ToList<string>();
 
         }
         #endregion
