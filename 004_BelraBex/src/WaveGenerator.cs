@@ -153,7 +153,12 @@ namespace BelraBex
 
             // adding noise
             if (_bNoiseGenerator)
-                val = (NoiseAmplitude * _randomGenerator.GetNormal() + 1) * val;
+            {
+                if (_noiseTypeAmplitude == eNoiseTypeAmplitude.eAbsolute)
+                    val += NoiseAmplitude * _randomGenerator.GetNormal();
+                else
+                    val = (NoiseAmplitude * _randomGenerator.GetNormal() + 1) * val;
+            }
 
             return val;
         }
@@ -188,7 +193,12 @@ namespace BelraBex
 
             // adding noise
             if (_bNoiseGenerator)
-                val = (NoiseAmplitude * _randomGenerator.GetNormal() + 1) * val;
+            {
+                if (_noiseTypeAmplitude == eNoiseTypeAmplitude.eAbsolute)
+                    val += NoiseAmplitude * _randomGenerator.GetNormal();
+                else
+                    val = (NoiseAmplitude * _randomGenerator.GetNormal() + 1) * val;
+            }
             return val;
         }
     }
