@@ -60,6 +60,12 @@ namespace ECHostApp
             return Dock == DockStyle.Left || Dock == DockStyle.Right || Dock == DockStyle.Top || Dock == DockStyle.Bottom;
         }
 
+        private int ScreenPos(MouseEventArgs e)
+        {
+            var p = PointToScreen(e.Location);
+            return (Dock == DockStyle.Left || Dock == DockStyle.Right) ? p.X : p.Y;
+        }
+
         /// <summary>
         /// The inner edge is the one opposite the docked side. With _pad 4 and width 200 on a left
         /// dock, e.X 197 counts as on the edge because |197 - 200| = 3 &lt;= 4.
@@ -119,7 +125,11 @@ namespace ECHostApp
                 // The new size is measured from the position and size captured at mouse-down, not
                 // from the last move. For example, an old width of 200 grabbed at x 200 and moved
                 // to x 230 gives a width of 230.
-                int diff = cur - _oldPos;
+                int diff = ScreenPos(e) - _oldPos;
+                if (Dock == DockStyle.Right || Dock == DockStyle.Bottom)
+                {
+                    diff = -diff;
+                }
                 switch(Dock)
                 {
                     case DockStyle.Left:
@@ -133,9 +143,9 @@ namespace ECHostApp
                             }
                             else
                             {
-                                // On a right dock the right edge stays fixed, so moving Left
-                                // changes the width from the inner side.
-                                Left = Right - newWidth;
+                                // On a right dock the right edge stays fixed, so the width
+                                // changes from the inner side.
+                                Width = newWidth;
                             }
                         }
                         break;
@@ -149,7 +159,7 @@ namespace ECHostApp
                             }
                             else
                             {
-                                Top = Bottom - newHeight;
+                                Height = newHeight;
                             }
                         }
                         break;
@@ -182,7 +192,7 @@ namespace ECHostApp
             if (IsOnEdge(e, out cur, out border))
             {
                 _resizing = true;
-                _oldPos = cur;
+                _oldPos = ScreenPos(e);
                 switch (Dock)
                 {
                     case DockStyle.Left:
