@@ -16,7 +16,7 @@ namespace BelneTec
 
         [DllImport("kernel32", EntryPoint="GetVersionEx")]
         private static extern bool GetVersionEx([In, Out] OSVERSIONINFO osvi);
-        [DllImport("kernel32.dll", EntryPoint="QueryDosDevice")]
+        [DllImport("kernel32.dll", EntryPoint="QueryDosDevice", SetLastError=true)]
         private static extern int QueryDosDevice(string lpDeviceName, IntPtr lpTargetPath, int ucchMax);
         [DllImport("ProxyLib.dll", ExactSpelling=true)]
         private static extern int RGAUpdatePosition(int nHandle, int nX, int nY, int nWidth, int nHeight);
@@ -64,7 +64,7 @@ namespace BelneTec
                         }
                         else
                         {
-                            Marshal.ThrowExceptionForHR(Marshal.GetLastWin32Error());
+                            Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
                         }
                     }
                     finally
