@@ -1035,8 +1035,14 @@ namespace DorviDor
                 // The order is fixed: the ramp is set up and started, data is collected until
                 // done, and then the ramp is reset.
                 this.SendStartExptCommand(ecInst);
-                this.CommonDataProcessing(ecInst, elapsed, acqTime, worker, WaveType.eRamp);
-                this.SendStopExptCommand(ecInst);
+                try
+                {
+                    this.CommonDataProcessing(ecInst, elapsed, acqTime, worker, WaveType.eRamp);
+                }
+                finally
+                {
+                    this.SendStopExptCommand(ecInst);
+                }
             }
             catch (Exception ex)
             {

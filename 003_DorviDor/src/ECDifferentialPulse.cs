@@ -940,8 +940,14 @@ namespace DorviDor
                     instrument.BurstMode = false;
 
                 SendStartExptCommand(instrument);                
-                CommonDataProcessing(instrument, TestTime, totalTime, worker, WaveType.ePulse);
-                SendStopExptCommand(instrument);
+                try
+                {
+                    CommonDataProcessing(instrument, TestTime, totalTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception e)
             {

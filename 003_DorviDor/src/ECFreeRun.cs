@@ -203,10 +203,13 @@ namespace DorviDor
                 }
                 ecInstrument.BurstMode = BurstMode;
                 // Start, processing and stop run in this order. If processing throws, the stop
-                // command is not reached.
+                // command is still sent.
                 SendStartExptCommand(ecInstrument);
-                CommonDataProcessing(ecInstrument, tWaveElapsedTime, totTime, worker, WaveType.eFreeRun);
-                SendStopExptCommand(ecInstrument);
+                try {
+                    CommonDataProcessing(ecInstrument, tWaveElapsedTime, totTime, worker, WaveType.eFreeRun);
+                } finally {
+                    SendStopExptCommand(ecInstrument);
+                }
             }
             catch (Exception e) {
                 Utils.Message(e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -272,8 +272,14 @@ namespace DorviDor
                 // GETBINARYDATA, and STOPBINARYDATA ends the streaming that CommonDataProcessing
                 // consumes.
                 SendStartExptCommand(instrument);
-                CommonDataProcessing(instrument, expElapsedTime, totStepTime, worker, WaveType.eFreeRun);
-                SendStopExptCommand(instrument);
+                try
+                {
+                    CommonDataProcessing(instrument, expElapsedTime, totStepTime, worker, WaveType.eFreeRun);
+                }
+                finally
+                {
+                    SendStopExptCommand(instrument);
+                }
             }
             catch (Exception err)
             {

@@ -851,9 +851,11 @@ namespace DorviDor
 
                 SendStartExptCommand(ecInstrument);
 
-                CommonDataProcessing(ecInstrument, elapsedTime, duration, worker, WaveType.ePulse);
-
-                SendStopExptCommand(ecInstrument);
+                try {
+                    CommonDataProcessing(ecInstrument, elapsedTime, duration, worker, WaveType.ePulse);
+                } finally {
+                    SendStopExptCommand(ecInstrument);
+                }
             } catch (Exception e) {
                 Utils.Message(e.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;

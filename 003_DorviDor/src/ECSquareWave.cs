@@ -949,9 +949,14 @@ namespace DorviDor
                     }
                     SendStartExptCommand(enabledInstrument);
 
-                    CommonDataProcessing(enabledInstrument, elapsedTime, totalStepTime, worker, WaveType.ePulse);
-
-                    SendStopExptCommand(enabledInstrument);
+                    try
+                    {
+                        CommonDataProcessing(enabledInstrument, elapsedTime, totalStepTime, worker, WaveType.ePulse);
+                    }
+                    finally
+                    {
+                        SendStopExptCommand(enabledInstrument);
+                    }
                 }
 
             }

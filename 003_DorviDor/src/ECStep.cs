@@ -542,11 +542,16 @@ namespace DorviDor
 
                 SendStartExptCommand(instrument);
 
-                this.CommonDataProcessing(instrument, st, totalTime, worker, WaveType.ePulse);
-
-                // The stop command is sent only if data processing returns normally. An exception
-                // goes to the catch instead and reports false.
-                SendStopExptCommand(instrument);
+                try
+                {
+                    this.CommonDataProcessing(instrument, st, totalTime, worker, WaveType.ePulse);
+                }
+                finally
+                {
+                    // The stop command is sent even if data processing throws; the exception then
+                    // goes to the catch and reports false.
+                    SendStopExptCommand(instrument);
+                }
 
             }
             catch (Exception ex)

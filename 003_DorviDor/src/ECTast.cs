@@ -884,11 +884,15 @@ namespace DorviDor
                 SendStartExptCommand(instrument);
 
                 // Do all the common data processing of reading and writing data, etc.
-                CommonDataProcessing(instrument, elapsedTime, totalTime, worker, WaveType.ePulse);                  // WaveType is what is posted to the UI to match against background thread's datablob id 
-
-                // Stop is sent after data processing finishes. If processing throws, the catch
-                // skips this stop.
-                SendStopExptCommand(instrument);
+                try
+                {
+                    CommonDataProcessing(instrument, elapsedTime, totalTime, worker, WaveType.ePulse);                  // WaveType is what is posted to the UI to match against background thread's datablob id 
+                }
+                finally
+                {
+                    // Stop is sent after data processing finishes, or throws.
+                    SendStopExptCommand(instrument);
+                }
 
             }
             catch (Exception e)
