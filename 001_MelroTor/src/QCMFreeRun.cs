@@ -351,11 +351,11 @@ namespace MelroTor
                         aLink.Write("R", true);
 
                         aLink.ReadLine(ref sbStatus, 2000);
-                        this.Frequency = Convert.ToDouble(sbStatus.ToString());
+                        this.Frequency = Convert.ToDouble(sbStatus.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                         sbStatus.Clear();
 
                         aLink.ReadLine(ref sbStatus, 2000);
-                        this.Resistance = Convert.ToDouble(sbStatus.ToString());
+                        this.Resistance = Convert.ToDouble(sbStatus.ToString(), System.Globalization.CultureInfo.InvariantCulture);
 
                     }
                     UnlockReadData();

@@ -459,13 +459,13 @@ namespace MelroTor
                 //frequency, gate time 
                  base.ActiveLink.Write("F\r", true);
                  base.ActiveLink.ReadLine(ref aBuilder, 2000);
-                    Frequency = Convert.ToDouble(aBuilder.ToString());
+                    Frequency = Convert.ToDouble(aBuilder.ToString(), System.Globalization.CultureInfo.InvariantCulture);
 
                     aBuilder.Clear();
 
                     base.ActiveLink.Write("R\r", true);
                     base.ActiveLink.ReadLine(ref aBuilder, 2000);
-                    Resistance = Convert.ToDouble(aBuilder.ToString());
+                    Resistance = Convert.ToDouble(aBuilder.ToString(), System.Globalization.CultureInfo.InvariantCulture);
 
             }
             catch (Exception e1)

@@ -289,7 +289,7 @@ namespace ZenteNia
             // 0, 10 gives 20, 0.1 gives -20. Zero gives negative infinity and a negative value
             // gives NaN, and either is sent as text without a check.
             float fVal = (float)(20 * Math.Log10(val));
-            RunCommand("I" + nChannel.ToString() + "RG " + fVal.ToString() + "\n");
+            RunCommand("I" + nChannel.ToString() + "RG " + fVal.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n");
         }
 
         public void SetUserConstant(int val)
@@ -301,7 +301,7 @@ namespace ZenteNia
             {
                 fValue *= 10;
             }
-            RunCommand("USRC 1," + fValue.ToString() + ",0\n");
+            RunCommand("USRC 1," + fValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",0\n");
         }
 
         public void SetChannelFilter(int nChannel, ONOFF val)
@@ -658,13 +658,13 @@ namespace ZenteNia
                 //Frequency = reading("F")
                 ActiveLink.Write("F\r");
                 ActiveLink.ReadLine(ref sbOutput, 2000);
-                Frequency = Convert.ToDouble(sbOutput.ToString());
+                Frequency = Convert.ToDouble(sbOutput.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 sbOutput.Clear();
 
                 //Resistance = reading("R")
                 ActiveLink.Write("R\r");
                 ActiveLink.ReadLine(ref sbOutput, 2000);
-                Resistance = Convert.ToDouble(sbOutput.ToString());
+                Resistance = Convert.ToDouble(sbOutput.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 return;
             }
             catch (Exception)

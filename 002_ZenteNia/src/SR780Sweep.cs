@@ -479,8 +479,8 @@ namespace ZenteNia
 							{
 								int inew = n + n;
 
-								this.ZR = Convert.ToDouble(words[inew]);
-								this.ZI = Convert.ToDouble(words[inew + 1]);
+								this.ZR = Convert.ToDouble(words[inew], System.Globalization.CultureInfo.InvariantCulture);
+								this.ZI = Convert.ToDouble(words[inew + 1], System.Globalization.CultureInfo.InvariantCulture);
 								SR780DataPoint point = new SR780DataPoint();
 								point.Frequency = this.freqTable[this.currentFrequencyIndex];
 								point.ZR = this.ZR;

@@ -952,7 +952,7 @@ namespace DorviDor
 			{
 				bReturn = QueryCommand(query, ref response, 3000);
 				if (bReturn)
-					value = float.Parse(response);
+					value = float.Parse(response, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			catch (System.Exception)
 			{
@@ -3210,7 +3210,7 @@ namespace DorviDor
 				+ " " + RemoteCommands.TERMINATOR, ref strOut, 3000);
 			try 
 			{
-				dVal = (double)Convert.ToDouble(strOut);
+				dVal = (double)Convert.ToDouble(strOut, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			catch (Exception)
 			{

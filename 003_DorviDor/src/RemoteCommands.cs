@@ -61,12 +61,12 @@ namespace DorviDor
         /// </summary>
         public static string NULCMD(string str) { return "NULCMD " + str + TERMINATOR; }
         public static string PDATAP(ushort index, int value) { return string.Format("PDATAP {0} {1} {2}", index, value, TERMINATOR); }
-        public static string PFBACK(double value) { return string.Format("PFBACK {0} {1}", value, TERMINATOR); }
+        public static string PFBACK(double value) { return string.Format(CultureInfo.InvariantCulture, "PFBACK {0} {1}", value, TERMINATOR); }
         public static string PHOLDT(int step, double time) {
             // A zero hold time gives an empty string, so callers can append the result without
             // sending a command.
             if (time == 0) return string.Empty;
-            return string.Format("PHOLDT {0} {1} {2}", step, time, TERMINATOR); 
+            return string.Format(CultureInfo.InvariantCulture, "PHOLDT {0} {1} {2}", step, time, TERMINATOR); 
         }
         /// <summary>
         /// The format puts a space between the value and the terminator, like the other formatted
@@ -75,7 +75,7 @@ namespace DorviDor
         public static string PLIMIT(uint steps) { return string.Format("PLIMIT {0} {1}", steps, TERMINATOR); }
         public static string PSTEPS(int value) { return string.Format("PSTEPS {0} {1}", value, TERMINATOR); }
         public static string ROTATE(int value) { return string.Format("ROTATE {0} {1}", value, TERMINATOR); }
-        public static string SMPPAR(double dsr, int avg) { return string.Format("$SMPRT {0} {1} {2}", dsr, avg, TERMINATOR); }
+        public static string SMPPAR(double dsr, int avg) { return string.Format(CultureInfo.InvariantCulture, "$SMPRT {0} {1} {2}", dsr, avg, TERMINATOR); }
         public static string VERBMD(int value) { return string.Format("VERBMD {0} {1}", value, TERMINATOR); }
         public static string BSTRTY(int value) { return string.Format("BSTRTY {0} {1}", value, TERMINATOR); }
         public static string BSTREN(int value) { return string.Format("BSTREN {0} {1}", value, TERMINATOR); }

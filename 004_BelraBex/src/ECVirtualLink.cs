@@ -477,13 +477,13 @@ namespace BelraBex
         private void SendF()
         {
             double realVal = genFreq.getValue(0, FrequencyUnits.Hz);
-            AddStringToBuffer(realVal.ToString());
+            AddStringToBuffer(realVal.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void SendR()
         {
             double realVal = genRes.getValue(0, ResistanceUnits.Ohm);
-            AddStringToBuffer(realVal.ToString());
+            AddStringToBuffer(realVal.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void SendGO()
