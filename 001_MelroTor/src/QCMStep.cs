@@ -242,7 +242,6 @@ namespace MelroTor
                     if (anInfo.Tag == ObservableTag.T)
                     {
                         elapsed_time = observable;
-                        //ADD EXTRA STEP 1
                         //---Store those observables as the same purpose would be store in
                         //--LabAction._data  and the measurement tab for plotting
                         if (anInfo.ObservableInfoType == ObservableInfoType.Observable)
@@ -258,7 +257,6 @@ namespace MelroTor
                     else
                     {
                         blob.AddObservable(observable);
-                        //ADD EXTRA STEP 1
                         //---Store those observables as the same purpose would be store in
                         //--LabAction._data  and the measurement tab for plotting
                         if (anInfo.ObservableInfoType == ObservableInfoType.Observable)

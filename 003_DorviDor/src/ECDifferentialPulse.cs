@@ -788,15 +788,15 @@ namespace DorviDor
 
 
             //Step 0 time - settle
-            sb.Append(RemoteCommands.PHOLDT(0, (uint)(_settle.getValue(TimeUnits.usec) / 4))); // IQ9389
+            sb.Append(RemoteCommands.PHOLDT(0, (uint)(_settle.getValue(TimeUnits.usec) / 4)));
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Step 1 time - T2
-            sb.Append(RemoteCommands.PHOLDT(1, (uint)(_T2.getValue(TimeUnits.usec) / 4))); // IQ9389
+            sb.Append(RemoteCommands.PHOLDT(1, (uint)(_T2.getValue(TimeUnits.usec) / 4)));
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Step 2 time - T3
-            sb.Append(RemoteCommands.PHOLDT(2, (uint)(_T3.getValue(TimeUnits.usec) / 4))); // IQ9389
+            sb.Append(RemoteCommands.PHOLDT(2, (uint)(_T3.getValue(TimeUnits.usec) / 4)));
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Shift ADC samples to step one always
@@ -936,7 +936,7 @@ namespace DorviDor
                 instrument.BurstMode = this.BurstMode;
                 // Burst mode is passed to the instrument only when _bClippedTime is set, and is
                 // turned off otherwise.
-                if (!this._bClippedTime) //(IQ9063)				
+                if (!this._bClippedTime)
                     instrument.BurstMode = false;
 
                 SendStartExptCommand(instrument);                
