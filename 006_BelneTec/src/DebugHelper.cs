@@ -14,11 +14,11 @@ namespace BelneTec
         /// </summary>
         public static string GetDetails(Exception e)
         {
-            string str = "Error:" + e.Message + "\n";
-            string str2 = str + "\nHelpLink --- " + e.HelpLink + "\n";
-            string str3 = str2 + "\nSource --- " + e.Source + "\n";
-            string str4 = str3 + "\nStackTrace --- " + e.StackTrace + "\n";
-            return (str4 + "\nTargetSite --- " + e.TargetSite.ToString() + "\n");
+            return "Error:" + e.Message + "\n"
+                + "\nHelpLink --- " + e.HelpLink + "\n"
+                + "\nSource --- " + e.Source + "\n"
+                + "\nStackTrace --- " + e.StackTrace + "\n"
+                + "\nTargetSite --- " + e.TargetSite.ToString() + "\n";
         }
     }
 }

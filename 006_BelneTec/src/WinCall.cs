@@ -36,29 +36,29 @@ namespace BelneTec
         {
             int ucchMax = 0;
             int length = 100;
-            int num3 = 0xffff;
-            IntPtr zero = IntPtr.Zero;
+            int maxLength = 0xffff;
+            IntPtr buffer = IntPtr.Zero;
             string[] strArray = null;
             while (ucchMax == 0)
             {
                 // Length is in bytes while QueryDosDevice takes a character count, which matches
                 // only because the ANSI text is read back as one byte per character.
-                zero = Marshal.AllocHGlobal(length);
-                if (zero != IntPtr.Zero)
+                buffer = Marshal.AllocHGlobal(length);
+                if (buffer != IntPtr.Zero)
                 {
                     try
                     {
-                        ucchMax = QueryDosDevice(null, zero, length);
+                        ucchMax = QueryDosDevice(null, buffer, length);
                         if (ucchMax != 0)
                         {
                             // The list is NUL-separated and ends in two NULs, so the split leaves
                             // empty entries at the end.
-                            strArray = Marshal.PtrToStringAnsi(zero, ucchMax).Split(new char[1]);
+                            strArray = Marshal.PtrToStringAnsi(buffer, ucchMax).Split(new char[1]);
                             return strArray;
                         }
                         // Sizes run 100, 1000, 10000, 100000; once the size reaches 0xffff or
                         // more, the next failure throws.
-                        if (length < num3)
+                        if (length < maxLength)
                         {
                             length *= 10;
                         }
@@ -71,7 +71,7 @@ namespace BelneTec
                     {
                         // Runs after the return as well, so the buffer is freed on success, retry
                         // and throw.
-                        Marshal.FreeHGlobal(zero);
+                        Marshal.FreeHGlobal(buffer);
                     }
                     continue;
                 }
