@@ -567,10 +567,10 @@ namespace BelraBex
         }
         private void dataGenerator_DoWork(object sender, DoWorkEventArgs e)
         {
-            float curVal = 0;
             float volVal = 0;
-            float fMaxCurrent = 1f;
-            float fMaxVoltage = 2f;
+            float curVal = 0;
+            float fMaxVoltage = 1f;
+            float fMaxCurrent = 2f;
 
             int iCur = 0;
             int iVol = 0;
@@ -582,10 +582,10 @@ namespace BelraBex
                     break;
                 }
 
-                // The names are swapped: volVal follows iCur over 0 to 100 and curVal follows iVol
-                // over 0 to 200. Example: at step 50, volVal = 1.0 and curVal = 0.25.
-                volVal = fMaxVoltage * (iCur / 100.0f);
-                curVal = fMaxCurrent * (iVol / 200.0f);
+                // curVal follows iCur over 0 to 100 and volVal follows iVol over 0 to 200.
+                // Example: at step 50, curVal = 1.0 and volVal = 0.25.
+                curVal = fMaxCurrent * (iCur / 100.0f);
+                volVal = fMaxVoltage * (iVol / 200.0f);
                 iCur++;
                 iVol++;
                 if (iCur > 100)
@@ -596,9 +596,7 @@ namespace BelraBex
                 {
                     iVol = 0;
                 }
-                // CreateFrame's parameters are (current, voltage), so volVal lands in the current
-                // slot.
-                CreateFrame(volVal, curVal);
+                CreateFrame(curVal, volVal);
             }
         }
 
@@ -670,19 +668,19 @@ namespace BelraBex
 
             List<byte> dataBytes = new List<byte>();
             int length = dataSize + 8;
-            byte[] vBytes = new byte[length];
-            byte[] cBytes = BitConverter.GetBytes(current);
-            byte[] vvBytes = BitConverter.GetBytes(voltage);
+            byte[] frameBytes = new byte[length];
+            byte[] currentBytes = BitConverter.GetBytes(current);
+            byte[] voltageBytes = BitConverter.GetBytes(voltage);
 
             for (int i = 0; i < 4; ++i)
             {
-                vBytes[curPos + i] = cBytes[i];
-                vBytes[volPos + i] = vvBytes[i];
+                frameBytes[curPos + i] = currentBytes[i];
+                frameBytes[volPos + i] = voltageBytes[i];
             }
 
             for (int i = 0; i < length; ++i)
             {
-                dataBytes.Add(vBytes[i]);
+                dataBytes.Add(frameBytes[i]);
             }
 
             Lock();
