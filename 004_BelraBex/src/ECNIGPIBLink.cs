@@ -390,7 +390,7 @@ namespace BelraBex
 		public override int ReadLine(ref System.Text.StringBuilder buff,int nMilliseconds)
 		{
 			string res="";
-			byte[] data={13};
+			byte[] data={CR};
 			TimeoutValue orgTimeout = this.timeout;
 			int retVal =this.WaitForBytes( data ,ref res);
 			if( retVal!=0)

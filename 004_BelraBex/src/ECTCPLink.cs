@@ -535,7 +535,7 @@ namespace BelraBex
         public override int ReadLine(ref StringBuilder buff, int nMilliseconds)
         {
             string str = "";
-            byte[] waitbytes = { 0x0d, 0x0a };
+            byte[] waitbytes = { CR, LF };
             int timeout1 = timeout;
 
             // WaitForBytes reads the timeout property, so it is swapped for nMilliseconds for this

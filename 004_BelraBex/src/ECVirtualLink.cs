@@ -137,7 +137,7 @@ namespace BelraBex
 
 
             string dataString = @"NORRELIX,EC100,0";
-            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            byte[] eoi = new byte[] { (byte)'1', CR, LF};
             List<byte> dataBytes = new List<byte>();
             for (int i = 0; i < dataString.Length; i++)
             {
@@ -255,15 +255,15 @@ namespace BelraBex
             for (int i = 0; i < byteRead.Count; i++)
             {
                 byte x = byteRead[i];
-                if (x == 0xA/*LF*/ && bCR)
+                if (x == LF && bCR)
                     break;
 
-                if (x == 0xD/*CR*/)
+                if (x == CR)
                     bCR = true;
                 else
                     bCR = false;
 
-                if (x != 0x0D)
+                if (x != CR)
                     buf.Append((char)x);
             }
             return buf.Length;
@@ -494,7 +494,7 @@ namespace BelraBex
         private void AddStringToBuffer(string str)
         {
             List<byte> retVal = new List<byte>();
-            byte[] endChar = new byte[2] { 0x0D/*CR*/, 0x0A/*LF*/ };
+            byte[] endChar = new byte[2] { CR, LF };
             for (int i = 0; i < str.Length; i++)
             {
                 retVal.Add((byte)str[i]);
@@ -514,7 +514,7 @@ namespace BelraBex
         private void SendECID()
         {
             string dataString = @"NORRELIX,EC100,0";
-            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            byte[] eoi = new byte[] { (byte)'1', CR, LF};
             List<byte> dataBytes = new List<byte>();
             for (int i = 0; i < dataString.Length; i++)
             {
@@ -533,7 +533,7 @@ namespace BelraBex
         private void SendQCMID()
         {
             string dataString = @"QCM200";
-            byte[] eoi = new byte[] { (byte)'1', 0x0D/*CR*/, 0x0A/*LF*/};
+            byte[] eoi = new byte[] { (byte)'1', CR, LF};
             List<byte> dataBytes = new List<byte>();
             for (int i = 0; i < dataString.Length; i++)
             {
@@ -643,9 +643,9 @@ namespace BelraBex
             int volPos = 12;
 
             byte[] header = new byte[6];
-            header[0] = 0x1F;
+            header[0] = FRAMEMARKER;
 
-            byte textSum = 0x13/*19*/;
+            byte textSum = SEED;
 
             byte[] bytes = BitConverter.GetBytes(dataSize);
 
@@ -663,8 +663,8 @@ namespace BelraBex
 
             List<byte> headerBytes = new List<byte>();
             headerBytes.AddRange(header);
-            headerBytes.Add(0x0D/*CR*/);
-            headerBytes.Add(0x0A/*LF*/);
+            headerBytes.Add(CR);
+            headerBytes.Add(LF);
 
             List<byte> dataBytes = new List<byte>();
             int length = dataSize + 8;
