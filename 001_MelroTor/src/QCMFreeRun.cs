@@ -54,28 +54,28 @@ namespace MelroTor
         {
             rwLock.ReleaseWriterLock();
         }
-        protected System.Threading.ReaderWriterLock rwLock1 = new System.Threading.ReaderWriterLock();
+        protected System.Threading.ReaderWriterLock readDataLock = new System.Threading.ReaderWriterLock();
          /// <summary>
          /// Guards Frequency and Resistance so filled-in points never copy a half-updated pair
          /// while a new reading is being written.
          /// </summary>
          protected void LockReadData()
         {
-       rwLock1.AcquireWriterLock(-1);
+       readDataLock.AcquireWriterLock(-1);
      }
         protected void UnlockReadData()
         {
-            rwLock1.ReleaseWriterLock();
+            readDataLock.ReleaseWriterLock();
         }
 
-        protected System.Threading.ReaderWriterLock rwLock2 = new System.Threading.ReaderWriterLock();
+        protected System.Threading.ReaderWriterLock acquireLock = new System.Threading.ReaderWriterLock();
         protected void LockAcquire()
         {
-            rwLock2.AcquireWriterLock(-1);
+            acquireLock.AcquireWriterLock(-1);
         }
         protected void UnlockAcquire()
         {
-            rwLock2.ReleaseWriterLock();
+            acquireLock.ReleaseWriterLock();
         }
 
 
@@ -381,7 +381,7 @@ namespace MelroTor
              {
                  // The read lock may or may not be held when an exception lands here, so it is
                  // released only when held.
-                 if (rwLock1.IsWriterLockHeld)
+                 if (readDataLock.IsWriterLockHeld)
                  {
                      UnlockReadData();
                  }
@@ -473,45 +473,45 @@ namespace MelroTor
          
             TimeObservable _totalTime = GetTotalStepTime();
             TimeObservable _elapsed = (TimeObservable)_elapsedTime.Clone();
-            StepGenerator genTime = new StepGenerator();
-            StepGenerator genOut = new StepGenerator();
+            StepGenerator genFrequency = new StepGenerator();
+            StepGenerator genResistance = new StepGenerator();
 
 
 
-            genTime.X0 = 5000;
-            genTime.B = 0;
+            genFrequency.X0 = 5000;
+            genFrequency.B = 0;
 
-            genTime.Duration = this.Duration;
+            genFrequency.Duration = this.Duration;
 
 
-            genOut.X0 = 2000;
-            genOut.B = 0;
+            genResistance.X0 = 2000;
+            genResistance.B = 0;
 
-            genOut.Duration = this.Duration;
+            genResistance.Duration = this.Duration;
 
             // The gate time in ms is used as the sampling step, so the simulated cadence matches a
             // real gate.
-            genTime.SamplingRate = (double)(_gateTimeActualValue);
-            genOut.SamplingRate = (double)(_gateTimeActualValue);
+            genFrequency.SamplingRate = (double)(_gateTimeActualValue);
+            genResistance.SamplingRate = (double)(_gateTimeActualValue);
 
             TimeObservable _sr = new TimeObservable((double)_gateTimeActualValue, TimeUnits.msec);
 
             
             _elapsedTime.Value = 0;
-            genTime.NoiseAmplitude = .001;
-            genOut.NoiseAmplitude = .001;
+            genFrequency.NoiseAmplitude = .001;
+            genResistance.NoiseAmplitude = .001;
             do
             {
                 if (worker.CancellationPending)
                 {
                     break;
                 }
-                double nValue = genTime.getValue(_elapsedTime.Value, _elapsedTime.Unit);
-                double nValue1 = genOut.getValue(_elapsedTime.Value, _elapsedTime.Unit);
+                double frequency = genFrequency.getValue(_elapsedTime.Value, _elapsedTime.Unit);
+                double resistance = genResistance.getValue(_elapsedTime.Value, _elapsedTime.Unit);
 
 
-                FrequencyObservable outputF = new FrequencyObservable(ObservableTag.F, nValue, FrequencyUnits.Hz);
-                ResistanceObservable outputR = new ResistanceObservable(ObservableTag.R, nValue1, ResistanceUnits.Ohm);
+                FrequencyObservable outputF = new FrequencyObservable(ObservableTag.F, frequency, FrequencyUnits.Hz);
+                ResistanceObservable outputR = new ResistanceObservable(ObservableTag.R, resistance, ResistanceUnits.Ohm);
 
 
                 // A zero total time reports 100% rather than dividing by zero. The value is capped

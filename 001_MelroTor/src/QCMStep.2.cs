@@ -118,15 +118,15 @@ namespace MelroTor
             TimeObservable _totalTime = GetTotalStepTime();
             TimeObservable _elapsed = (TimeObservable)_elapsedTime.Clone();
 
-            StepGenerator genOut = new StepGenerator();
+            StepGenerator genResistance = new StepGenerator();
 
 
-            genOut.X0 = 2000;
-            genOut.B = 0;
+            genResistance.X0 = 2000;
+            genResistance.B = 0;
 
-            genOut.Duration = this.Duration;
+            genResistance.Duration = this.Duration;
 
-            genOut.SamplingRate = (double)GateTime;
+            genResistance.SamplingRate = (double)GateTime;
             FrequencyObservable _frequency;
             ResistanceObservable _resistance;
 
@@ -141,14 +141,14 @@ namespace MelroTor
                 {
                     break;
                 }
-                    double nValue1 = genOut.getValue(_elapsedTime.Value, _elapsedTime.Unit);
+                    double resistance = genResistance.getValue(_elapsedTime.Value, _elapsedTime.Unit);
 
 
                      // Synthetic frequency. The cosine term divides by elapsed ms, taken as at least
                      // 1 ms so that elapsed 0 gives a finite value.
                      _frequency = new FrequencyObservable(ObservableTag.F, 5000 * Math.Exp(0 - _elapsedTime.getValue(TimeUnits.usec) / (1e13)) * Math.Cos(2 * 3.1415 * 10 / Math.Max(1.0, _elapsedTime.getValue(TimeUnits.msec))), 20000);
                      // Negative generator output is clamped to 0 before scaling by 0.1.
-                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(nValue1, 0), 0.1 * Math.Max(nValue1, 0));
+                     _resistance = new ResistanceObservable(ObservableTag.R, 0.1 * Math.Max(resistance, 0), 0.1 * Math.Max(resistance, 0));
 
 
 
