@@ -75,7 +75,7 @@ namespace ZenteNia
 		private int currentFrequencyIndex;
 		private int latestMeasuredIndex=-1;
 		private int nTotalNumber;
-		private Stopwatch _stapWatch = new Stopwatch();
+		private Stopwatch _stopWatch = new Stopwatch();
 		private bool bSweepFirst ;
 		private bool m_boolStop = false;
 		private List<double> freqTable = new List<double>();
@@ -98,9 +98,9 @@ namespace ZenteNia
 		/// frequency index. All are writer locks with infinite waits.
 		/// </summary>
 		protected ReaderWriterLock rwLock = new ReaderWriterLock();
-		protected ReaderWriterLock rwLock1 = new ReaderWriterLock();
-		protected ReaderWriterLock rwLock2 = new ReaderWriterLock();
-		protected ReaderWriterLock rwLock3 = new ReaderWriterLock();
+		protected ReaderWriterLock timerLock = new ReaderWriterLock();
+		protected ReaderWriterLock acquireLock = new ReaderWriterLock();
+		protected ReaderWriterLock indexLock = new ReaderWriterLock();
 
 		protected void LockBuffer()
 		{
@@ -114,34 +114,34 @@ namespace ZenteNia
 
 		protected void LockTimer()
 		{
-			rwLock1.AcquireWriterLock(-1);
+			timerLock.AcquireWriterLock(-1);
 		}
 
 		protected void UnlockTimer()
 		{
-			rwLock1.ReleaseWriterLock();
+			timerLock.ReleaseWriterLock();
 		}
 
 		protected void LockAcquire()
 		{
-			rwLock2.AcquireWriterLock(-1);
+			acquireLock.AcquireWriterLock(-1);
 		}
 
 		protected void UnlockAcquire()
 		{
-			rwLock2.ReleaseWriterLock();
+			acquireLock.ReleaseWriterLock();
 		}
 
 
 
 		protected void LockIndex()
 		{
-			rwLock3.AcquireWriterLock(-1);
+			indexLock.AcquireWriterLock(-1);
 		}
 
 		protected void UnlockIndex()
 		{
-			rwLock3.ReleaseWriterLock();
+			indexLock.ReleaseWriterLock();
 		}
 
 		#region SR780 stuff
@@ -384,14 +384,14 @@ namespace ZenteNia
 			}
 
 			List<SR780DataPoint> pointList = null;
-			long freqStop = (long)this.Duration.getValue(TimeUnits.usec);
+			long durationUsec = (long)this.Duration.getValue(TimeUnits.usec);
 			bool boolExit = false;
 			try
 			{
 				if (this.currentFrequencyIndex >= this.nTotalNumber || m_boolStop == true)
 				{
 					boolExit = true;
-					nElapsed = freqStop;
+					nElapsed = durationUsec;
 					return null;
 				}
 				// SSFR? is re-queried only when there are no unread finished points left.
@@ -523,21 +523,21 @@ namespace ZenteNia
 		private double GetTotalMeasurementTime()
 		{
 			LockIndex();
-			double v1 = this.SweptSineSettleTime.getValue(TimeUnits.msec);
-			double v2 = 0.0;
+			double settleMs = this.SweptSineSettleTime.getValue(TimeUnits.msec);
+			double settleCyclesMs = 0.0;
 			if (this.freqTable[currentFrequencyIndex] != 0)
-				v2 = this.SweptSineSettleCycles / this.freqTable[currentFrequencyIndex] * 1000.0;
-			if (v1 < v2)
-				v1 = v2;
+				settleCyclesMs = this.SweptSineSettleCycles / this.freqTable[currentFrequencyIndex] * 1000.0;
+			if (settleMs < settleCyclesMs)
+				settleMs = settleCyclesMs;
 
-			double v3 = this.SweptSineIntegrationTime.getValue(TimeUnits.msec);
-			double v4 = 0.0;
+			double integrationMs = this.SweptSineIntegrationTime.getValue(TimeUnits.msec);
+			double integrationCyclesMs = 0.0;
 			if (this.freqTable[currentFrequencyIndex] != 0)
-				v4 = this.SweptSineIntegrationCycles / this.freqTable[currentFrequencyIndex] * 1000.0;
-			if (v3 < v4)
-				v3 = v4;
+				integrationCyclesMs = this.SweptSineIntegrationCycles / this.freqTable[currentFrequencyIndex] * 1000.0;
+			if (integrationMs < integrationCyclesMs)
+				integrationMs = integrationCyclesMs;
 
-			double retval = v1 + v3;
+			double retval = settleMs + integrationMs;
 			UnlockIndex();
 
 			return retval;
@@ -557,7 +557,7 @@ namespace ZenteNia
 			if (bSweepFirst == true)
 			{
 				nTime = GetTotalMeasurementTime();
-				this._stapWatch.Restart();
+				this._stopWatch.Restart();
 			}
 			while (bRetry == true)
 			{
@@ -585,7 +585,7 @@ namespace ZenteNia
 						else if (bSweepFirst == true && this.latestMeasuredIndex != 0)
 						{
 							bRetry = true;
-							if (this._stapWatch.Elapsed.TotalMilliseconds > (int)nTime)
+							if (this._stopWatch.Elapsed.TotalMilliseconds > (int)nTime)
 							{
 								bRetry = false;
 								bSweepFirst = false;
@@ -637,8 +637,8 @@ namespace ZenteNia
 
 
 			TimeSpan span = new TimeSpan();
-			DateTime startTime = DateTime.Now;
-			span = (startTime - this._startTime);
+			DateTime now = DateTime.Now;
+			span = (now - this._startTime);
 			// convert to Microsecond
 			int nElapsed = (int)span.TotalMilliseconds * 1000;
 			SR780DataPoint[] pointList = this.AcquireData(eStrategy.eFirst, nElapsed, this.SamplingRate.getValue(TimeUnits.usec), instrument.ActiveLink, _worker);
