@@ -917,7 +917,7 @@ namespace DorviDor
                 List<LabDataBlob> blobList = new List<LabDataBlob>();
                 bool bHeader = false;
 
-                long nAccumulatedTime = 0;
+                long highestFreqMeasured = 0;
 
                 for (int i = 0; i < freqTable.Count; i++)
                 {
@@ -929,9 +929,9 @@ namespace DorviDor
                     // A point is measured only when its micro-hertz frequency is above the highest
                     // one measured so far. Points that round to the same or a lower nFreq are
                     // skipped, so a descending sweep records only its first point.
-                    if (nAccumulatedTime < nFreq)
+                    if (highestFreqMeasured < nFreq)
                     {
-                        nAccumulatedTime = nFreq;
+                        highestFreqMeasured = nFreq;
                         if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out freqTime, out zr, out zi, out z, out phase))
                         {
                             _bRunSuccesfully = false;
@@ -1125,14 +1125,14 @@ namespace DorviDor
             int nRecevied = 0;
             int nReceviedall = 0;
 
-            int timeout1 = 100;
+            int measureReadSize = 100;
             int nlimit = 10000;
             int timeout = mSec;
             if (bMeasure)
             {
                 // In measure mode the reads are smaller (100 bytes) with a 50 ms timeout. The
                 // elapsed time is taken but not used.
-                nlimit = timeout1;
+                nlimit = measureReadSize;
                 timeout = 50;
             }
             byte[] buffer = new byte[nlimit];
@@ -1346,11 +1346,11 @@ namespace DorviDor
             // The settle span is _nSettleCycles periods of nFreq (in µHz), in µs. With the
             // default 16 cycles at 10 Hz that is 16e12 / 1e7 = 1.6 s; the floor below raises a
             // shorter span to the 320 ms settle frequency time.
-            long nSamplingTime = (long)(_nSettleCycles * 1000000000000L / nFreq);
+            long nSettleTime = (long)(_nSettleCycles * 1000000000000L / nFreq);
 
-            if (nSamplingTime < _settleFrequencyTime.getValue(TimeUnits.usec))
+            if (nSettleTime < _settleFrequencyTime.getValue(TimeUnits.usec))
             {
-                nSamplingTime = (long)_settleFrequencyTime.getValue(TimeUnits.usec);
+                nSettleTime = (long)_settleFrequencyTime.getValue(TimeUnits.usec);
             }
            
             for (int m = 0; (m < _averageNumber && !bEnough); m++)
@@ -1366,7 +1366,7 @@ namespace DorviDor
 
                 bSamplingChanged = false;
 
-                int tooMuchDataFlag = 0;
+                int emptyFrameCount = 0;
                 TimeObservable offset = new TimeObservable(0.0,TimeUnits.usec);
                 TimeObservable total = new TimeObservable(nScanTime, TimeUnits.usec);
                 offset.Clone();
@@ -1383,9 +1383,9 @@ namespace DorviDor
                 ECDataPoint[] ptr =null;
                 // The first window covers the settle span, and its data is discarded. Once that
                 // span ends, total is reset to nScanTime and only samples after that are kept.
-                total.Value = (double)nSamplingTime;
+                total.Value = (double)nSettleTime;
                 total.Unit = TimeUnits.usec;
-                bool nMoreData = false;
+                bool bScanComplete = false;
                 while (true)
                 {
                     if (worker.CancellationPending)
@@ -1422,9 +1422,9 @@ namespace DorviDor
                     {
                         if (!skipped)
                         {
-                            tooMuchDataFlag++;
+                            emptyFrameCount++;
                             long ratio = (long)(BinningRate.getValue(TimeUnits.usec) + 0.5) / (long)(_samplingRate.getValue(TimeUnits.usec));
-                            if (tooMuchDataFlag >= 10)
+                            if (emptyFrameCount >= 10)
                             {
                                 bEnough = true;
                                 break;
@@ -1459,12 +1459,12 @@ namespace DorviDor
                             }
                             else
                             {
-                                nMoreData = true;
+                                bScanComplete = true;
                                 break;
                             }
                         }
                     }
-                    if (instrument.ExperimentDone||nMoreData)
+                    if (instrument.ExperimentDone||bScanComplete)
                     {
                         break;
                     }
