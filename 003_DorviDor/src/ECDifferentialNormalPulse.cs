@@ -225,8 +225,8 @@ namespace DorviDor
                 }
                 // The galvanostat check uses the same sign rule as UpdateParameters. When it
                 // fails, the experiment would get a zero duration.
-                int nsteps = (int)Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
-                if (nsteps != (int)Math.Sign(_I3.getValue(CurrentUnits.mA)))
+                int direction = Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
+                if (direction != Math.Sign(_I3.getValue(CurrentUnits.mA)))
                 {
                     str = "mutually exclusive parameters: I2,I3,I4";
                     return false;
@@ -239,8 +239,8 @@ namespace DorviDor
                     str = paramName + " is not in the current range";
                     return false;
                 }
-                int nsteps = (int)Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
-                if (nsteps != (int)Math.Sign(_I3.getValue(CurrentUnits.mA)))
+                int direction = Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
+                if (direction != Math.Sign(_I3.getValue(CurrentUnits.mA)))
                 {
                     str = "mutually exclusive parameters: I2,I3,I4";
                     return false;
@@ -253,8 +253,8 @@ namespace DorviDor
                     str = paramName + " is not in the current range";
                     return false;
                 }
-                int nsteps = (int)Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
-                if (nsteps != (int)Math.Sign(_I3.getValue(CurrentUnits.mA)))
+                int direction = Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
+                if (direction != Math.Sign(_I3.getValue(CurrentUnits.mA)))
                 {
                     str = "mutually exclusive parameters: I2,I3,I4";
                     return false;
@@ -262,8 +262,8 @@ namespace DorviDor
             }
             else if (paramName == "E2" || paramName == "E3" || paramName == "E4")
             {
-                int nsteps = (int)Math.Sign(_E4.getValue(VoltageUnits.mV) - E2.getValue(VoltageUnits.mV));
-                if (nsteps != (int)Math.Sign(_E3.getValue(VoltageUnits.mV)))
+                int direction = Math.Sign(_E4.getValue(VoltageUnits.mV) - E2.getValue(VoltageUnits.mV));
+                if (direction != Math.Sign(_E3.getValue(VoltageUnits.mV)))
                 {
                     str = "mutually exclusive parameters: E2,E3,E4";
                     return false;
@@ -863,8 +863,8 @@ namespace DorviDor
                 // The step direction, the sign of E4 - E2, must match the sign of the increment
                 // E3. Otherwise the division below would give a negative or endless count, so the
                 // duration is zeroed and the step count is left unchanged.
-                int nsteps = (int)Math.Sign(_E4.getValue(VoltageUnits.mV) - E2.getValue(VoltageUnits.mV));
-                if (nsteps != (int)Math.Sign(_E3.getValue(VoltageUnits.mV)))
+                int direction = Math.Sign(_E4.getValue(VoltageUnits.mV) - E2.getValue(VoltageUnits.mV));
+                if (direction != Math.Sign(_E3.getValue(VoltageUnits.mV)))
                 {
                     // A zero duration marks the settings as unusable without throwing. The earlier
                     // step count and E4 stay as they were.
@@ -891,8 +891,8 @@ namespace DorviDor
             {
                 // This is the galvanostat version of the same sign rule and snapping, using I2, I3
                 // and I4 in mA.
-                int nsteps = (int)Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
-                if (nsteps != (int)Math.Sign(_I3.getValue(CurrentUnits.mA)))
+                int direction = Math.Sign(_I4.getValue(CurrentUnits.mA) - I2.getValue(CurrentUnits.mA));
+                if (direction != Math.Sign(_I3.getValue(CurrentUnits.mA)))
                 {
                     _duration.Value = 0;
                     return;
