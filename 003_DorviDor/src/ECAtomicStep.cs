@@ -27,7 +27,7 @@ namespace DorviDor
 	    /// Written by GetObjectData. Version 2 adds samplingAverage and version 3 adds startTime,
 	    /// so raise this when a new field is saved.
 	    /// </summary>
-	    private static int currentLocalizationVersion_ECAtomicStep = 3;
+	    private static int currentSerializationVersion_ECAtomicStep = 3;
 
         /// <summary>
         /// Counts reads in a row that return no points. Run and every frame that has data reset it
@@ -639,7 +639,7 @@ namespace DorviDor
             base.GetObjectData(info, context);
             // Writes the current version, not the one loaded, so a file saved again is read back
             // with the newest layout.
-            info.AddValue("localSerializationVersion_ECAtomicStep", currentLocalizationVersion_ECAtomicStep);
+            info.AddValue("localSerializationVersion_ECAtomicStep", currentSerializationVersion_ECAtomicStep);
             info.AddValue("settle", this._settle);
             info.AddValue("duration", this._duration);
             info.AddValue("data", _dataNew);

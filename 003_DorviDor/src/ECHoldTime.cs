@@ -21,11 +21,11 @@ namespace DorviDor
     {
         #region private and protected members
         //Increment the below-named variable once more parameters are introduced
-        private static int currentLocalizationVersion_ECHoldTime = 2;
+        private static int currentSerializationVersion_ECHoldTime = 2;
 
         #endregion
 
-        private int _localSerializationVersion_ECHoldTime = ECHoldTime.currentLocalizationVersion_ECHoldTime;
+        private int _localSerializationVersion_ECHoldTime = ECHoldTime.currentSerializationVersion_ECHoldTime;
         
         /// <summary>
         /// This property is not a part of StepExpt because Serialization version numbers
@@ -187,7 +187,7 @@ namespace DorviDor
             base.GetObjectData(info, context);
             // Always writes the current version, so a stream read as version 1 is saved as version
             // 2.
-            info.AddValue("localSerializationVersion_ECHoldTime", ECHoldTime.currentLocalizationVersion_ECHoldTime);
+            info.AddValue("localSerializationVersion_ECHoldTime", ECHoldTime.currentSerializationVersion_ECHoldTime);
 
             info.AddValue("T1", this._T1);
             info.AddValue("E1", this._E1);

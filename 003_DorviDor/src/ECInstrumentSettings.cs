@@ -18,7 +18,7 @@ namespace DorviDor
     public class ECInstrumentSettings : CSettings, IDeserializationCallback
     {
         private int _localSerializationVersion_ECInstrumentSettings;
-        private static int currentLocalizationVersion_ECInstrumentSettings = 3; //useed for serizalizaation and deserialization
+        private static int currentSerializationVersion_ECInstrumentSettings = 3; //useed for serizalizaation and deserialization
 
         /// <summary>
         /// The numeric values are used as booster indices and are stored in files, so they must not
@@ -66,8 +66,8 @@ namespace DorviDor
         [Browsable(false)]
         protected override int  LocalSerializationVersion
         {
- 	        get { return currentLocalizationVersion_ECInstrumentSettings; }
-            set {currentLocalizationVersion_ECInstrumentSettings = value;}
+ 	        get { return currentSerializationVersion_ECInstrumentSettings; }
+            set {currentSerializationVersion_ECInstrumentSettings = value;}
         }
 
         [Browsable(false)]
@@ -462,7 +462,7 @@ namespace DorviDor
 
             // Always writes the current version (3), so every file saved here carries
             // "boosterIndex" and not the version 2 booster fields.
-            info.AddValue("localSerializationVersion_ECInstrumentSettings", ECInstrumentSettings.currentLocalizationVersion_ECInstrumentSettings);
+            info.AddValue("localSerializationVersion_ECInstrumentSettings", ECInstrumentSettings.currentSerializationVersion_ECInstrumentSettings);
             info.AddValue("currentRangeIndex", _currentRangeIndex);
             info.AddValue("currentRangeAuto", _currentRangeAuto);
 

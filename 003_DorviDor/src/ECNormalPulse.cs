@@ -305,7 +305,7 @@ namespace DorviDor
         {
             base.GetObjectData(info, context);
 
-            info.AddValue("localSerializationVersion_ECNormalPulse", ECNormalPulse.currentLocalizationVersion_ECNormalPulse);
+            info.AddValue("localSerializationVersion_ECNormalPulse", ECNormalPulse.currentSerializationVersion_ECNormalPulse);
 
             info.AddValue("T2", _T2);
             info.AddValue("T3", _T3);
@@ -964,7 +964,7 @@ namespace DorviDor
         /// <summary>
         /// Gets or sets the current localization version of the ECNormalPulse type
         /// </summary>
-        private static int currentLocalizationVersion_ECNormalPulse = 2;
+        private static int currentSerializationVersion_ECNormalPulse = 2;
 
         /// <summary>
         /// This always returns null, so there is no precomputed sampled form.

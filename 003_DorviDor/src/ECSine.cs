@@ -53,7 +53,7 @@ namespace DorviDor
         /// Written by GetObjectData and compared in the deserializing constructor. Raise it when
         /// fields are added, and read the new fields only for the new version.
         /// </summary>
-        private static int currentLocalizationVersion_ECSine = 2;
+        private static int currentSerializationVersion_ECSine = 2;
 
         private int _localSerializationVersion_ECSine;
 
@@ -64,7 +64,7 @@ namespace DorviDor
 
             // Written before the fields so the deserializing constructor can decide which fields
             // exist.
-            info.AddValue("localSerializationVersion_ECSine", currentLocalizationVersion_ECSine);
+            info.AddValue("localSerializationVersion_ECSine", currentSerializationVersion_ECSine);
 
             info.AddValue("DCOffset", this._DCOffset);
             info.AddValue("DCCurrentOffset", this._DCCurrentOffset);

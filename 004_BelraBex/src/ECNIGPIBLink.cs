@@ -170,13 +170,13 @@ namespace BelraBex
 
 			// The version written here must stay in step with the checks in the deserialising
 			// constructor; a new field needs a higher version and a guard there.
-			info.AddValue("localSerializationVersion_ECNIGPIBLink",ECNIGPIBLink.currentLocalizationVersion_ECNIGPIBLink);
+			info.AddValue("localSerializationVersion_ECNIGPIBLink",ECNIGPIBLink.currentSerializationVersion_ECNIGPIBLink);
 			info.AddValue("pad",this._pad);
 			info.AddValue("sad",this._sad);
 			info.AddValue("boardID",this._boardID);
 		}
 
-		private static int currentLocalizationVersion_ECNIGPIBLink = 2;
+		private static int currentSerializationVersion_ECNIGPIBLink = 2;
 
 		public override void ClearBuffer()
 		{
