@@ -114,6 +114,8 @@ namespace DorviDor
 		protected const byte 
 			FRAMEMARKER    = 0x1F,   		// frame start marker
 			SEED           = 0x13;        	// checksum seed 
+		// the index of the checksum byte in a BDP header line
+		private const int HEADER_CHECKSUM_INDEX = 13;
 		// the size of single frame in byte
 		private const int FRAME_SIZE_IN_BYTE = 16;
 		/// <summary>
@@ -1548,7 +1550,7 @@ namespace DorviDor
 			if (!_bStillReadingData)
 			{
 				// The header line ends at the byte pair 13, 10 (CR LF).
-				byte[] empheral = {(byte)RangesNumber, 10};
+				byte[] empheral = {ComLink.CR, ComLink.LF};
 				port.ReadLine(ref msg, 2000, empheral);						// read the header first
 				if ( msg.Length == 0 )
 				{
@@ -1608,7 +1610,7 @@ namespace DorviDor
 				// The running checksum starts from the seed plus the header characters and the two
 				// terminator bytes, and is kept in _checksum across chunks.
 				int headerChecksum = SEED;
-				for (i = 0; i < RangesNumber + 1; i++)
+				for (i = 0; i < HEADER_CHECKSUM_INDEX + 1; i++)
 				{
 					headerChecksum += msgString[i];
 					headerChecksum &= 0xff;
@@ -1616,8 +1618,8 @@ namespace DorviDor
 			
 			
 			
-				headerChecksum += RangesNumber;
-				headerChecksum += 10;
+				headerChecksum += ComLink.CR;
+				headerChecksum += ComLink.LF;
 
 				// save the check sum
 				_checksum = headerChecksum;
@@ -1700,12 +1702,11 @@ namespace DorviDor
 			if (_nToRead == 0)
 			{
 				// The footer floats are read only from the last chunk. Earlier chunks report 0 for
-				// temperature and AUX1 to AUX3. AUX3 sits at footer offset 12, the same value as
-				// EADC_BYTE_OFFSET.
+				// temperature and AUX1 to AUX3, at footer offsets 0, 4, 8 and 12.
 				tempValue = BitConverter.ToSingle(bdbuff, nRead - FOOTER_LENGTH_IN_BYTE);
 				AUX1 = BitConverter.ToSingle(bdbuff, nRead - FOOTER_LENGTH_IN_BYTE + 4);
 				AUX2 = BitConverter.ToSingle(bdbuff, nRead - FOOTER_LENGTH_IN_BYTE + 8);
-				AUX3 = BitConverter.ToSingle(bdbuff, nRead - FOOTER_LENGTH_IN_BYTE + EADC_BYTE_OFFSET);
+				AUX3 = BitConverter.ToSingle(bdbuff, nRead - FOOTER_LENGTH_IN_BYTE + 12);
 			}
 			int elapsed = 0;
 			// loop to read the data
@@ -1988,10 +1989,10 @@ namespace DorviDor
 			{
 				return false;
 			}
-			for (int i = 0; i < RangesNumber; i++)
+			for (int i = 0; i < HEADER_CHECKSUM_INDEX; i++)
 				Checksum += msg[i];
 			Checksum &= 0xff;
-			if ((Byte)Checksum == (Byte)msg[RangesNumber])
+			if ((Byte)Checksum == (Byte)msg[HEADER_CHECKSUM_INDEX])
 			{
 				byte[] r = new byte[4];
 				for (int i = 0; i < 4; i++)
