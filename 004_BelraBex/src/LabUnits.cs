@@ -41,11 +41,11 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
         public override LabUnits getUnit(int pos)
         {
-            return ((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
@@ -55,7 +55,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -95,7 +95,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -106,17 +106,17 @@ namespace BelraBex
         }
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -156,7 +156,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -167,17 +167,17 @@ namespace BelraBex
         }
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -218,23 +218,23 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -281,7 +281,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -292,17 +292,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -413,22 +413,22 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName.ToString();
+            return table[this.InternalValue].unitName;
         }
 
     }
@@ -463,7 +463,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -475,17 +475,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -552,7 +552,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
         private int GetIndex()
@@ -569,17 +569,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -642,7 +642,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
         private int GetIndex()
@@ -659,17 +659,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }
@@ -710,7 +710,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
         protected ResistanceUnits(int internalValue)
@@ -719,17 +719,17 @@ namespace BelraBex
         }
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }  
@@ -772,7 +772,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -784,17 +784,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }  
@@ -825,7 +825,7 @@ namespace BelraBex
 
         public override string ToString()
         {
-            return ((unitInfo)table[this.InternalValue]).unitName;
+            return table[this.InternalValue].unitName;
         }
 
 
@@ -837,17 +837,17 @@ namespace BelraBex
 
         public static unitInfo getUnitInfo(int pos)
         {
-            return (unitInfo)table[pos];
+            return table[pos];
         }
 
         public override LabUnits getUnit(int pos)
         {
-            return (LabUnits)((unitInfo)table[pos]).unit;
+            return table[pos].unit;
         }
 
         public override double getConversionFactor()
         {
-            return ((unitInfo)table[this.InternalValue]).conversionFactor;
+            return table[this.InternalValue].conversionFactor;
         }
 
     }  
