@@ -738,7 +738,7 @@ namespace DorviDor
 					return false;
 			} while (!System.Text.RegularExpressions.Regex.Match
 				(stringRead.ToString(), RemoteCommands.IDN_STRING).Success);
-			id = (string)stringRead.ToString();
+			id = stringRead.ToString();
 			return true;
 		}
 
@@ -786,8 +786,7 @@ namespace DorviDor
 			{				
 				try
 				{
-					Int16 Protocol = (Int16)Convert.ToInt16(response);
-					protocol = Protocol;
+					protocol = Convert.ToInt16(response);
 				}
 				catch (Exception)
 				{
@@ -812,7 +811,7 @@ namespace DorviDor
 			bool bReturn = QueryCommand(sCommand, ref response, 3000);
 			try
 			{
-				nAveraging = (Int32)Convert.ToInt32(response);
+				nAveraging = Convert.ToInt32(response);
 			}
 			catch (Exception)
 			{
@@ -3211,7 +3210,7 @@ namespace DorviDor
 				+ " " + RemoteCommands.TERMINATOR, ref strOut, 3000);
 			try 
 			{
-				dVal = (double)Convert.ToDouble(strOut, System.Globalization.CultureInfo.InvariantCulture);
+				dVal = Convert.ToDouble(strOut, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			catch (Exception)
 			{

@@ -241,7 +241,7 @@ namespace ECHostApp
             }
             ListViewItem lvi = lvc[0];
             // Tag holds the ECInstrument stored by PopulateList.
-            ECInstrument ei = (ECInstrument)lvi.Tag as ECInstrument;
+            ECInstrument ei = (ECInstrument)lvi.Tag;
             return ei;
         }
 

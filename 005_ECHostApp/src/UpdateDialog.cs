@@ -578,7 +578,7 @@ namespace ECHostApp
 						 blnError = false;
 					}
 					// The copy is taken before Clear so that the message shown is not emptied.
-					string strDisplayMsg = (string)receivedSB.ToString().Clone();
+					string strDisplayMsg = receivedSB.ToString();
 					// A "dd/dd" fragment becomes a percentage, for example "07/20" gives 35. Lines
 					// without one keep the previous value.
 					Match match = Regex.Match(strDisplayMsg, @"\d\d/\d\d");
