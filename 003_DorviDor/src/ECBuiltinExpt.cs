@@ -222,7 +222,7 @@ namespace DorviDor
             base.Run(instrumentList, parent, worker);
             // Averaging target is a quarter of the sampling interval in microseconds, truncated;
             // e.g. a 100 us sampling rate gives 25, a 1000 us rate gives 250.
-            _average = (int)((double)_samplingRate.getValue(TimeUnits.usec) * 0.25);
+            _average = (int)(_samplingRate.getValue(TimeUnits.usec) * 0.25);
 
 //        Stop binary sending
              link.Write(RemoteCommands.STOPBINARYDATA);

@@ -202,7 +202,7 @@ namespace DorviDor
 
             _irCompensationSettings.EnabledIR = false;
             _boosterEnabled = false;
-            _boosterIndex = (int)0;
+            _boosterIndex = 0;
 
             _currentRangeConverter = CurrentRangeConverter.MakeCurrentRangeConverter(CurrentRangeConverter.CurrentRangeType.Standard);
             _controlLoopSettings.controlLoopBandwidthConverter = ControlLoopSettings.ControlLoopBandwidthConverter.MakeControlLoopBandwidthConverter(ControlLoopSettings.ControlLoopBandwidthConverter.ControlLoopType.Standard);

@@ -773,8 +773,8 @@ namespace DorviDor
         {
             //Set observables Edge
             if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode) {
-                SampledNormalPulseObservableInfo infoE = (SampledNormalPulseObservableInfo)(object)GetObservableInfo(ObservableTag.E_SAMPLED);
-                SampledNormalPulseObservableInfo infoI = (SampledNormalPulseObservableInfo)(object)GetObservableInfo(ObservableTag.I_SAMPLED);
+                SampledNormalPulseObservableInfo infoE = (SampledNormalPulseObservableInfo)GetObservableInfo(ObservableTag.E_SAMPLED);
+                SampledNormalPulseObservableInfo infoI = (SampledNormalPulseObservableInfo)GetObservableInfo(ObservableTag.I_SAMPLED);
                 if (infoE != null) {
                     infoE.EdgeObservableTag = ObservableTag.E;
                 }
@@ -782,8 +782,8 @@ namespace DorviDor
                     infoI.EdgeObservableTag = ObservableTag.E;
                 }
             } else if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.eGalvanostatMode) {
-                SampledNormalPulseObservableInfo infoE = (SampledNormalPulseObservableInfo)(object)GetObservableInfo(ObservableTag.E_SAMPLED);
-                SampledNormalPulseObservableInfo infoI = (SampledNormalPulseObservableInfo)(object)GetObservableInfo(ObservableTag.I_SAMPLED);
+                SampledNormalPulseObservableInfo infoE = (SampledNormalPulseObservableInfo)GetObservableInfo(ObservableTag.E_SAMPLED);
+                SampledNormalPulseObservableInfo infoI = (SampledNormalPulseObservableInfo)GetObservableInfo(ObservableTag.I_SAMPLED);
                 if (infoE != null) {
                     infoE.EdgeObservableTag = ObservableTag.I;
                 }

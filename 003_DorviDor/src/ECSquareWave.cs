@@ -254,7 +254,7 @@ namespace DorviDor
 			string msg = string.Empty;
 			// In voltage control a single grouped check covers E1, E2 and E4; in current control
 			// every current is checked against the range.
-			if ((int)InstrumentSettings.ControlLoopSettings.feedbacktype == ((int)eFeedbackType.ePotentiostatMode))
+			if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
 			{
 				if (!CheckParameterValidity(E1, "E1", out msg))
 				{
@@ -662,7 +662,7 @@ namespace DorviDor
 			// before the step count is computed and the grid refreshes with the new duration.
 			base.UpdateParameters();
             // compute nsteps
-            if ((int)InstrumentSettings.ControlLoopSettings.feedbacktype == ((int)eFeedbackType.ePotentiostatMode))
+            if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
                 // If the span E4-E1 and the step E2 point in opposite directions no whole step
                 // count exists, so the duration is zeroed and the step count and E4 are left as
@@ -744,7 +744,7 @@ namespace DorviDor
             // gives 0 rather than wrapping, and a result of 0 is raised to 1 below.
             uint psteps = _nsteps > 0 ? (uint)_nsteps - 1 : 0;
             int e1 = 0, e2 = 0, e3 = 0;
-            if ((int)InstrumentSettings.ControlLoopSettings.feedbacktype == ((int)eFeedbackType.ePotentiostatMode))
+            if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
                 e1 = (int)E1.getValue(VoltageUnits.mV);
                 e2 = (int)E2.getValue(VoltageUnits.mV);
@@ -856,7 +856,7 @@ namespace DorviDor
         /// </summary>
         protected override void Preprocessing()
         {
-            if ((int)InstrumentSettings.ControlLoopSettings.feedbacktype == ((int)eFeedbackType.ePotentiostatMode))
+            if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
                 SquareWavePulseObservableInfo oinfoE = (SquareWavePulseObservableInfo)GetObservableInfo(ObservableTag.E_SAMPLED);
                 SquareWavePulseObservableInfo oinfoI = (SquareWavePulseObservableInfo)GetObservableInfo(ObservableTag.I_SAMPLED);

@@ -872,7 +872,7 @@ namespace DorviDor
         public virtual LabObservable getTime()
         {
             // Time is stored as milliseconds.
-            return new TimeObservable((double)(this.Time), TimeUnits.msec);
+            return new TimeObservable(this.Time, TimeUnits.msec);
         }
         public virtual LabObservable getCurrent()
         {

@@ -101,7 +101,7 @@ namespace DorviDor
 					double Ru = ru_intermidiate * (RU_Resolution * IVResistorTable.getTables()[_parent.currentRangeIndex].value);
 					// The displayed Ru uses the unrounded feedback times the resistor value.
 					// Example: 0.5 on 1 kOhm shows "500.00".
-					STRRU = ((double)IVResistorTable.getTables()[_parent.currentRangeIndex].value * _positiveFeedback).ToString("F");
+					STRRU = (IVResistorTable.getTables()[_parent.currentRangeIndex].value * _positiveFeedback).ToString("F");
 				}
 			}
 		}

@@ -340,7 +340,7 @@ namespace BelraBex
         {
             // param must be a TimeObservable; any other value or null makes timeStamp null and the
             // next lines throw.
-            double dValue = (double)ob.getValue(this.Units);
+            double dValue = ob.getValue(this.Units);
             TimeObservable timeStamp = param as TimeObservable;
             ValueTimeStampInfo info;
             info.value = dValue;

@@ -27,7 +27,7 @@ namespace BelraBex
     public override void StoreObservable(LabObservable ob, object param = null)
     {
       // The value is converted to this set's units before it is stored.
-      double o = (double)ob.getValue(this.Units);
+      double o = ob.getValue(this.Units);
       this.AddDataPoint(o);
     }
 
@@ -60,7 +60,7 @@ namespace BelraBex
       }
       // Times are searched in usec. The stored data must be sorted ascending for BinarySearch to
       // work, and a missing exact match returns null.
-      double time = (double)(timestamp as TimeObservable).getValue(TimeUnits.usec);
+      double time = (timestamp as TimeObservable).getValue(TimeUnits.usec);
       int index = data.Data.BinarySearch(time);
       if (index >= 0)
       {

@@ -102,7 +102,7 @@ namespace BelraBex
         private string _tag;
         public override double Value
         {
-            get { return (double) _value; }
+            get { return _value; }
             set
             {
                 _value = value;
