@@ -36,7 +36,7 @@ namespace BelraBex
         /// Guards the subclass receive buffer; LockBuffer and UnlockBuffer always take it as a
         /// writer.
         /// </summary>
-        protected System.Threading.ReaderWriterLock q = new System.Threading.ReaderWriterLock();
+        protected System.Threading.ReaderWriterLock rwBufferLock = new System.Threading.ReaderWriterLock();
         protected System.Threading.ReaderWriterLock rwConnectionLock = new System.Threading.ReaderWriterLock();
         protected System.Threading.ReaderWriterLock rwWriteOnlyLock = new System.Threading.ReaderWriterLock();
         protected System.Threading.ReaderWriterLock rwReadOnlyLock = new System.Threading.ReaderWriterLock();
@@ -165,12 +165,12 @@ namespace BelraBex
 
         protected void LockBuffer()
         {
-            q.AcquireWriterLock(-1);
+            rwBufferLock.AcquireWriterLock(-1);
         }
 
         protected void UnlockBuffer()
         {
-            q.ReleaseWriterLock();
+            rwBufferLock.ReleaseWriterLock();
 
         }
 

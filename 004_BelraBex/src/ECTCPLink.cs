@@ -502,7 +502,7 @@ namespace BelraBex
             bool bOK = true;
             try
             {
-                byte[] byteDateLine = new byte[strText.Length];
+                byte[] byteDataLine = new byte[strText.Length];
 
                 for (int nCounter = 0; nCounter < strText.Length; nCounter++)
                 {
@@ -510,11 +510,11 @@ namespace BelraBex
                     // logs and returns false, and nothing is sent. Each char becomes one byte,
                     // e.g. "AB" becomes 0x41 0x42.
                     byte bt = Convert.ToByte(strText[nCounter]);
-                    byteDateLine[nCounter] = bt;
+                    byteDataLine[nCounter] = bt;
                 }
 
 
-                s.Send(byteDateLine, 0, byteDateLine.Length, SocketFlags.None);
+                s.Send(byteDataLine, 0, byteDataLine.Length, SocketFlags.None);
                 _bActivity = true;
             }
             catch (Exception ex)
@@ -536,7 +536,7 @@ namespace BelraBex
         {
             string str = "";
             byte[] waitbytes = { CR, LF };
-            int timeout1 = timeout;
+            int savedTimeout = timeout;
 
             // WaitForBytes reads the timeout property, so it is swapped for nMilliseconds for this
             // call only and restored afterwards. The terminator is consumed but not appended. An
@@ -548,20 +548,20 @@ namespace BelraBex
                 buff.Append(str);
             }
 
-            timeout = timeout1;
+            timeout = savedTimeout;
             return buff.Length;
         }
         public override int ReadLine(ref StringBuilder buff, int nMilliseconds, byte[] waitbytes)
         {
             string str = "";
-            int timeout1 = timeout;
+            int savedTimeout = timeout;
 
             timeout = nMilliseconds;
             if (WaitForBytes(waitbytes,ref str) != 0)
             {
                 buff.Append(str);
             }
-            timeout = timeout1;
+            timeout = savedTimeout;
             return buff.Length;
         }
 
@@ -647,21 +647,21 @@ namespace BelraBex
                        
             DateTime StartTime = DateTime.Now;  // Set a timeout
             int nLen;
-            bool bFound1;
+            bool bFound;
             StartTime = StartTime.AddMilliseconds(this.timeout);
             lTimeOut = StartTime.Ticks;
             nLocation = -1;
             nLen = DataToWaitFor.Length;
-            bFound1 = false;
+            bFound = false;
 
 
-            while (!bFound1)
+            while (!bFound)
             {
                 LockBuffer();
                 byte[] btTempBytes = m_queue.ToArray();
                 nLocation = Utils.SearchBytePattern(DataToWaitFor, btTempBytes);
                 if (nLocation >= 0) // We found the pattern. Setup so we can exit loop.
-                    bFound1 = true;
+                    bFound = true;
                 else // We did not see our pattern, so lets do some extra housekeeping and see what needs to be done.
                     // though not fully tested due to this not occurring.  We hope a timeout won't hurt anything.
                 {
@@ -672,19 +672,19 @@ namespace BelraBex
                     // empty match, so callers cannot tell these cases apart by the result.
                     if (StartTime.Ticks > lTimeOut)  // We timedout
                     {
-                        string strMessage1 = "";
+                        string hexPattern = "";
                         for (int nCounter = 0; nCounter < DataToWaitFor.Length; nCounter++)
                         {
                             char c = (char)DataToWaitFor[nCounter];
                             // {0:X} adds no padding, so CR LF is logged as "0xD0xA".
-                            strMessage1 += string.Format("0x{0:X}", Convert.ToInt32(c));
+                            hexPattern += string.Format("0x{0:X}", Convert.ToInt32(c));
                         }
 
                         // Log communication error to log file for diagnostics.
                         if (errorLogger != null && errorLogger.bLogging)
                         {
                             errorLogger.WriteToBuffer(DateTime.Now.ToString() + " Timed Out command:" + strMessage + "  waiting for : " + DataToWaitFor + "\r\n");
-                            errorLogger.WriteAndFlush(DateTime.Now.ToString() + " Timed Out command:" + strMessage + "  waiting for (HEX): " + strMessage1 + "\r\n");
+                            errorLogger.WriteAndFlush(DateTime.Now.ToString() + " Timed Out command:" + strMessage + "  waiting for (HEX): " + hexPattern + "\r\n");
                         }
 
                         return 0;
@@ -744,14 +744,14 @@ namespace BelraBex
             DateTime StartTime = DateTime.Now;  // Set a timeout
 
             int nLen;
-            bool bFound1;
+            bool bFound;
             byte[] waitbytes;
 
             StartTime = StartTime.AddMilliseconds(this.timeout);
             lTimeOut = StartTime.Ticks;
             nLocation = -1;
             nLen = DataToWaitFor.Length;
-            bFound1 = false;
+            bFound = false;
             waitbytes = new byte[DataToWaitFor.Length];
             for (int nCounter = 0; nCounter < DataToWaitFor.Length; nCounter++)
             {
@@ -761,14 +761,14 @@ namespace BelraBex
             }
             
 
-            while (!bFound1)
+            while (!bFound)
             {
                 LockBuffer();
 
                 nLocation = Utils.SearchBytePattern(waitbytes, m_queue.ToArray());
                
                 if(nLocation != -1) // We found the pattern. Setup so we can exit loop.
-                    bFound1 = true;
+                    bFound = true;
                 else // We did not see our pattern, so lets do some extra housekeeping and see what needs to be done.
                     // though not fully tested due to this not occurring.  We hope a timeout won't hurt anything.
                 {
