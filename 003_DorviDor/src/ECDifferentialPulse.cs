@@ -709,17 +709,17 @@ namespace DorviDor
             else
                 ncount = _nsteps - 1;
 
-            int data1;
-            int data3;
-            int data4;
-            int data5 = 0;
+            int initialLevel;
+            int stepHeight;
+            int finalLevel;
+            int pulseAmplitude = 0;
 
             if (InstrumentSettings.ControlLoopSettings.feedbacktype == eFeedbackType.ePotentiostatMode)
             {
-                data1 = (int)E1.getValue(VoltageUnits.mV);					//Initial potential
-                data3 = (int)E2.getValue(VoltageUnits.mV);					//Step width
-                data4 = (int)E3.getValue(VoltageUnits.mV);					//Final potential
-                data5 = (int)E4.getValue(VoltageUnits.mV);                  // Pulse amplitude
+                initialLevel = (int)E1.getValue(VoltageUnits.mV);					//Initial potential
+                stepHeight = (int)E2.getValue(VoltageUnits.mV);					//Step width
+                finalLevel = (int)E3.getValue(VoltageUnits.mV);					//Final potential
+                pulseAmplitude = (int)E4.getValue(VoltageUnits.mV);                  // Pulse amplitude
             }
             else
             {
@@ -727,13 +727,13 @@ namespace DorviDor
                 // In galvanostat mode the values are expressed relative to the selected current
                 // range, in thousandths of that range, and rounded to int. For example, 0.1 mA on
                 // a 1 mA range gives 100.
-                data1 = ECUtilLib.Utils.getRoundValue(I1.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
-                data3 = ECUtilLib.Utils.getRoundValue(I2.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
-                data4 = ECUtilLib.Utils.getRoundValue(I3.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
-                data5 = ECUtilLib.Utils.getRoundValue(I4.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
+                initialLevel = ECUtilLib.Utils.getRoundValue(I1.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
+                stepHeight = ECUtilLib.Utils.getRoundValue(I2.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
+                finalLevel = ECUtilLib.Utils.getRoundValue(I3.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
+                pulseAmplitude = ECUtilLib.Utils.getRoundValue(I4.getValue(CurrentUnits.mA) * 1000.0 / currentRange);
             }
 
-            sb.Append(RemoteCommands.PSTEPS(data3));
+            sb.Append(RemoteCommands.PSTEPS(stepHeight));
             sb.Append(RemoteCommands.DELIMITER);
 
             // PLIMIT is never sent a zero. Both a single step and two steps end up with a repeat
@@ -744,15 +744,15 @@ namespace DorviDor
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Data point 0
-            sb.Append(RemoteCommands.PDATAP(0, data1));
+            sb.Append(RemoteCommands.PDATAP(0, initialLevel));
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Data point 1
-            sb.Append(RemoteCommands.PDATAP(1, data1 + data5));
+            sb.Append(RemoteCommands.PDATAP(1, initialLevel + pulseAmplitude));
             sb.Append(RemoteCommands.DELIMITER);
 
             //  Data point 2
-            sb.Append(RemoteCommands.PDATAP(2, data1 + data3));
+            sb.Append(RemoteCommands.PDATAP(2, initialLevel + stepHeight));
             sb.Append(RemoteCommands.DELIMITER);
 
             // With one step the base level does not advance between repeats. With more steps,
