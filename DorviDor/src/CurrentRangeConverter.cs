@@ -83,7 +83,7 @@ namespace DorviDor
 			string[] tables = {"1A","100mA","10mA","1mA", "100µA","10µA","1µA","100nA","10nA","1nA"};
 			// Standard range values per label; "1mA" is 1, so each step down divides by ten, e.g.
 			// "1A" is 1000 and "1nA" is 0.000001.
-			double[] rate   = { 1000,100,10,1,0.1,0.01,0.001,0.0001,0.00001,0.000001};
+			double[] range  = { 1000,100,10,1,0.1,0.01,0.001,0.0001,0.00001,0.000001};
 			// Max rate is twice the nominal range, e.g. "100mA" allows 200.
 			double[] maxRate= { 1000,200,20,2,0.2,0.02,0.002,0.0002,0.00002,0.000002};
 			double[] maxRange=  {1000,200,20,2,0.2,0.02,0.002,0.0002,0.00002,0.000002};
@@ -98,7 +98,7 @@ namespace DorviDor
                 // matched by index.
                 case CurrentRangeType.Standard:
 				    converter.AddValues( tables );
-				    converter.AddValuesToCurrentRangeTable( rate );
+				    converter.AddValuesToCurrentRangeTable( range );
 				    converter.AddValuesToCurrentRangeMaxTable( maxRange );
 				    converter.AddValuesToMaxRateTable( maxRate );
 				    converter.AddValuesToMinRateTable( minRate );

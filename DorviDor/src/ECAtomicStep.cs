@@ -33,7 +33,7 @@ namespace DorviDor
         /// Counts reads in a row that return no points. Run and every frame that has data reset it
         /// to 0.
         /// </summary>
-        private int nullPointersIndex = 0;
+        private int emptyReadCount = 0;
 
         protected CLogger DebugLogger = new CLogger();
 
@@ -724,7 +724,7 @@ namespace DorviDor
         {
             // Set before PrepareLogging, because the log file name is built from the start time.
             this.StartTime = System.DateTime.Now;
-            nullPointersIndex = 0;
+            emptyReadCount = 0;
             PrepareLogging();
             return base.Run(instrumentList, parentCtl, worker);
         }
@@ -935,7 +935,7 @@ namespace DorviDor
                             continue;
                         }
 
-                        nullPointersIndex++;
+                        emptyReadCount++;
 
                         // The number of samples per bin sets how many empty reads are allowed in a
                         // row. For example, binning 1024 usec at 4 usec gives 256, so the limit is
@@ -951,7 +951,7 @@ namespace DorviDor
                             lMaxCount = lSamples * 2;
                         }
 
-                        if (nullPointersIndex < lMaxCount)
+                        if (emptyReadCount < lMaxCount)
                         {
                             continue;
                         }
@@ -963,7 +963,7 @@ namespace DorviDor
                 }
                 else if (dataPointArray == null)
                 {
-                    nullPointersIndex++;
+                    emptyReadCount++;
                     long lSamples =
                         ((long)(this.BinningRate.getValue(TimeUnits.usec)+0.5) /
                          (long)this._samplingRate.getValue(TimeUnits.usec));
@@ -975,7 +975,7 @@ namespace DorviDor
                         lMaxCount = lSamples * 2;
                     }
 
-                    if (nullPointersIndex < lMaxCount)
+                    if (emptyReadCount < lMaxCount)
                     {
                         // Waits 100 ms per null read. For example, 30 null reads in a row take
                         // about 3 s before the loop gives up.
@@ -990,7 +990,7 @@ namespace DorviDor
                 }
                 else
                 {
-                    nullPointersIndex = 0;
+                    emptyReadCount = 0;
                     // The first frame with data releases a parent that is waiting for this step to
                     // start.
                     if (this.Parent != null && Parent.BSync == true)

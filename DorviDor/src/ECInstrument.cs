@@ -1446,7 +1446,7 @@ namespace DorviDor
 			}
 			// Ok, everything is alright , let see if we can get firmware version from this EC300
 			string [] ss = id.Split(new char [] {','});
-			string curVersion = string.Empty;
+			string confirmText = string.Empty;
 			// The last comma field of the ID is the installed release. It is compared as text with
 			// the last field of the file's version line.
 			string curReleaseNote = ss[ss.Length - 1];
@@ -1466,15 +1466,15 @@ namespace DorviDor
 			string newReleaseNote = ss[ss.Length - 1];
 			if (curReleaseNote.CompareTo(newReleaseNote) == 0)
 			{
-				curVersion = string.Format("This firmware version {0} is already installed, do you want to reinstall?", curReleaseNote);
+				confirmText = string.Format("This firmware version {0} is already installed, do you want to reinstall?", curReleaseNote);
 			}
 			else
 			{
-				curVersion = string.Format("You are about to replace firmware version {0} with \r\n firmware version {1}.",
+				confirmText = string.Format("You are about to replace firmware version {0} with \r\n firmware version {1}.",
 				curReleaseNote, newReleaseNote);
 			}
 		
-			if (DialogResult.Cancel == MessageBox.Show(curVersion, "warning!", MessageBoxButtons.OKCancel))
+			if (DialogResult.Cancel == MessageBox.Show(confirmText, "warning!", MessageBoxButtons.OKCancel))
 			{
 				return false; 
 			}

@@ -32,13 +32,13 @@ namespace DorviDor
                 // Scales by the current outer Width over the Width captured in Load, and adding
                 // 0.5 before the cast rounds to nearest. At 1.5 times the original width, X 503
                 // becomes 755.
-                tmpLoc.X = (int)(((float)(originalChildControlRect[name].X * Width) / (float)originalParentLocation.X) + 0.5);
-                tmpLoc.Y = (int)(((float)(originalChildControlRect[name].Y * Height) / (float)originalParentLocation.Y) + 0.5);
+                tmpLoc.X = (int)(((float)(originalChildControlRect[name].X * Width) / (float)originalParentSize.X) + 0.5);
+                tmpLoc.Y = (int)(((float)(originalChildControlRect[name].Y * Height) / (float)originalParentSize.Y) + 0.5);
                 Controls[i].Location = tmpLoc;
 
                 // Set its size to the new calculated value
                 Size tmpSize = Controls[i].Size;
-                tmpSize.Width = (int)(((float)(originalChildControlRect[name].Width * Width) / (float)originalParentLocation.X) + 0.5);
+                tmpSize.Width = (int)(((float)(originalChildControlRect[name].Width * Width) / (float)originalParentSize.X) + 0.5);
                 // A floor of 8 pixels keeps the 18-pixel LEDs visible when the form is shrunk a
                 // long way.
                 if (tmpSize.Width < 8)
@@ -46,7 +46,7 @@ namespace DorviDor
                     tmpSize.Width = 8;
                 }
 
-                tmpSize.Height = (int)(((float)(originalChildControlRect[name].Height * Height) / (float)originalParentLocation.Y) + 0.5);
+                tmpSize.Height = (int)(((float)(originalChildControlRect[name].Height * Height) / (float)originalParentSize.Y) + 0.5);
                 if (tmpSize.Height < 8)
                 {
                     tmpSize.Height = 8;
@@ -132,7 +132,7 @@ namespace DorviDor
         }
 
         Dictionary<String, Rectangle> originalChildControlRect;  // Contains the location and size of the child control prior to resizing
-        Point originalParentLocation;                       // top level form x,y size original
+        Point originalParentSize;                       // top level form x,y size original
 
         private void ECInstrumentVirtualPanel_Load(object sender, EventArgs e)
         {
@@ -152,8 +152,8 @@ namespace DorviDor
                 originalChildControlRect.Add(Controls[i].Name, tmpRect);
             }
 
-            originalParentLocation.X = Width;      // capture start values
-            originalParentLocation.Y = Height;
+            originalParentSize.X = Width;      // capture start values
+            originalParentSize.Y = Height;
 
         }
 
