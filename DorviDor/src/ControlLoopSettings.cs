@@ -92,7 +92,7 @@ namespace DorviDor
             /// The order is the index order used by controlLoopBandwidth, from highest bandwidth to
             /// lowest. Reordering changes which bandwidth a stored int selects.
             /// </summary>
-            static string[] _tables1 = new string[] { 
+            static string[] _standardTables = new string[] { 
                 "1MHz", 
                 "100kHz", 
                 "10kHz", 
@@ -104,7 +104,7 @@ namespace DorviDor
             /// Boosted table. Index 0 here is 10kHz, not 1MHz, so the same int means a different
             /// bandwidth per loop type.
             /// </summary>
-            static string[] _tables2 = new string[] { 
+            static string[] _boostedTables = new string[] { 
                 "10kHz", 
                 "1kHz", 
                 "100Hz", 
@@ -130,25 +130,25 @@ namespace DorviDor
 
                 if (eType == ControlLoopType.Boosted)
                 {
-                    for (int i = 0; i < _tables2.Length; i++)
+                    for (int i = 0; i < _boostedTables.Length; i++)
                     {
-                        AddValue(_tables2[i]);
+                        AddValue(_boostedTables[i]);
                     }
                 }
                 else
                 {
-                    for (int i = 0; i < _tables1.Length; i++)
+                    for (int i = 0; i < _standardTables.Length; i++)
                     {
-                        AddValue(_tables1[i]);
+                        AddValue(_standardTables[i]);
                     }
                 }
 
             }
             private ControlLoopBandwidthConverter()
             {
-                for (int i = 0; i < _tables1.Length; i++)
+                for (int i = 0; i < _standardTables.Length; i++)
                 {
-                    AddValue(_tables1[i]);
+                    AddValue(_standardTables[i]);
                 }
             }
 
@@ -164,16 +164,16 @@ namespace DorviDor
                 
                 if (eType == ControlLoopType.Boosted)
                 {
-                    for (int i = 0; i < _tables2.Length; i++)
+                    for (int i = 0; i < _boostedTables.Length; i++)
                     {
-                        converter.AddValue(_tables2[i]);
+                        converter.AddValue(_boostedTables[i]);
                     }
                 }
                 else
                 {
-                    for (int i = 0; i < _tables1.Length; i++)
+                    for (int i = 0; i < _standardTables.Length; i++)
                     {
-                        converter.AddValue(_tables1[i]);
+                        converter.AddValue(_standardTables[i]);
                     }
                 }
 
@@ -184,9 +184,9 @@ namespace DorviDor
             public string[] getTables()
             {
                 if (_controlLoopType == ControlLoopType.Boosted)
-                    return _tables2;
+                    return _boostedTables;
                 else
-                    return _tables1;
+                    return _standardTables;
             }
 
             public System.Collections.Generic.List<string> getValues()

@@ -211,8 +211,8 @@ namespace ECHostApp
         labelStatus.Text = "Checking file";
         labelStatus.Update();
         // This runs on the UI thread, so the label is repainted by hand before the blocking calls.
-        bool bPerformQuit = instrument.PrepareUpdateFirmware(txtBxFilename.Text);
-        if (!bPerformQuit)
+        bool bPrepared = instrument.PrepareUpdateFirmware(txtBxFilename.Text);
+        if (!bPrepared)
         {
           status = UpdateStatus.eFailedToUpload;
 					UpdateDialogStatus();
@@ -659,8 +659,8 @@ namespace ECHostApp
     {
       if (data is CUpdateDialog)
       {
-        CUpdateDialog dataInstrument = (CUpdateDialog)data;
-        dataInstrument.Function_Burn();
+        CUpdateDialog dialog = (CUpdateDialog)data;
+        dialog.Function_Burn();
       }
     }
 
