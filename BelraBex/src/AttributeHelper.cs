@@ -19,9 +19,9 @@ namespace BelraBex
             // Fails with a null reference if the property has no ReadOnlyAttribute or the private
             // field name differs on the running framework.
             // Mono keeps the value in the auto-property's backing field instead.
-            FieldInfo fild = attr.GetType().GetField("isReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)
+            FieldInfo field = attr.GetType().GetField("isReadOnly", BindingFlags.NonPublic | BindingFlags.Instance)
                 ?? attr.GetType().GetField("<IsReadOnly>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
-            fild.SetValue(attr, bRead);
+            field.SetValue(attr, bRead);
             
 
         }
@@ -33,14 +33,14 @@ namespace BelraBex
 
             // Writes a private framework field by reflection; the exception below fires when the
             // field name is not present.
-            FieldInfo fild = attr.GetType().GetField("browsable", BindingFlags.NonPublic | BindingFlags.Instance)
+            FieldInfo field = attr.GetType().GetField("browsable", BindingFlags.NonPublic | BindingFlags.Instance)
                 ?? attr.GetType().GetField("<Browsable>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (fild == null)
+            if (field == null)
             {
                 throw new Exception("browsable attribute is not defined!");
                 
             }
-            fild.SetValue(attr, bBrowsable);
+            field.SetValue(attr, bBrowsable);
         }
         /// <summary>
         /// Returns the name of the first public property of T, or an empty string when T has none;

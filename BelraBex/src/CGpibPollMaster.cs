@@ -129,7 +129,7 @@ namespace BelraBex
                 // Sends the query once per outer pass, then waits in 5 ms steps while the link
                 // reports data available.
                 link.Write("polbda?\r\n", true);
-                while (bWorking && IsDataInQueeu())
+                while (bWorking && IsDataInQueue())
                 {
                     Thread.Sleep(5);
                 }
@@ -137,7 +137,7 @@ namespace BelraBex
 
             }
         }
-        private bool IsDataInQueeu()
+        private bool IsDataInQueue()
         {
             return link.isDataAvalaible();
         }

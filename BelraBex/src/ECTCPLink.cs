@@ -27,7 +27,7 @@ namespace BelraBex
         private ManualResetEvent DataReadyEvent;
         private WaitHandle[] waitHandles;
         private Socket s;
-        private int nTryToRecconect;
+        private int nTryToReconnect;
         private int m_nThreadNumber;
         private string _Username = "";
         private string _Passwd = "";
@@ -424,7 +424,7 @@ namespace BelraBex
                }
                // Counts receive failures. The link is then torn down and no further receive is
                // issued.
-               nTryToRecconect++;
+               nTryToReconnect++;
                this.Disconnect();
             }
             Unlock();

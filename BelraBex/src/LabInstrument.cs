@@ -130,7 +130,7 @@ namespace BelraBex
             _comSettings = (CommunicationSettings)info.GetValue("ComSettings", typeof(CommunicationSettings));
 
             //restore all observables
-            this._currentObservableLlist = (Dictionary<string, LabObservable>)info.GetValue("currentobservablelist", typeof(Dictionary<string, LabObservable>));
+            this._currentObservableList = (Dictionary<string, LabObservable>)info.GetValue("currentobservablelist", typeof(Dictionary<string, LabObservable>));
 
             // CommonInit also runs after deserialization since the constructor above it is skipped
             // there.
@@ -141,7 +141,7 @@ namespace BelraBex
         {
             base.GetObjectData(info, context);
             info.AddValue("ID", _id);
-            info.AddValue("currentobservablelist", this._currentObservableLlist);
+            info.AddValue("currentobservablelist", this._currentObservableList);
             info.AddValue("ComSettings", _comSettings);
         }
         #endregion
@@ -399,7 +399,7 @@ namespace BelraBex
         #region lab observables
 
         //sample observables
-        protected Dictionary<string, LabObservable> _currentObservableLlist = new Dictionary<string, LabObservable>();
+        protected Dictionary<string, LabObservable> _currentObservableList = new Dictionary<string, LabObservable>();
 
         /// <summary>
         /// sync observable value to instrument
@@ -413,10 +413,10 @@ namespace BelraBex
 
             // Only names registered beforehand with a non-null value are updated; others are
             // ignored silently. ob must be non-null.
-            if (!_currentObservableLlist.ContainsKey(name) || _currentObservableLlist[name] == null) return;
+            if (!_currentObservableList.ContainsKey(name) || _currentObservableList[name] == null) return;
             // A clone is stored so later changes to the caller's object do not alter the displayed
             // value.
-            _currentObservableLlist[name] = (LabObservable)ob.Clone();
+            _currentObservableList[name] = (LabObservable)ob.Clone();
 
         }
 
@@ -428,9 +428,9 @@ namespace BelraBex
         /// <returns></returns>
         public LabObservable getDisplayObservable(string name)
         {
-            if (_currentObservableLlist.ContainsKey(name))
+            if (_currentObservableList.ContainsKey(name))
             {
-                return _currentObservableLlist[name];
+                return _currentObservableList[name];
             }
 
             return null;
@@ -439,12 +439,12 @@ namespace BelraBex
         protected void RegisterDisplayObservable(string name, LabObservable observable)
         {
             // Dictionary.Add throws if the name is already registered.
-            _currentObservableLlist.Add(name, observable);
+            _currentObservableList.Add(name, observable);
         }
 
         protected void UnregisterDisplayObservable(string name)
         {
-            _currentObservableLlist.Remove(name);
+            _currentObservableList.Remove(name);
         }
 
         #endregion

@@ -338,19 +338,19 @@ namespace BelraBex
             //kelvin to celcius
             conversionTable[0, 1].function = FuncKelvinToCelcius;
             //kelvin to fahrenheit
-            conversionTable[0, 2].function = FuncKelvinToFarengeit;
+            conversionTable[0, 2].function = FuncKelvinToFahrenheit;
 
             // celcius to kelvin
             conversionTable[1, 0].function = FuncCelciusToKelvin;
             // celcius to celcius
             conversionTable[1, 1].function = FuncUnit;
             // celcius to fahrenheit
-            conversionTable[1, 2].function = FuncCelciusToFarengeit;
+            conversionTable[1, 2].function = FuncCelciusToFahrenheit;
 
             // fahrenheit to kelvin
-            conversionTable[2, 0].function = FuncFarengeitToKelvin;
+            conversionTable[2, 0].function = FuncFahrenheitToKelvin;
             // fahrenheit to celcius
-            conversionTable[2, 1].function = FuncFarengeitToCelcius;
+            conversionTable[2, 1].function = FuncFahrenheitToCelcius;
             // fahrenheit to fahrenheit
             conversionTable[2, 2].function = FuncUnit;
         }
@@ -384,23 +384,23 @@ namespace BelraBex
             return val - 273.15;
         }
 
-        private static double FuncKelvinToFarengeit(double val)
+        private static double FuncKelvinToFahrenheit(double val)
         {
             // Example: 273.15 K gives (0 * 9/5) + 32 = 32 F.
             return ((val - 273.15) * (9.0 / 5.0)) + 32;
         }
 
-        private static double FuncFarengeitToKelvin(double val)
+        private static double FuncFahrenheitToKelvin(double val)
         {
             // Example: 212 F gives 180 * 5/9 + 273.15 = 373.15 K.
             return (val - 32) * (5.0 / 9.0) + 273.15;
         }
-        private static double FuncCelciusToFarengeit(double val)
+        private static double FuncCelciusToFahrenheit(double val)
         {
             return (val) * (9.0 / 5.0) + 32;
         }
 
-        private static double FuncFarengeitToCelcius(double val)
+        private static double FuncFahrenheitToCelcius(double val)
         {
             return (val - 32) * (5.0 / 9.0);
         }

@@ -185,14 +185,14 @@ namespace BelraBex
         /// equal objects hash differently. Throws if the tag is null.
         /// </summary>
         public override int GetHashCode() {
-            return GetHashFromSring(this._tag);
+            return GetHashFromString(this._tag);
         }
 
         /// <summary>
         /// Sums the character codes and keeps the remainder mod 20, so the result lies in 0..19;
         /// "E" is 69, giving 9. Anagrams always collide, and an empty tag gives 0.
         /// </summary>
-        private int GetHashFromSring(string str) {
+        private int GetHashFromString(string str) {
             int size = 20;
             int i;
             int k = 0;
