@@ -40,7 +40,7 @@ namespace DorviDor
         /// Separate lock that keeps timer callbacks from overlapping, since System.Timers.Timer can
         /// fire on several pool threads at once.
         /// </summary>
-        protected ReaderWriterLock rwLock1 = new ReaderWriterLock();
+        protected ReaderWriterLock timerLock = new ReaderWriterLock();
 
         public CVirtualHelper()
         {
@@ -68,12 +68,12 @@ namespace DorviDor
 
         public void LockTimer()
         {
-            rwLock1.AcquireWriterLock(-1);
+            timerLock.AcquireWriterLock(-1);
         }
 
         public void UnlockTimer()
         {
-            rwLock1.ReleaseWriterLock();
+            timerLock.ReleaseWriterLock();
         }
 
         public bool Run(ECInstrument instrument, BackgroundWorker worker, LabAction action)
