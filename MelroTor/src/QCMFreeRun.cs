@@ -303,6 +303,7 @@ namespace MelroTor
              List<QCMDataPoint> pointList = null;
              long nDurationUsec  = (long)this.Duration.getValue(TimeUnits.usec);
              bool completed=false;
+             bool failed=false;
              try
              {
                 // Clamped so the last filled points stop exactly at the duration, and no new read
@@ -387,14 +388,7 @@ namespace MelroTor
                  }
                  this.Frequency = -1;
                  this.Resistance = -1;
-                 if (pointList != null)
-                 {
-                     LockBuffer();
-                     m_pointList.AddRange(pointList);
-                     DataEvent.Set();
-                     UnlockBuffer();
-                 }
-                 return false;
+                 failed = true;
              }
 
 
@@ -413,7 +407,7 @@ namespace MelroTor
 
             //end of AcquireData()
 
-			return true;
+			return !failed;
 		}
         /// <summary>
         /// Shared tick body for the timer callbacks. Stops the run if the timer was disabled, the
