@@ -87,12 +87,15 @@ namespace Tests
         {
             using (EcRunTests.Cell cell = new EcRunTests.Cell())
             {
-                // The stand-in's range and positive feedback now differ from the program's.
-                Assert.True(cell.Ec.RunCommand("IRANGE 3;PFBACK 0.5\r\n", false));
+                // The stand-in's range, positive feedback and current filter (its 0 is the program's 1) now differ from the program's.
+                cell.Ec.InstrumentSettings.MiscSettings.IADCfilterType = 0;
+                Assert.True(cell.Ec.RunCommand("IRANGE 3;PFBACK 0.5;IADCFL 0\r\n", false));
                 cell.Ec.Disconnect();
                 Assert.True(cell.Ec.Connect());
                 Assert.Equal("0.5", cell.Query("PFBACK?"));
                 Assert.Equal(0.5f, cell.Ec.InstrumentSettings.IRCompensationSettings.PositiveFeedbackSettings.PositiveFeedback);
+                Assert.Equal("0", cell.Query("IADCFL?"));
+                Assert.Equal(1, cell.Ec.InstrumentSettings.MiscSettings.IADCfilterType);
 
                 // The stand-in reports a 5 A booster (BSTRTY 1).
                 cell.Ec.InstrumentSettings.BoosterIndex = 1;

@@ -112,6 +112,25 @@ namespace Tests
         }
 
         [Fact]
+        public void LabDataFindsPointsByTimeOnceItsBufferWrapsAndHoursApart()
+        {
+            LabData data = new LabData(null);
+            data.CreateObservableStorage(new ObservableInfo(ObservableTag.T, ObservableType.Time, TimeUnits.usec), typeof(double));
+            for (int i = 0; i < 500010; i++)
+            {
+                data.StoreObservable(new TimeObservable(ObservableTag.T, i, TimeUnits.msec));
+            }
+            Assert.Equal(500009.0, data.getObservable(ObservableTag.T, new TimeObservable(500009, TimeUnits.msec)).getValue(TimeUnits.msec), 6);
+            Assert.Null(data.getObservable(ObservableTag.T, new TimeObservable(500009.5, TimeUnits.msec)));
+
+            ObservableInfo sampled = new ObservableInfo("E_SAMPLED", ObservableType.Potential, VoltageUnits.mV) { ObservableInfoType = ObservableInfoType.Sampled };
+            data.CreateObservableStorage(sampled, typeof(double));
+            data.StoreObservable(new VoltageObservable("E_SAMPLED", 1, VoltageUnits.mV), new TimeObservable(0, TimeUnits.sec));
+            data.StoreObservable(new VoltageObservable("E_SAMPLED", 2, VoltageUnits.mV), new TimeObservable(60, TimeUnits.min));
+            Assert.Equal(2.0, data.getObservable("E_SAMPLED", new TimeObservable(60, TimeUnits.min)).getValue(VoltageUnits.mV), 9);
+        }
+
+        [Fact]
         public void ControlKeepsItsActionsThroughARoundTrip()
         {
             LabControl control = new LabControl();

@@ -70,6 +70,10 @@ namespace Tests
             Assert.Equal(5.0, np.Ts.getValue(TimeUnits.msec), 6);
             np.Ts = new TimeObservable(50, TimeUnits.msec);
             Assert.Equal(5.0, np.Ts.getValue(TimeUnits.msec), 6);
+
+            np.T2 = new TimeObservable(200, TimeUnits.msec);
+            np.Ts = new TimeObservable(20, TimeUnits.msec);
+            Assert.Equal(20.0, Utils.DeepClone(np).Ts.getValue(TimeUnits.msec), 6);
         }
 
         [Fact]
@@ -82,6 +86,14 @@ namespace Tests
             Assert.Equal(10.0, eis.FrequencyStop.getValue(FrequencyUnits.Hz), 6);
             eis.FrequencyStop = new FrequencyObservable(0.0001, FrequencyUnits.Hz);
             Assert.Equal(0.001, eis.FrequencyStop.getValue(FrequencyUnits.Hz), 9);
+
+            eis.AverageNumber = 3;
+            eis.I0 = new CurrentObservable(20, CurrentUnits.nA);
+            eis.IOffset = new CurrentObservable(1, CurrentUnits.uA);
+            ECSweepSine loaded = Utils.DeepClone(eis);
+            Assert.Equal(3, loaded.AverageNumber);
+            Assert.Equal(20.0, loaded.I0.getValue(CurrentUnits.nA), 6);
+            Assert.Equal(1.0, loaded.IOffset.getValue(CurrentUnits.uA), 6);
         }
 
         [Fact]

@@ -257,9 +257,14 @@ namespace Tests
 
                     ECFreeRunSweepSine lockIn = New(new ECFreeRunSweepSine { SettleTime = Ms(300), Freq = new FrequencyObservable(100, FrequencyUnits.Hz), FileName = Path.Combine(dir, "sweepSine") });
                     Assert.InRange(Run.Through(lockIn, cell.List).Count, 280, 300);
-                    string text = File.ReadAllText(Path.Combine(dir, "sweepSine_0.1kHz.txt"));
+                    string text = File.ReadAllText(Directory.GetFiles(dir, "sweepSine_0.1kHz_*.txt").Single());
                     string z = text.Split(' ', '\n').First(w => w.StartsWith("Z="));
                     Assert.InRange(double.Parse(z.Substring(2), CultureInfo.InvariantCulture), 995, 1005);
+
+                    // A second run at the same frequency, a second later, keeps the first file.
+                    Thread.Sleep(1000);
+                    Run.Through(lockIn, cell.List);
+                    Assert.Equal(2, Directory.GetFiles(dir, "sweepSine_0.1kHz_*.txt").Length);
                 }
                 Directory.Delete(dir, true);
             }

@@ -58,10 +58,10 @@ namespace BelraBex
       {
         return null;
       }
-      // Times are searched in usec. The stored data must be sorted ascending for BinarySearch to
-      // work, and a missing exact match returns null.
+      // Times are searched in usec, also in a wrapped buffer, and a missing exact match returns
+      // null.
       double time = (timestamp as TimeObservable).getValue(TimeUnits.usec);
-      int index = data.Data.BinarySearch(time);
+      int index = BinarySearch(time);
       if (index >= 0)
       {
         return MakeObservable(_tag, _units, _obType, data[index]);
@@ -91,12 +91,13 @@ namespace BelraBex
       else
       {
         // Otherwise the buffer has wrapped. Values at or above Data[0] lie in the front part,
-        // 0..stop, and their index is moved past the older tail. Example: Count 10, start 6, a hit
-        // at raw index 2 gives 2+10-6=6. Lower values are searched in start..end and shifted down
-        // by start.
+        // 0..stop, and a hit there is moved past the older tail. Example: Count 10, start 6, a hit
+        // at raw index 2 gives 2+10-6=6; a miss stays negative. Lower values are searched in
+        // start..end and shifted down by start.
         if (val >= data.Data[0])
         {
-          return data.Data.BinarySearch(0, stopIndex + 1, val, Comparer<double>.Default) + data.Data.Count() - startIndex;
+          int index = data.Data.BinarySearch(0, stopIndex + 1, val, Comparer<double>.Default);
+          return index < 0 ? index : index + data.Data.Count() - startIndex;
         }
         else
         {
@@ -155,10 +156,8 @@ namespace BelraBex
 
     public int Compare(ValueTimeStampInfo i1, ValueTimeStampInfo i2)
     {
-      // Timestamps are rounded to whole units before subtracting. The ulong difference is then
-      // cast to int, which is correct only while the two values are within the int range of each
-      // other.
-      return (int)((ulong)(i1.timestamp + 0.5) - (ulong)(i2.timestamp + 0.5));
+      // Timestamps are rounded to whole units before they are compared.
+      return ((ulong)(i1.timestamp + 0.5)).CompareTo((ulong)(i2.timestamp + 0.5));
     }
 
     #endregion

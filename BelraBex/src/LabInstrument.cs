@@ -381,8 +381,8 @@ namespace BelraBex
         }
 
         /// <summary>
-        /// Removing from the list while iterating it with foreach throws once a match is removed
-        /// and the loop continues.
+        /// Removes the first property of that name; the loop ends there, as the list it walks has
+        /// changed.
         /// </summary>
         public void Remove(string Name)
         {
@@ -391,6 +391,7 @@ namespace BelraBex
                 if (cp.Name == Name)
                 {
                     _propertyList.Remove(cp);
+                    break;
                 }
             }
         }

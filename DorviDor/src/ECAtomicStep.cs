@@ -1169,8 +1169,8 @@ namespace DorviDor
                 for (int j = 0; j < blobList[i].Size; j++)
                 {
                     // Values sampled at the pulse edges come only on some rows; the header's
-                    // columns, taken from the first row, leave them out.
-                    if (GetObservableInfo(blobList[i][j].Tag) is SampledNormalPulseObservableInfo)
+                    // columns, taken from the first row, leave them out, as they do an empty slot.
+                    if (blobList[i][j] == null || GetObservableInfo(blobList[i][j].Tag) is SampledNormalPulseObservableInfo)
                         continue;
                     LabObservable observable = new StandardObservable(blobList[i][j].Tag, blobList[i][j].Value, blobList[i][j].Unit);
                     newBlob.AddObservable(observable);

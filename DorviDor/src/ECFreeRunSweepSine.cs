@@ -416,9 +416,9 @@ namespace DorviDor
 
             string fileName = _fileName;
             string sp = "_";
-            // The name is built from the frequency in kHz, so 10 kHz gives "sweepSine_10kHz.txt".
-            // A second run at the same frequency opens that same name again.
-            string targetFileName = fileName + sp + _freq.getValue((LabUnits)FrequencyUnits.kHz).ToString() + "kHz.txt";
+            // The name is built from the frequency in kHz and the time below, so 10 kHz gives
+            // "sweepSine_10kHz_<time>.txt" and a second run at the same frequency keeps the first.
+            string targetFileName = fileName + sp + _freq.getValue((LabUnits)FrequencyUnits.kHz).ToString() + "kHz";
 
             //get the time
             DateTime currTime = DateTime.Now;
@@ -437,7 +437,7 @@ namespace DorviDor
             lines += writeLine;
             writeLine = "Z=" + Z.ToString() + " phaseE=" + Ep.ToString() + " phaseI=" + Ip.ToString() + "  phase=" + phase.ToString();
             lines += writeLine;
-            WriteLinesToFile(lines, targetFileName);
+            WriteLinesToFile(lines, targetFileName + sp + timeIDString + ".txt");
 
             return blobs;
 

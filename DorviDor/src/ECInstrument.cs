@@ -2409,14 +2409,15 @@ namespace DorviDor
 			bool returnState = HelperQueryState(RemoteCommands.MakeQuery(RemoteCommands.IADCFL(0), "\r\n"), out ret, 3000);
 			if (returnState)
 			{
+				// The reply is swapped back with the same 0 and 1 mapping before it is compared
+				// and stored.
+				if (ret == 1)
+					ret = 0;
+				else
+					if (ret == 0)
+						ret = 1;
 				if (InstrumentSettings.MiscSettings.IADCfilterType != ret)
 				{
-					// The reply is swapped back with the same 0 and 1 mapping before it is stored.
-					if (ret == 1)
-						ret = 0;
-					else
-						if (ret == 0)
-							ret = 1;
 					bool bLocal = InstrumentSettings.BLocal;
 					InstrumentSettings.BLocal = true;
 					InstrumentSettings.MiscSettings.IADCfilterType = ret;
@@ -3099,26 +3100,26 @@ namespace DorviDor
 					double c0, c1, c2;
 					for (int k = 0; k < RangesNumber; k++)
 					{
-						// Cancellation is checked around every single query. An abort returns
-						// false and leaves the tables partly updated.
+						// Cancellation is checked around every single query. An abort or a failed
+						// query returns false and leaves the tables partly updated.
 						if (Aborted(worker)) return false;
 						// The instrument numbers ranges from 1 to 13. The table index is k, from 0
 						// to 12.
-						QueryCalValue (ECInstrument.eCalType.Magnitude,  k + 1, 0, out c0, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Magnitude,  k + 1, 0, out c0, false)) return false;
 						if (Aborted(worker)) return false;
-						QueryCalValue (ECInstrument.eCalType.Magnitude, k + 1, 1, out c1, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Magnitude, k + 1, 1, out c1, false)) return false;
 						if (Aborted(worker)) return false;
-						QueryCalValue (ECInstrument.eCalType.Magnitude, k + 1, 2, out c2, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Magnitude, k + 1, 2, out c2, false)) return false;
 						if (Aborted(worker)) return false;
 						MagCal[k].C0 = c0;
 						MagCal[k].C1 = c1;
 						MagCal[k].C2 = c2;
 
-						QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 0, out c0, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 0, out c0, false)) return false;
 						if (Aborted(worker)) return false;
-						QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 1, out c1, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 1, out c1, false)) return false;
 						if (Aborted(worker)) return false;
-						QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 2, out c2, false);
+						if (!QueryCalValue (ECInstrument.eCalType.Phase, k + 1, 2, out c2, false)) return false;
 						if (Aborted(worker)) return false;
 						PhaseCal[k].C0 = c0;
 						PhaseCal[k].C1 = c1;

@@ -160,6 +160,8 @@ namespace DorviDor
                     // E3=800 mV, E2=100 mV gives 8 steps. A zero E2 gives an infinite quotient,
                     // and the uint cast of that is unspecified.
                     this._nstepsE = (uint)((_E3.getValue(VoltageUnits.mV) - _E1.getValue(VoltageUnits.mV)) / _E2.getValue(VoltageUnits.mV) + 0.5);
+                    // The version 1 step size is the increment of every later pulse.
+                    this._DE = (VoltageObservable)_E2.Clone();
                     // This turns the version 1 step size into the absolute first pulse level, E1 +
                     // E2, which is what version 2 stores in E2. It must run after the step count
                     // above, because that count reads the old step size.
@@ -167,6 +169,7 @@ namespace DorviDor
                     // This is the same conversion for current, done in mA. For example, I1=10 mA,
                     // I3=80 mA, I2=10 mA gives 7 steps.
                     this._nstepsI = (uint)((_I3.getValue(CurrentUnits.mA) - _I1.getValue(CurrentUnits.mA)) / _I2.getValue(CurrentUnits.mA) + 0.5);
+                    this._DI = (CurrentObservable)_I2.Clone();
                     // I2 becomes the absolute first current pulse, I1 + I2. This must follow the
                     // step count line, which reads the old step-size value.
                     this._I2.Value = _I1.getValue(_I2.Unit) + _I2.Value;
@@ -195,6 +198,11 @@ namespace DorviDor
                         _nsteps = _nstepsI;
                     }
                     break;
+            }
+            // Files saved before Ts was kept leave it at its default.
+            try {
+                _Ts = (TimeObservable)info.GetValue("Ts", typeof(TimeObservable));
+            } catch (SerializationException) {
             }
             // CommonInit runs last so it sees the restored values. It also calls
             // UpdateFeedbackMode, which recomputes E3/I3 and the duration.
@@ -318,6 +326,7 @@ namespace DorviDor
             info.AddValue("I2", _I2);
             info.AddValue("DI", _DI);
             info.AddValue("nStepsI", _nstepsI);
+            info.AddValue("Ts", _Ts);
         }
 
         public override string ToString()

@@ -130,6 +130,17 @@ namespace DorviDor
 
                 _frequencyRangeSettings = (CFrequencyRangeSettings)info.GetValue("FrequencyRangeSettings", typeof(CFrequencyRangeSettings));
 
+                // Files saved before these three were kept leave them at their defaults.
+                try
+                {
+                    _I0 = (CurrentObservable)info.GetValue("I0", typeof(CurrentObservable));
+                    _IOffset = (CurrentObservable)info.GetValue("IOffset", typeof(CurrentObservable));
+                    _averageNumber = (int)info.GetValue("averageNumber", typeof(int));
+                }
+                catch (SerializationException)
+                {
+                }
+
                 UpdateFreqTable();
                 UpdateParameters();
             }
@@ -162,6 +173,9 @@ namespace DorviDor
             info.AddValue("InstrumentSettings1", _instrumentSettings);
 
             info.AddValue("FrequencyRangeSettings", _frequencyRangeSettings);
+            info.AddValue("I0", _I0);
+            info.AddValue("IOffset", _IOffset);
+            info.AddValue("averageNumber", _averageNumber);
         }
 
         #region IDeserializationCallback Members
@@ -1224,7 +1238,7 @@ namespace DorviDor
         {
             nSamplingRate = FrequencyRangeSettings.GetSamplingRateForFrequency(freq);
             // Example: 18 cycles at 100 Hz gives 18e6 / 100 + 0.5, which rounds to 180,000 us.
-            nScanTime = (int)((double)_nCycles * 1.0e6 / freq + 0.5);
+            nScanTime = (long)((double)_nCycles * 1.0e6 / freq + 0.5);
 
             if (_settle.getValue(TimeUnits.usec) > (double)nScanTime)
             {

@@ -408,6 +408,7 @@ namespace ECHostApp
             int nTotalSteps = calTool.GetTotalCalibrationStepsCount();
             StringBuilder buf = new StringBuilder();
             _bDone = false;
+            stopHandle.Reset();
             bool bError = false;
             int index = 0;
             if (instrument is ECInstrument)
@@ -427,12 +428,13 @@ namespace ECHostApp
                     if (!_bAll && _rangelist.BinarySearch(i) < 0)
                         continue;
                     // RunStep returns false only when EndLoop fails. bError reports a failed
-                    // sub-step. Either one stops the remaining steps.
+                    // sub-step. Either one stops the remaining steps and ends in an error.
                     bool ret = RunStep(i, nTotalSteps, callback, ref index, out bError, ecCalTool);
                     if (!ret || bError)
                     {
                         stopHandle.Set();
                         _bDone = true;
+                        bError = true;
                     }
                 }
             }

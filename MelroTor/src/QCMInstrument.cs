@@ -241,7 +241,7 @@ namespace MelroTor
                 if (theLink == null) return false;
                 if (theLink.IsConnected())
                 {
-                    boolStatus = theLink.Disconnect();
+                    boolStatus = Disconnect();
                     // ActiveLink is cleared after a disconnect, so callers must set it again
                     // before reconnecting.
                     this.ActiveLink = null;
@@ -274,7 +274,7 @@ namespace MelroTor
             }
 
             // The idle polling loop starts only after a successful connect with idle allowed.
-            if (boolStatus == true && _IdleAllowed)
+            if (boolStatus == true && _IdleAllowed && IsConnected())
                 StartIdleLoop();
 
             return boolStatus;

@@ -419,7 +419,7 @@ namespace ZenteNia
 
 				if (link.IsConnected())
 				{
-					bRtn = link.Disconnect();
+					bRtn = Disconnect();
 					this.ActiveLink = null;
 				}
 				else
@@ -455,8 +455,8 @@ namespace ZenteNia
 				return false;
 			}
 			// The idle loop starts only after the identity check passes, so background polling
-			// never talks to an unrecognised device.
-			if (bRtn && _IdleAllowed)
+			// never talks to an unrecognised device, and not after the toggle's disconnect.
+			if (bRtn && _IdleAllowed && IsConnected())
 			{
 				StartIdleLoop();
 			}
