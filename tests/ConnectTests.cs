@@ -87,7 +87,8 @@ namespace Tests
         {
             using (EcRunTests.Cell cell = new EcRunTests.Cell())
             {
-                // The stand-in's range, positive feedback and current filter (its 0 is the program's 1) now differ from the program's.
+                // The stand-in's range, positive feedback and current filter (its 0 is the program's 1)
+                // now differ from the program's.
                 cell.Ec.InstrumentSettings.MiscSettings.IADCfilterType = 0;
                 Assert.True(cell.Ec.RunCommand("IRANGE 3;PFBACK 0.5;IADCFL 0\r\n", false));
                 cell.Ec.Disconnect();
