@@ -140,10 +140,15 @@ namespace Tests
                 Assert.Contains("QCM200", qcm.ID);
                 QCMInstrumentPanel panel = (QCMInstrumentPanel)qcm.InstrumentPanel;
                 qcm.ParentControl = new LabControl();
+                qcm.GateTime = 0;
+                qcm.PollingTime = 1;
                 qcm.IdleAllowed = true;
                 Assert.True(Within5s(() => panel.IsConnected && panel.Frequency > 0));
                 Assert.InRange(panel.Frequency, 4.9e6, 5.1e6);
                 Assert.InRange(panel.Resistance, 100, 1000);
+                // the instrument's settings are kept in the project file
+                QCMInstrument loaded = ECUtilLib.Utils.DeepClone(qcm);
+                Assert.Equal(new object[] { 0, 1, true }, new object[] { loaded.GateTime, loaded.PollingTime, loaded.IdleAllowed });
             }
             finally
             {

@@ -225,14 +225,14 @@ namespace Tests
                 }
             }
 
-            /// <summary>With logging on, the sweep sine writes a row per frequency to its data file and closes it.</summary>
+            /// <summary>With logging on, a falling sweep sine writes a row per frequency to its data file and closes it.</summary>
             [Fact]
             public void SweepSineLogsEachPointAndClosesItsDataFile()
             {
                 string dir = Path.Combine(Path.GetTempPath(), "ecrun-" + Guid.NewGuid().ToString("N"));
                 using (Cell cell = new Cell())
                 {
-                    ECSweepSine eis = New(new ECSweepSine { PointNumber = 2, FrequencyStart = new FrequencyObservable(1, FrequencyUnits.kHz), FrequencyStop = new FrequencyObservable(1.5, FrequencyUnits.kHz) });
+                    ECSweepSine eis = New(new ECSweepSine { PointNumber = 2, FrequencyStart = new FrequencyObservable(1.5, FrequencyUnits.kHz), FrequencyStop = new FrequencyObservable(1, FrequencyUnits.kHz) });
                     eis.DataLogger = new CDataLogger { LogDir = dir, Delimiter = DelType.COMMA, bLogging = true };
                     Run.Through(eis, cell.List);
                     Assert.False(eis.DataLogger.bOpen);

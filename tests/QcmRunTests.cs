@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -177,6 +178,8 @@ namespace Tests
                 sweep.InstrumentSettings.FrequencyStart = 1000;
                 sweep.InstrumentSettings.FrequencyStop = 10000;
                 sweep.InstrumentSettings.PointNumber = 5;
+                // where the decimal separator is a comma, the commands still carry a point
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
                 List<LabDataBlob> blobs = new Run(sweep, sr).Wait(15);
                 Assert.Equal(5, blobs.Count);
                 Assert.Equal(5, Stored(sweep, ObservableTag.Z));
@@ -190,6 +193,7 @@ namespace Tests
             }
             finally
             {
+                CultureInfo.DefaultThreadCurrentCulture = null;
                 sr.Disconnect();
                 Devices.Program.Stop(port);
             }

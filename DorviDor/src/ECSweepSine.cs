@@ -931,7 +931,9 @@ namespace DorviDor
                 List<LabDataBlob> blobList = new List<LabDataBlob>();
                 bool bHeader = false;
 
-                long highestFreqMeasured = 0;
+                // 1 for a rising sweep, -1 for a falling one.
+                long direction = freqTable[freqTable.Count - 1] < freqTable[0] ? -1 : 1;
+                long lastFreqMeasured = direction > 0 ? 0 : long.MaxValue;
 
                 for (int i = 0; i < freqTable.Count; i++)
                 {
@@ -940,12 +942,12 @@ namespace DorviDor
                     
                     nFreq = PrepareFrequency(freqTable[i], out nScanTime, out nSamplingRate);
 
-                    // A point is measured only when its micro-hertz frequency is above the highest
-                    // one measured so far. Points that round to the same or a lower nFreq are
-                    // skipped, so a descending sweep records only its first point.
-                    if (highestFreqMeasured < nFreq)
+                    // A point is measured only when its micro-hertz frequency lies beyond the last
+                    // one measured, in the sweep's direction. Points that round to the same nFreq,
+                    // or back past it, are skipped.
+                    if (direction * (nFreq - lastFreqMeasured) > 0)
                     {
-                        highestFreqMeasured = nFreq;
+                        lastFreqMeasured = nFreq;
                         if (!RunFrequency(instrument, nFreq, nScanTime, nSamplingRate, worker, out freqTime, out zr, out zi, out z, out phase))
                         {
                             _bRunSuccesfully = false;
@@ -1332,6 +1334,7 @@ namespace DorviDor
             double totalZi = 0;
             double totalZ = 0;
             double totalPhase = 0;
+            int nPasses = 0;
             bool bSamplingChanged = false;
             //set 1 sample rate
             if (_samplingRate.getValue(TimeUnits.usec) != nSamplingRate)
@@ -1550,14 +1553,14 @@ namespace DorviDor
                 totalZi += zi;
                 totalZ += z;
                 totalPhase += phase;
-               
+                nPasses++;
             }
-            // The average divides by _averageNumber even when bEnough ended the loop early. In
-            // that case the result is reduced by the passes that were never run.
-            zr = totalZr / (double)_averageNumber;
-            zi = totalZi / (double)_averageNumber;
-            z = totalZ / (double)_averageNumber;
-            phase = totalPhase / (double)_averageNumber;
+            // The average is over the passes run, fewer than _averageNumber when bEnough ended
+            // the loop early.
+            zr = totalZr / (double)nPasses;
+            zi = totalZi / (double)nPasses;
+            z = totalZ / (double)nPasses;
+            phase = totalPhase / (double)nPasses;
             return true;
         }
 

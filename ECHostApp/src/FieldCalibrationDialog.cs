@@ -50,6 +50,7 @@ namespace ECHostApp
         private List<int> _rangelist = new List<int>();
 
         private LabCalibrationTool calTool;
+        private System.Threading.Thread calThread;
 
         public FieldCalibrationDialog()
         {
@@ -328,8 +329,8 @@ namespace ECHostApp
                 }
                 // Calibration runs on its own thread so the UI thread stays free for the stop
                 // click. The dialog is passed in as the thread argument.
-                System.Threading.Thread vt = new System.Threading.Thread(new ParameterizedThreadStart(CalibrateFunc));
-                vt.Start(this);
+                calThread = new System.Threading.Thread(new ParameterizedThreadStart(CalibrateFunc));
+                calThread.Start(this);
             }
             else if (status == UpdateStatus.eStartCalibration)
             {
@@ -361,8 +362,9 @@ namespace ECHostApp
                 if (ecIns == null) return;
                 if (Calibrate(SetProgressStatus, "Calibrating..", ecIns))
                 {
-                    // After a stop, Function_StopCalibration sets the state.
+                    // After a stop, the run ends in the stopped state.
                     if (status == UpdateStatus.eStartCalibration) status = UpdateStatus.eSuccess;
+                    else if (status == UpdateStatus.eStopCalibration) status = UpdateStatus.eStoppedCalibration;
                 }
                 else
                 {
@@ -381,9 +383,11 @@ namespace ECHostApp
             status = UpdateStatus.eStopCalibration;
             UpdateDialogStatus();
             _bDone = true;
-            // Blocks the UI thread until the worker sees _bDone and signals, or 3000 ms pass. The
-            // session is closed either way.
+            // Blocks the UI thread until the worker sees _bDone and signals, or 3000 ms pass. A
+            // worker still running closes the session after its step and sets the stopped state.
             stopHandle.WaitOne(3000);
+            if (calThread.IsAlive)
+                return;
             if (calTool != null)
             {
                 calTool.CloseCalSession();

@@ -166,6 +166,16 @@ namespace MelroTor
             _ip = (IPAddress)info.GetValue("ip", typeof(IPAddress));
             _port = info.GetUInt32("port");
             _linkTyp = (LinkType)info.GetValue("linktyp", typeof(LinkType));
+            // Files saved before these settings were kept keep their defaults.
+            try
+            {
+                _gateTime = info.GetInt32("gateTime");
+                _IdleAllowed = info.GetBoolean("idleAllowed");
+                _PollingTime = info.GetInt32("pollingTime");
+            }
+            catch (SerializationException)
+            {
+            }
             //
             // commond initializing
             CommonInit();
@@ -213,7 +223,9 @@ namespace MelroTor
             info.AddValue("ip", _ip);
             info.AddValue("port", _port);
             info.AddValue("linktyp", _linkTyp);
-
+            info.AddValue("gateTime", _gateTime);
+            info.AddValue("idleAllowed", _IdleAllowed);
+            info.AddValue("pollingTime", _PollingTime);
         }
 
         #endregion

@@ -230,21 +230,20 @@ namespace ZenteNia
 		/// commands to instrument
         public void SetSourceAmplitude(double _amplitude)
         {
-            // F3 uses the current culture, so where the decimal separator is a comma the command
-            // text carries a comma, which would clash with the commas that split arguments.
-            string sTmp = _amplitude.ToString("F3");
+            // The invariant culture keeps the decimal point, as a comma would split arguments.
+            string sTmp = _amplitude.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
             RunCommand("SSAM " + sTmp + "\n");
         }
 
         public void SetSourceOffset(double _offset)
         {
-            string sTmp = _offset.ToString("F4");
+            string sTmp = _offset.ToString("F4", System.Globalization.CultureInfo.InvariantCulture);
             RunCommand("SOFF " + sTmp + "\n");
         }
 
         public void SetStartFrequency(double start)
         {
-            string sTmp = start.ToString("F3");
+            string sTmp = start.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
             // The leading 2 in SSTR, SSTP, SRPT, SNPS and SSTY is a fixed first argument, so these
             // setters always address the same target and no caller can pick another.
             RunCommand("SSTR 2, " + sTmp + "\n");
@@ -252,7 +251,7 @@ namespace ZenteNia
 
         public void SetStopFrequencyStop(double stop)
         {
-            string sTmp = stop.ToString("F3");
+            string sTmp = stop.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
             RunCommand("SSTP 2, " + sTmp + "\n");
         }
 
